@@ -1,0 +1,525 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+using System.Web.Script.Serialization;
+
+namespace WaterRocketGroundStation {
+    public partial class MainFormV2 : StationForm {
+private sealed partial class bv {
+            public void bam(object sender, System.Windows.Forms.TabControlCancelEventArgs e) {
+                if (e.Cancel) {
+                    state.Finish();
+                } else {
+                    state.Requested = e.TabPage;
+                }
+                if (!state.Active.HasFrame || !baj.tabs.IsHandleCreated) {
+                    return;
+                }
+                int ticket = ++state.Generation;
+                baj.tabs.BeginInvoke(new MethodInvoker(delegate {
+                    if (!bak.formClosing && !baj.tabs.IsDisposed && state.Generation == ticket && e.Cancel) {
+                        state.Finish();
+                    }
+                }));
+            }
+            public void ban(object param0, System.EventArgs param1) {
+                if (!state.Active.HasFrame) {
+                    return;
+                }
+                TabPage target = baj.tabs.SelectedTab;
+                if (target == null || !ReferenceEquals(target, state.Requested)) {
+                    state.Finish();
+                    return;
+                }
+                bak.PrepareTabForDisplay(target);
+                target.PerformLayout();
+                int preparedGeneration = state.Generation;
+                bak.RevealPreparedPage(
+                    target,
+                    state.Active,
+                    () => state.Generation == preparedGeneration && ReferenceEquals(baj.tabs.SelectedTab, target),
+                    null
+                );
+            }
+            public void bao(object param0, System.EventArgs param1) {
+                state.Finish();
+            }
+            public void bap(object param0, System.EventArgs param1) {
+                state.Active.Dispose();
+                state.Spare.Dispose();
+                bak.tabTransitions.Remove(baj.tabs);
+            }
+        }
+
+private sealed class cr { public string @file; public MainFormV2 bew;
+            public bool bex(TeeComparisonWave x) {
+                return string.Equals(x.FilePath, @file, StringComparison.OrdinalIgnoreCase);
+            }
+            public System.Collections.Generic.List<Sample> bey() {
+                return bew.LoadTable(@file);
+            }
+        }
+private sealed class cs { public MainFormV2.cr bez; public string displayName;
+            public bool bfa(TeeComparisonWave x) {
+                return string.Equals(x.Name, displayName, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+private sealed class cx { public double firstTime; public MainFormV2 bgd; public TeeComparisonWave item; public int curve;
+            public bool bge(Sample sample) {
+                double value = bgd.MultiTeeValue(sample, item.Quantity, curve);
+                return bgd.SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve) && !double.IsNaN(value) && !double.IsInfinity(value);
+            }
+            public double bgf(Sample sample) {
+                return Math.Max(0d, sample.T - firstTime);
+            }
+            public double bgg(Sample sample) {
+                return bgd.MultiTeeValue(sample, item.Quantity, curve);
+            }
+        }
+private sealed class cy { public TeeComparisonWave capturedItem; public WaveTimeBar timeBar; public MainFormV2 bgh;
+            public void bgi(object param0, System.EventArgs param1) {
+                int index = bgh.teeComparisonWaves.IndexOf(capturedItem);
+                if (index < 0) {
+                    return;
+                }
+                capturedItem.ViewStart = timeBar.Value;
+                bgh.ApplyMultiTeeWindow(index);
+            }
+        }
+private sealed class cz { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
+            public bool bgj(System.Windows.Forms.DataVisualization.Charting.Series x) {
+                return x.ChartArea == area.Name;
+            }
+        }
+private sealed class da { public int g;
+            public bool bgk(System.Windows.Forms.DataVisualization.Charting.Title x) {
+                return x.Name == "WaveCompareTitle" + g;
+            }
+        }
+private sealed class db { public int quantity;
+            public bool bgl(System.Windows.Forms.DataVisualization.Charting.Title x) {
+                return x.Name == "WaveCompareTitle" + quantity;
+            }
+        }
+private sealed class dg { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
+            public bool bgs(System.Windows.Forms.DataVisualization.Charting.Series x) {
+                return x.Enabled && !x.Name.StartsWith("__") && x.ChartArea == area.Name;
+            }
+        }
+private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
+            public int bfb;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bfc;
+            public MainFormV2 bfd;
+            public object sender;
+            public int scrollTop;
+            public int scrollMax;
+            public bool scrollToEndAfterImport;
+            public System.Windows.Forms.OpenFileDialog dialog;
+            public System.Windows.Forms.Control importButton;
+            public System.Collections.Generic.List<string> failures;
+            public bool limitReached;
+            public int fileIndex;
+            public System.Collections.Generic.List<Sample> samples;
+            public string baseName;
+            public int suffix;
+            public TeeComparisonWave wave;
+            public MainFormV2.cs nameMatch;
+            public System.Func<System.Collections.Generic.List<Sample>> loader;
+            public MainFormV2.cr fileMatch;
+            public System.Windows.Forms.MethodInvoker scrollToEnd;
+            private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>> awaiter;
+
+            void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
+                try {
+                    bool runFinally = true;
+                    if (this.bfb != 0) {
+                        this.scrollToEnd = null;
+                        this.scrollTop = System.Math.Max(
+                            0,
+                            -this.bfd.waveChartViewport.AutoScrollPosition.Y
+                        );
+                        this.scrollMax = System.Math.Max(
+                            0,
+                            this.bfd.waveChartViewport.AutoScrollMinSize.Height -
+                                this.bfd.waveChartViewport.ClientSize.Height
+                        );
+                        this.scrollToEndAfterImport = ReferenceEquals(
+                            this.sender,
+                            this.bfd.waveMultiImportButton
+                        ) || this.scrollTop >= System.Math.Max(0, this.scrollMax - 100);
+                        this.dialog = new System.Windows.Forms.OpenFileDialog();
+                        this.dialog.Filter = "遥测记录|*.tee;*.csv|TEE|*.tee|CSV|*.csv";
+                        this.dialog.InitialDirectory = System.IO.Path.Combine(
+                            this.bfd.dataDir, "波形"
+                        );
+                        this.dialog.Multiselect = true;
+                        this.dialog.Title = "选择需要对比的 TEE 文件";
+                    }
+                    if (this.bfb == 0 || this.dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
+                        if (this.bfb != 0) {
+                            this.importButton = this.sender as System.Windows.Forms.Control;
+                            this.failures = new System.Collections.Generic.List<string>();
+                            this.limitReached = false;
+                        }
+                        try {
+                            if (this.bfb != 0) {
+                                if (this.importButton != null) {
+                                    this.importButton.Enabled = false;
+                                    this.importButton.Text = "正在读取对比文件…";
+                                }
+                                this.bfd.waveMultiImportProgress.Minimum = 0;
+                                this.bfd.waveMultiImportProgress.Maximum = System.Math.Max(1, this.dialog.FileNames.Length);
+                                this.bfd.waveMultiImportProgress.Value = 0;
+                                this.bfd.waveMultiImportState.Text = "波形导入中（0/" +
+                                    this.dialog.FileNames.Length + "）";
+                                this.bfd.waveMultiImportStatus.Visible = true;
+                                this.bfd.waveMultiImportStatus.BringToFront();
+                                this.bfd.waveMultiImportStatus.Refresh();
+                                this.fileIndex = 0;
+                            }
+                            while (this.bfb == 0 || this.fileIndex < this.dialog.FileNames.Length) {
+                                if (this.bfb != 0) {
+                                    this.loader = null;
+                                    this.fileMatch = new MainFormV2.cr();
+                                    this.fileMatch.bew = this.bfd;
+                                    this.fileMatch.@file = this.dialog.FileNames[this.fileIndex];
+                                    this.bfd.waveMultiImportState.Text = "波形导入中（" + (this.fileIndex + 1) + "/" +
+                                        this.dialog.FileNames.Length + "）：" +
+                                        System.IO.Path.GetFileName(this.fileMatch.@file);
+                                    this.bfd.waveMultiImportStatus.Refresh();
+                                    if (this.bfd.teeComparisonWaves.Any(this.fileMatch.bex)) {
+                                        this.bfd.waveMultiImportProgress.Value =
+                                            System.Math.Min(
+                                                this.bfd.waveMultiImportProgress.Maximum,
+                                                this.fileIndex + 1
+                                            );
+                                        this.fileIndex++;
+                                        continue;
+                                    }
+                                    if (this.bfd.teeComparisonWaves.Count >= MaxMultiTeeFiles) {
+                                        this.limitReached = true;
+                                        break;
+                                    }
+                                }
+                                try {
+                                    try {
+                                        System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>> pending;
+                                        if (this.bfb != 0) {
+                                            this.nameMatch = new MainFormV2.cs();
+                                            this.nameMatch.bez = this.fileMatch;
+                                            if (this.loader == null) {
+                                                this.loader = new System.Func<System.Collections.Generic.List<Sample>>(this.fileMatch.bey);
+                                            }
+                                            pending = System.Threading.Tasks.Task.Run(this.loader).GetAwaiter();
+                                            if (!pending.IsCompleted) {
+                                                this.bfb = 0;
+                                                this.awaiter = pending;
+                                                this.bfc.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                                runFinally = false;
+                                                return;
+                                            }
+                                        } else {
+                                            pending = this.awaiter;
+                                            this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>>);
+                                            this.bfb = -1;
+                                        }
+                                        this.samples = pending.GetResult();
+                                        if (this.samples.Count == 0) {
+                                            throw new System.IO.InvalidDataException("文件没有有效采样点");
+                                        }
+                                        this.baseName = System.IO.Path.GetFileNameWithoutExtension(this.fileMatch.@file);
+                                        this.nameMatch.displayName = this.baseName;
+                                        this.suffix = 2;
+                                        while (this.bfd.teeComparisonWaves
+                                                   .Any(this.nameMatch.bfa)) {
+                                            this.nameMatch.displayName = this.baseName + " (" + this.suffix++ + ")";
+                                        }
+                                        this.wave = new TeeComparisonWave();
+                                        this.wave.Name = this.nameMatch.displayName;
+                                        this.wave.FilePath = this.fileMatch.@file;
+                                        this.wave.Samples = this.samples;
+                                        this.wave.Quantity = 0;
+                                        this.wave.UserNames = RecordedUserNames.Read(this.fileMatch.@file);
+                                        this.bfd.teeComparisonWaves.Add(
+                                            this.wave
+                                        );
+                                    }
+                                    catch (System.Exception exception) {
+                                        this.failures.Add(
+                                            System.IO.Path.GetFileName(
+                                                this.fileMatch.@file
+                                            ) + "：" + exception.Message
+                                        );
+                                    }
+                                }
+                                finally {
+                                    if (runFinally) {
+                                        this.bfd.waveMultiImportProgress.Value =
+                                            System.Math.Min(
+                                                this.bfd.waveMultiImportProgress.Maximum,
+                                                this.fileIndex + 1
+                                            );
+                                    }
+                                }
+                                this.fileIndex++;
+                            }
+                            this.bfd.RefreshMultiTeeFileList(System.Math.Max(
+                                0,
+                                this.bfd.teeComparisonWaves.Count - 1
+                            ));
+                            this.bfd.RebuildMultiTeeChart();
+                            if (this.scrollToEndAfterImport && this.bfd.waveMultiImportButton.Visible) {
+                                MainFormV2 owner = this.bfd;
+                                if (this.scrollToEnd == null) {
+                                    this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.bfd.aaz);
+                                }
+                                owner.BeginInvoke(this.scrollToEnd);
+                            }
+                            if (this.failures.Count > 0) {
+                                StationMessageBox.Show(
+                                    "以下文件读取失败：\r\n" + string.Join("\r\n", this.failures),
+                                    this.bfd.Text
+                                );
+                            }
+                            if (this.limitReached) {
+                                StationMessageBox.Show("为保证大量波形稳定显示，多波形对比最多同时保留 " +
+                                    MaxMultiTeeFiles +
+                                    " 个文件。可批量删除不需要的文件后继续添加。", this.bfd.Text);
+                            }
+                        }
+                        finally {
+                            if (runFinally) {
+                                this.bfd.waveMultiImportStatus.Visible = false;
+                                if (this.importButton != null && !this.importButton.IsDisposed) {
+                                    this.importButton.Enabled = true;
+                                    this.importButton.Text = "添加TEE波形";
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (System.Exception exception) {
+                    this.bfb = -2;
+                    this.bfc.SetException(exception);
+                    return;
+                }
+                this.bfb = -2;
+                this.bfc.SetResult();
+            }
+            [System.Diagnostics.DebuggerHidden]
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
+                this.bfc.SetStateMachine(param0);
+            }
+        }
+private sealed class dk { public bool result; public int stage; public MainFormV2 bgw;
+            public void bhh(object param0, System.EventArgs param1) {
+                Form dialog = System.Windows.Forms.Application
+                    .OpenForms.Cast<Form>().FirstOrDefault(form =>
+                        !ReferenceEquals(form, this.bgw) && form.Text == "新增调试参数");
+                if (dialog == null) {
+                    return;
+                }
+                int previousStage;
+                this.stage = (previousStage = this.stage) + 1;
+                if (previousStage == 0) {
+                    Button addButton = MainFormV2.AllControls(dialog).OfType<Button>()
+                        .FirstOrDefault(button => button.Text.Contains("添加"));
+                    if (addButton != null) {
+                        addButton.PerformClick();
+                    }
+                    return;
+                }
+                var scroll = MainFormV2.AllControls(dialog).OfType<ThemedVerticalScrollBar>().FirstOrDefault();
+                int panels = MainFormV2.AllControls(dialog).OfType<Panel>().Count(panelControl =>
+                    panelControl.Tag is
+                        System.Tuple<TextBox, TextBox, TextBox, ComboBox>);
+                int rows = MainFormV2.AllControls(dialog).OfType<Button>().Count(button =>
+                    button.Text == "浮点型" || button.Text == "整型");
+                Button[] deleteButtons = MainFormV2.AllControls(dialog).OfType<Button>()
+                    .Where(button => button.AccessibleName == "删除这一组参数").ToArray();
+                var boxes = MainFormV2.AllControls(dialog).OfType<TextBox>().ToArray();
+                Button[] dialogButtons = MainFormV2.AllControls(dialog).OfType<Button>()
+                    .Where(button => button.Text == "+  添加参数" ||
+                        button.Text == "确认新增" || button.Text == "取消")
+                    .ToArray();
+                bool undrawn = MainFormV2.AllControls(dialog)
+                    .Where(control => control.Visible && control is TextBoxBase)
+                    .All(control => control.BackColor.ToArgb() != Color.White.ToArgb());
+                result = dialog.Width >= 940 && dialog.Height >= 740 &&
+                    scroll != null && panels == 2 && rows == 4 &&
+                    deleteButtons.Length == 2 &&
+                    deleteButtons.All(button => button.Text == "") &&
+                    boxes.Length == 6 && boxes.All(box => box.Height >= 32) &&
+                    dialogButtons.Length == 3 &&
+                    dialogButtons.All(button => button.Height >= 50) &&
+                    undrawn;
+                dialog.DialogResult = DialogResult.Cancel;
+                dialog.Close();
+            }
+        }
+private sealed class dl { public string name; public MainFormV2 bht;
+            public bool bhu(string[] d) {
+                return d[0] == name && d.Length >= 6 &&
+                    d[5] == bht.parameterRowColors[name].ToArgb()
+                               .ToString(CultureInfo.InvariantCulture);
+            }
+        }
+private sealed class dm { public int revisitFontChanges; public MainFormV2 bhv;
+            public void bhw(object param0, System.EventArgs param1) {
+                ++revisitFontChanges;
+            }
+        }
+private sealed class dn { public MainFormV2.dm bhx; public int fontChanges;
+            public void bhy(object param0, System.EventArgs param1) {
+                ++fontChanges;
+            }
+        }
+private sealed class dq { public System.Collections.Generic.List<System.Windows.Forms.Control> all;
+            public bool bia(System.Windows.Forms.Control control) {
+                return all.Contains(control) && !control.IsDisposed;
+            }
+            public bool bib(System.Windows.Forms.TextBox control) {
+                return all.Contains(control);
+            }
+            public bool bic(System.Windows.Forms.CheckBox control) {
+                return all.Contains(control);
+            }
+        }
+private sealed class ei { public System.Windows.Forms.TableLayoutPanel group;
+            public bool bld(System.Windows.Forms.Label control) {
+                return this.group.GetPositionFromControl(control).Column == 0 &&
+                    this.group.GetColumnSpan(control) == 1;
+            }
+        }
+private sealed class ex { public System.Windows.Forms.Timer attachTimer; public int attempts; public MainFormV2 bmp;
+            public void bmq(object param0, System.EventArgs param1) {
+                ++attempts;
+                if (bmp.TryAttachHcPc() || attempts >= 8) {
+                    attachTimer.Stop();
+                    attachTimer.Dispose();
+                }
+            }
+        }
+private sealed class ey {
+            public byte[] payload;
+            public System.IO.Ports.SerialPort target;
+            public int generation;
+            public MainFormV2 bmr;
+
+            public void bms() {
+                lock (this.bmr.serialCommandLock) {
+                    if (this.generation != this.bmr.serialGeneration || !System.Object.ReferenceEquals(this.target, this.bmr.serial) || !this.target.IsOpen || this.bmr.connectionAttempting || this.bmr.reconnectScheduled || this.bmr.parameterSendBusy)
+                        throw new System.InvalidOperationException("连接状态已变化或正在调参，本次文字未发送。");
+                    this.target.Write(this.payload, 0, this.payload.Length);
+                }
+            }
+        }
+        private struct ez : System.Runtime.CompilerServices.IAsyncStateMachine {
+            public int bmt;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bmu;
+            public MainFormV2 bmv;
+            public object sender;
+            public System.Windows.Forms.Button button;
+            public string portName; public string text; public MainFormV2.ey send;
+            private System.Runtime.CompilerServices.TaskAwaiter awaiter;
+            void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
+            try {
+                bool runFinally = true;
+                if (this.bmt == 0 || !this.bmv.customBoardTextSending) {
+                    if (this.bmt != 0)
+                        this.button = this.sender as System.Windows.Forms.Button;
+                    try {
+                        try {
+                            System.Runtime.CompilerServices.TaskAwaiter pending;
+                            if (this.bmt != 0) {
+                                this.send = new MainFormV2.ey();
+                                this.send.bmr = this.bmv;
+                                this.send.payload = MainFormV2.EncodeCustomBoardText(this.bmv.customBoardText.Text);
+                                if (this.bmv.connectionAttempting || this.bmv.reconnectScheduled || this.bmv.parameterSendBusy)
+                                    throw new System.InvalidOperationException("正在连接、重连或发送参数，请稍后发送文字。");
+                                this.send.target = this.bmv.serial;
+                                this.send.generation = this.bmv.serialGeneration;
+                                if (!this.send.target.IsOpen)
+                                    throw new System.InvalidOperationException("请先连接 COM 串口；文字发送使用地面站直连串口。");
+                                this.portName = this.send.target.PortName;
+                                this.text = this.bmv.customBoardText.Text;
+                                this.bmv.customBoardTextSending = true;
+                                if (this.button != null)
+                                    this.button.Enabled = false;
+                                this.bmv.customBoardTextState.Text = "正在发送到 " + this.portName + "…";
+                                pending = System.Threading.Tasks.Task.Run(new System.Action(this.send.bms)).GetAwaiter();
+                                if (!pending.IsCompleted) {
+                                    this.bmt = 0;
+                                    this.awaiter = pending;
+                                    this.bmu.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                    runFinally = false;
+                                    return;
+                                }
+                            } else {
+                                pending = this.awaiter;
+                                this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
+                                this.bmt = -1;
+                            }
+                            pending.GetResult();
+                            if (!this.bmv.formClosing && !this.bmv.IsDisposed) {
+                                this.bmv.customBoardTextState.Text = "已写入 " + this.portName + "（" + this.send.payload.Length + " 字节，含行尾）；板端未确认。";
+                                this.bmv.customBoardTextState.ForeColor = this.bmv.cyan;
+                                this.bmv.AppendCommunicationLog("自定义文字已写入 " + this.portName + "（UTF-8 / CRLF）：" + this.text + "；板端未确认。");
+                            }
+                        }
+                        catch (System.Exception ex) {
+                            if (!this.bmv.formClosing && !this.bmv.IsDisposed) {
+                                this.bmv.customBoardTextState.Text = "文字发送失败：" + ex.Message;
+                                this.bmv.customBoardTextState.ForeColor = System.Drawing.Color.OrangeRed;
+                                this.bmv.AppendCommunicationLog(this.bmv.customBoardTextState.Text);
+                            }
+                        }
+                    }
+                    finally {
+                        if (runFinally) {
+                            this.bmv.customBoardTextSending = false;
+                            if (this.button != null && !this.button.IsDisposed)
+                                this.button.Enabled = true;
+                        }
+                    }
+                }
+            }
+            catch (System.Exception ex) {
+                this.bmt = -2;
+                this.bmu.SetException(ex);
+                return;
+            }
+            this.bmt = -2;
+            this.bmu.SetResult();
+        }
+        [System.Diagnostics.DebuggerHidden]
+        void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
+            this.bmu.SetStateMachine(param0);
+        } }
+private sealed class fc { public System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow> moving;
+            public bool bnq(System.Windows.Forms.DataGridViewRow row) {
+                return !moving.Contains(row);
+            }
+        }
+private sealed partial class fh { public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 boo;
+            public void bot() {
+                int index = 0;
+                while (index < this.grid.Rows.Count) {
+                    this.grid.Rows[index].Cells["Position"].Value = 1 + index;
+                    ++index;
+                }
+            }
+        }
+    }
+}
