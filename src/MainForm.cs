@@ -18,7 +18,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 
 namespace WaterRocketGroundStation {
-    public class MainFormV2 : StationForm {
+    public partial class MainFormV2 : StationForm {
         private void PreparePageForDisplay(Panel page) {
             Size targetSize = new Size(Math.Max(640, content.ClientSize.Width), Math.Max(480, content.ClientSize.Height));
             Size prepared;
@@ -99,10 +99,11 @@ namespace WaterRocketGroundStation {
             }
             if(e.Control&&e.KeyCode==Keys.G){EnsurePage("串口通讯");SendBoardCommand("GET");e.Handled=e.SuppressKeyPress=true;}
             else if(e.Control&&!e.Shift&&e.KeyCode==Keys.S){EnsurePage("数据波形");SaveCurrentTee(null,EventArgs.Empty);e.Handled=e.SuppressKeyPress=true;}
-            else if(e.Control&&e.KeyCode==Keys.O){EnsurePage("数据波形");LoadTee(null,EventArgs.Empty);e.Handled=e.SuppressKeyPress=true;}
+            else if(e.Control&&e.KeyCode==Keys.O){EnsurePage("数据波形");LoadAsync(null);e.Handled=e.SuppressKeyPress=true;}
             else if(e.Control&&e.KeyCode==Keys.R){EnsurePage("数据波形");if(e.Shift)ToggleCsvRecording(csvRecordButton,EventArgs.Empty);else ToggleLiveWavePlotting(liveWaveButton,EventArgs.Empty);e.Handled=e.SuppressKeyPress=true;}
             else if(string.Equals(currentPageName,"串口通讯",StringComparison.Ordinal)&&e.Control&&e.KeyCode==Keys.F){communicationLogSearch.Focus();communicationLogSearch.SelectAll();e.Handled=e.SuppressKeyPress=true;}
-            else if(string.Equals(currentPageName,"串口通讯",StringComparison.Ordinal)&&e.KeyCode==Keys.F5){RefreshPorts(null,EventArgs.Empty);e.Handled=e.SuppressKeyPress=true;}
+            else if(string.Equals(currentPageName,"串口通讯",StringComparison.Ordinal)&&e.KeyCode==Keys.F5){ReloadPortsAsync();
+e.Handled=e.SuppressKeyPress=true;}
         }
         internal bool ShortcutSelfTest() {
             KeyEventArgs communication = new KeyEventArgs(Keys.Alt | Keys.D8);

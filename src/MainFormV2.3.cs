@@ -23,19 +23,6 @@ namespace WaterRocketGroundStation
     public partial class MainFormV2 : StationForm
     {
         #region Board parameter communication
-        async Task<bool> SendBoardParameterCommands(List<string> commands, string description)
-        {
-            bool allAccepted = SendBoardCommandLines(commands);
-            if (!allAccepted) return false;
-            try
-            {
-                communicationSoftwareState.Text = "外部通讯软件：" + description + "（发送后等待板卡回传）";
-                communicationSoftwareState.ForeColor = Color.Orange;
-                await Task.Delay(1800);
-            }
-            catch { }
-            return true;
-        }
         void SyncNamingParameters(IEnumerable<DataGridViewRow> rows)
         {
             foreach (DataGridViewRow row in rows)
@@ -216,8 +203,8 @@ namespace WaterRocketGroundStation
         #region Step 6 event-driven driver observation and alert application
         void OnTelemetrySourceSample(object sender, TelemetrySourceEventArgs e)
         {
-            latestTelemetrySource = e.Source == TelemetrySourceType.Live ? "实时串口：" + e.SourceName : "历史回放：" + Path.GetFileName(e.SourceName);
-            if (e.Source != TelemetrySourceType.Live) return;
+            latestTelemetrySource = e.Source == TelemetrySourceKind.LiveSerial ? "实时串口：" + e.SourceName : "历史回放：" + Path.GetFileName(e.SourceName);
+            if (e.Source != TelemetrySourceKind.LiveSerial) return;
             viewingHistoricalData = false;
             Sample sample = e.Sample;
             lock (pending)

@@ -30,6 +30,9 @@ namespace WaterRocketGroundStation
                 byk.editorCancelled = true;
             }
         }
+        private sealed class hl { public string directory; }
+        private sealed class hm { public bool editorLayout; public bool editorCancelled; }
+        private sealed partial class hn { public System.Windows.Forms.Timer close; public hm byk; public hl byl; }
 
         private sealed class CsvImportRequest
         {
@@ -137,8 +140,12 @@ namespace WaterRocketGroundStation
             }
         }
 
+        private static System.Predicate<string> xf, xg;
+        private void NnImportSharedCsv(object sender, EventArgs e)
+        { var m = new ie { cah = this, caf = -1, cag = AsyncVoidMethodBuilder.Create() }; m.cag.Start(ref m); }
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct ie : IAsyncStateMachine
+
         {
             public int caf;
 

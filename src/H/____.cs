@@ -8,6 +8,8 @@ using System.Windows.Forms;
 namespace WaterRocketGroundStation {
     sealed class PageTransitionLayer : Panel {
         public const int DurationMs = 160;
+        internal int TargetIndex;
+
         double animationMs;
         long lastTickMs;
         public Action<string> TransitionReport;

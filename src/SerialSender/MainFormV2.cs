@@ -563,8 +563,7 @@ namespace WaterRocketGroundStation
                         }
                     }
                     emptyState.Visible = count == 0;
-                    ControlThemes.LimitVerticalScroll(entriesScroll, entriesViewport, count * entryHeight,
-                        delegate(int value) { entries.Top = -value; });
+                    entriesScroll.SetRange(count * entryHeight, entriesViewport.ClientSize.Height); entries.Top = -entriesScroll.Value;
                     refreshEntryCards();
                 };
                 entriesScroll.ValueChanged += delegate
@@ -573,13 +572,8 @@ namespace WaterRocketGroundStation
                 };
                 MouseEventHandler scrollEntries = delegate(object scrollSender, MouseEventArgs scroll)
                 {
-                    int maximum = entriesScroll.Maximum - (entriesScroll.LargeChange - 1);
-                    if (entriesScroll.Visible && maximum > 0)
-                    {
-                        entriesScroll.Value = Math.Max(
-                            entriesScroll.Minimum,
-                            Math.Min(maximum, entriesScroll.Value - (scroll.Delta / 2)));
-                    }
+                    entriesScroll.ScrollBy(-(scroll.Delta / 2));
+
                 };
                 entriesViewport.MouseWheel += scrollEntries;
                 entries.MouseWheel += scrollEntries;
@@ -889,8 +883,8 @@ namespace WaterRocketGroundStation
 
         private async void HandleParameterEnter(bool send)
         {
-            bool committing = BoardParameterValueIsEditing;
-            CommitBoardParameterValueEdit();
+            bool committing = boardParameterGrid.IsCurrentCellInEditMode;
+            boardParameterGrid.EndEdit();
             if (committing)
             {
                 return;
@@ -910,34 +904,6 @@ namespace WaterRocketGroundStation
             }
         }
 
-        private async Task SendBoardParameters()
-        {
-            foreach (DataGridViewRow row in boardParameterGrid.Rows)
-            {
-                if (!row.IsNewRow)
-                {
-                    ValidateBoardParameterRow(row.Index);
-                }
-            }
-            List<DataGridViewRow> selected = SelectedBoardParameterRows();
-            if (selected.Count == 0)
-            {
-                return;
-            }
-            if (!BoardParameterCommandAvailable())
-            {
-                throw new InvalidOperationException("命令发送软件/串口不可用");
-            }
-            lastBoardUpdateUtc = DateTime.UtcNow;
-            foreach (DataGridViewRow row in selected)
-            {
-                string assignment = BoardParameterAssignment(row);
-                lastBoardParameters[assignment.Split('=')[0]] = assignment.Split('=')[1];
-                WriteLine("SET " + assignment);
-                await Task.Delay(500);
-            }
-            SaveNamingSettings();
-        }
 
         private Dictionary<string, string> ParseImportedParameterTypes(IEnumerable<string> lines)
         {

@@ -206,7 +206,11 @@ namespace WaterRocketGroundStation {
             foreach (var a in waveChart.ChartAreas.Cast<ChartArea>().Where(x => x.Name.StartsWith("MultiTeeArea", StringComparison.Ordinal)).ToList()) waveChart.ChartAreas.Remove(a);
             multiTeeChartReady = false;
         }
+        private bool SampleMatchesWaveSources(Sample sample, double fromTime) {
+            return sample != null && !double.IsNaN(sample.T) && !double.IsInfinity(sample.T) && (double.IsNaN(fromTime) || sample.T >= fromTime);
+        }
         private void AddMultiTeeSeriesPoints(Series series, TeeComparisonWave item, int curve) {
+
             if (item.Samples.Count == 0) return;
             double firstTime = item.Samples[0].T;
             var visibleSamples = item.Samples.Where(sample => SampleMatchesWaveSources(sample, double.NaN) && SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve)).ToList();

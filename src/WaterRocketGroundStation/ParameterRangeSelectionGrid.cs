@@ -115,7 +115,7 @@ internal class ParameterRangeSelectionGrid : DataGridView {
         base.OnMouseDown(e);
         if (handleRows != null) foreach (DataGridViewRow row in handleRows) foreach (DataGridViewCell cell in row.Cells) cell.Selected = true;
     }
-    internal void SelectRange(int first, int last, bool[] retained) {
+    internal void SelectRange(int first, int last, params bool[] retained) {
         ClearSelection();
         int low = Math.Min(first, last), high = Math.Max(first, last);
         for (int i = 0; i < Rows.Count; i++) {

@@ -55,7 +55,7 @@ private async void ConnectSerialAsync(object sender = null) {
                 switching ? "状态：正在后台释放旧串口并切换到 " + name
                           : "状态：正在后台释放串口 " + oldName,
                 switching ? "正在切换…" : "正在断开…", Color.FromArgb(20, 105, 160));
-            await Task.Run(() => CloseAndDisposeSerialPort(previous, ANO.SerialMaintenanceGapMs));
+            await Task.Run(() => DisposeSerialCandidate(previous));
             boardCommandChannelReady = false;
             StopLiveWavePlotting();
             if (!switching) {
@@ -94,7 +94,7 @@ private async void ConnectSerialAsync(object sender = null) {
                 SetConnectionUi("● 2 秒暂未连接\n" + name, Color.OrangeRed,
                     "状态：2 秒内未建立蓝牙串口，后台将继续等待；稍后成功会自动切换为 ANO 正常接收",
                     "重新连接", Color.FromArgb(150, 45, 45));
-            _ = opening.ContinueWith(_ => CloseAndDisposeSerialPort(candidate, ANO.SerialMaintenanceGapMs));
+            _ = opening.ContinueWith(_ => DisposeSerialCandidate(candidate));
             return;
         }
         await opening;
@@ -104,6 +104,9 @@ private async void ConnectSerialAsync(object sender = null) {
         }
         if (!candidate.IsOpen) throw new IOException("串口未进入打开状态");
         ActivateSerialCandidate(candidate, name, attempt);
+        // Mono 从不触发 DataReceived：在 Mono 下轮询已打开的串口，交给同一个 SerialData 处理。
+        if (Type.GetType("Mono.Runtime") != null) _ = Task.Run(async () => { while (candidate.IsOpen) { SerialData(candidate, null); await Task.Delay(10); } });
+
     } catch (Exception ex) {
         string reason = FriendlySerialError(ex, name);
         SetConnectionUi("● 连接失败\n" + name, Color.OrangeRed,

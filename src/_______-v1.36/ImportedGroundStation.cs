@@ -117,7 +117,11 @@ private sealed class dg { public System.Windows.Forms.DataVisualization.Charting
                 return x.Enabled && !x.Name.StartsWith("__") && x.ChartArea == area.Name;
             }
         }
+private void LoadMultiTeeFiles(object sender, System.EventArgs e) {
+            var m = new ct { bfd = this, sender = sender, bfb = -1, bfc = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            m.bfc.Start(ref m); }
 private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
+
             public int bfb;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bfc;
             public MainFormV2 bfd;
@@ -282,7 +286,7 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                             if (this.scrollToEndAfterImport && this.bfd.waveMultiImportButton.Visible) {
                                 MainFormV2 owner = this.bfd;
                                 if (this.scrollToEnd == null) {
-                                    this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.bfd.aaz);
+                                    this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.bfd.ScrollWaveChartBelowImport);
                                 }
                                 owner.BeginInvoke(this.scrollToEnd);
                             }
@@ -425,6 +429,9 @@ private sealed class ey {
                 }
             }
         }
+        private void SendCustomBoardText(object sender, System.EventArgs e) {
+            var m = new ez { bmv = this, sender = sender, bmt = -1, bmu = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            m.bmu.Start(ref m); }
         private struct ez : System.Runtime.CompilerServices.IAsyncStateMachine {
             public int bmt;
             public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bmu;
@@ -512,7 +519,10 @@ private sealed class fc { public System.Collections.Generic.List<System.Windows.
                 return !moving.Contains(row);
             }
         }
-private sealed partial class fh { public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 boo;
+private sealed class bu { public System.Windows.Forms.TabControl tabs; }
+private sealed partial class bv { public TabTransitionState state; public MainFormV2.bu baj; public MainFormV2 bak; }
+private sealed partial class fh { 
+public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 boo;
             public void bot() {
                 int index = 0;
                 while (index < this.grid.Rows.Count) {

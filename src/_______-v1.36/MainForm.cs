@@ -17,7 +17,8 @@ namespace WaterRocketGroundStation
 {
     public partial class MainFormV2 : StationForm
     {
-        private sealed class TabTransitionState{public System.Windows.Forms.TabControl Tabs;public System.Windows.Forms.TabPage Requested;public PageTransitionLayer Active=new PageTransitionLayer();public PageTransitionLayer Spare=new PageTransitionLayer();public int Generation;public void Finish(){Active.Finish();Spare.Finish();Requested=null;Generation++;}}
+        private sealed class TabTransitionState{public System.Windows.Forms.TabControl Tabs;public System.Windows.Forms.TabPage Requested;public PageTransitionLayer Active=new PageTransitionLayer();public PageTransitionLayer Spare=new PageTransitionLayer();public int Generation;public int SourceIndex;public void Finish(){Active.Finish();Spare.Finish();Requested=null;Generation++;}public void Dispose(){Active.Dispose();Spare.Dispose();}}
+
         private sealed class ButtonFitState{public string Text;public Size Size;public Font Font;public Padding Padding;public float Scale,Design;public int FlowWidth;public DockStyle Dock;}
         private sealed class WaveEnvelope{public readonly int[] First=new int[31],Last=new int[31],Min=new int[31],Max=new int[31];public WaveEnvelope(){for(int c=0;c<WaveChannelCount;c++)First[c]=Last[c]=Min[c]=Max[c]=-1;}}
         private sealed class ImportedBoardParameter{public string Name,Value,ValueType;public int? Order;public bool HasColor;public Color? Color;public string Description;}

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace WaterRocketGroundStation
 {
+    internal enum TelemetrySourceKind { LiveSerial, ReplayFile }
+
     internal sealed class TelemetrySourceEventArgs : EventArgs
     {
         public Sample Sample;

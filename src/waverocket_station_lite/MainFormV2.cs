@@ -207,7 +207,8 @@ namespace WaterRocketGroundStation
             lastAutoReconnectAttemptMs = now;
             reconnectScheduled = true;
             receivedTelemetrySinceManualConnect = false;
-            ToggleConnection(null, EventArgs.Empty);
+            ConnectSerialAsync();
+
         }
         void UiTick(object sender, EventArgs e)
         {

@@ -98,7 +98,8 @@ namespace WaterRocketGroundStation
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(p => string.Equals(p, preferred, StringComparison.OrdinalIgnoreCase) ? 0
                     : string.Equals(p, saved, StringComparison.OrdinalIgnoreCase) ? 1 : 2)
-                .ThenBy(p => int.Parse(p.Substring(3)))
+                .ThenBy(p => int.TryParse(p.Substring(Math.Min(3, p.Length)), out int number) ? number : int.MaxValue)
+
                 .ToArray();
         }
 

@@ -64,7 +64,7 @@ namespace WaterRocketGroundStation
     {
       return new NumericUpDown { Minimum = min, Maximum = max, Value = value, DecimalPlaces = 1, Increment = .5m, Width = 86 };
     }
-    static NumericUpDown D(decimal value, decimal min, decimal max, decimal increment, int places)
+    static NumericUpDown D(decimal value, decimal min, decimal max, decimal increment, int places = 0)
     {
       return new NumericUpDown { Minimum = min, Maximum = max, Value = value, DecimalPlaces = places, Increment = increment, Width = 112 };
     }

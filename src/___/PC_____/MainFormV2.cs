@@ -72,7 +72,7 @@ public partial class MainFormV2 : StationForm {
     private string BuildWaveReadout(ChartArea area,double time,double pointerValue) {
         if(area==null) return "";
         List<string> parts=new List<string>();
-        foreach(Series series in waveChart.Series.Cast<Series>().Where(s=>s.ChartArea==area.Name&&s.Visible&&!s.Name.StartsWith("__"))) {
+        foreach(Series series in waveChart.Series.Cast<Series>().Where(s=>s.ChartArea==area.Name&&s.Enabled&&!s.Name.StartsWith("__"))) {
             DataPoint point=NearestWavePoint(series,time);
             if(point==null||point.YValues.Length==0||double.IsNaN(point.YValues[0])||double.IsInfinity(point.YValues[0])) continue;
             string label=string.IsNullOrWhiteSpace(series.LegendText)||series.LegendText==series.Name?series.Name:series.LegendText;
@@ -203,17 +203,18 @@ public partial class MainFormV2 : StationForm {
         return title&&parser&&lttb&&bridge&&paramCount==2;
     }
     private bool AddParameterDialogSelfTest() {
-        bool result=false;int stage=0;
+        var tick=new dk{bgw=this};
         System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=60};
-        timer.Tick+=(sender,args)=>AddParameterDialogTick(ref stage,ref result);
+        timer.Tick+=tick.bhh;
         try {
             try {
                 ApplyTheme(false);
                 timer.Start();
                 AddBoardParameter(null,EventArgs.Empty);
-            } catch { result=false; }
+            } catch { tick.result=false; }
         } finally { timer.Stop(); timer.Dispose(); }
-        return result;
+        return tick.result;
+
     }
     internal bool StartupPreloadSelfTest(List<string> report) {
         savedCommunicationAutoStart=false;

@@ -11,6 +11,8 @@ namespace WaterRocketGroundStation
 {
     public partial class MainFormV2 : StationForm
     {
+        private string initialPage;
+
         internal MainFormV2(string startPage, bool smoothMode, StartupAnimationSession animation)
         {
             startupAnimation = animation;
@@ -169,5 +171,20 @@ namespace WaterRocketGroundStation
                 NnStopAllCollections(true);
             };
         }
+
+        private void OnShownStartupAnimation(object sender, EventArgs e)
+        {
+            if (formClosing || IsDisposed) return;
+            if (currentPageName != initialPage && pageFactories.ContainsKey(initialPage)) ShowPage(initialPage);
+            PageTransitionLayer.CommitTarget(this, false);
+            startupFirstFrameReady = true;
+            if (startupAnimation == null)
+            {
+                Opacity = 1; startupRevealed = true;
+                if (savedCommunicationAutoStart) StartCommunicationSoftware(true);
+            }
+            QueueViewWarmup();
+        }
+
     }
 }

@@ -309,48 +309,10 @@ namespace WaterRocketGroundStation
         {
             var n = new List<double> { s.T, s.Angle[0], s.Angle[1], s.Angle[2], s.Setpoint[0], s.Setpoint[1], s.Setpoint[2], s.Rate[0], s.Rate[1], s.Rate[2], s.Acceleration[0], s.Acceleration[1], s.Acceleration[2], s.Torque[0], s.Torque[1], s.Torque[2], s.Position[0], s.Position[1], s.Position[2], s.Position[2], s.Velocity[0], s.Velocity[1], s.Velocity[2], s.Latitude, s.Longitude };
             n.AddRange(s.Pwm); n.AddRange(s.Mag); n.AddRange(s.UserData); n.Add(s.HasSbus ? 1 : 0); n.AddRange(s.Sbus.Select(x => (double)x)); n.Add(s.FrameId); n.Add(s.UpdatedMask);
-            return string.Join(",", n.Select(V));
+            return string.Join(",", n.Select(FormatRoundTrip));
         }
 
-        private async void OpenHistoricalReplay(object sender, EventArgs e)
-        {
-            using (var dialog = new OpenFileDialog { InitialDirectory = Directory.Exists(dataDir) ? dataDir : AppDomain.CurrentDomain.BaseDirectory, Filter = "Tee 数据过程文件|*.csv|所有文件|*.*", Title = "加载历史数据回放" })
-            {
-                if (dialog.ShowDialog() != DialogResult.OK) return;
-                try
-                {
-                    SetStatus("正在后台载入回放数据：" + Path.GetFileName(dialog.FileName), true);
-                    var leased = recorder.CopySnapshot().ToList();
-                    List<Sample> history = null;
-                    await Task.Run(() => history = RecordingStudio.LoadHistory(dialog.FileName));
-                    recorder.RestoreLeased(leased);
-                    history = DecimateWaveSamples(history, DataHistoryWindowLimit);
-                    lock (sync) { data.Clear(); position.Clear(); bool loaded = chart.LoadHistory(history, out string error); if (loaded && recorder.RecordingFile == null) csvPath = dialog.FileName; currentPositionIndex = 0; if (csvPlaybackActive) { csvPlaybackActive = false; csvButton.Text = "回放CSV"; } lastDataTime = DateTime.Now; connectButton.Text = "连接(&C)"; set(false, false); RenderWave(true); ShowChartsAction?.Invoke(); }
-                }
-                catch (Exception ex) { SetStatus("历史回放失败：" + SerialErrorMessage(ex), false); MessageBox.Show(SerialErrorMessage(ex), "历史回放失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            }
-        }
 
-        private async void LoadTee(object sender, EventArgs e)
-        {
-            using (var d = new OpenFileDialog { Filter = "Tee 16字段 CSV|*.csv|所有文件|*.*" })
-            {
-                if (d.ShowDialog() != DialogResult.OK) return;
-                try
-                {
-                    var leased = recorder.CopySnapshot().ToList();
-                    List<Sample> sampled = null;
-                    await Task.Run(() => sampled = DecimateWaveSamples(Tee.Tee.Load(d.FileName), DataHistoryWindowLimit));
-                    recorder.RestoreLeased(leased);
-                    lock (sync) { data.Clear(); position.Clear(); chart.LoadHistory(sampled, out _); if (recorder.RecordingFile == null) csvPath = d.FileName; currentPositionIndex = 0; if (csvPlaybackActive) { csvPlaybackActive = false; csvButton.Text = "回放CSV"; } lastDataTime = DateTime.Now; connectButton.Text = "连接(&C)"; set(false, false); RenderWave(true); }
-                }
-                catch (Exception ex)
-                {
-                    var diagnostics = (ex.InnerException ?? ex).Data["diagnostics"] as string;
-                    MessageBox.Show(ex.Message + (string.IsNullOrEmpty(diagnostics) ? "" : "\r\n\r\n详细信息：\r\n" + diagnostics), "CSV读取失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
-            }
-        }
 
         // 以 O(maximumPoints) 内存构造显示数组。
         private List<Sample> DecimateWaveSamples(List<Sample> data, int maximumPoints)

@@ -335,20 +335,22 @@ namespace WaterRocketGroundStation
                     {
                         int index = e.TabPageIndex < 0 || e.TabPageIndex >= tabs.TabCount ? tabs.SelectedIndex : e.TabPageIndex;
                         if (index >= 0 && index < tabs.TabCount) current.SourceIndex = index;
-                        current.Cancel();
+                        current.Finish();
                     }
                 };
                 tabs.Selecting += (sender, e) =>
                 {
                     if (content.IsHandleCreated) SendMessage(content.Handle, WmSetRedraw, IntPtr.Zero, IntPtr.Zero);
                     if (!tabTransitions.TryGetValue((TabControl)sender, out var current)) return;
-                    current.Cancel();
-                    Rectangle display = tabs.GetTabRect(tabs.SelectedIndex);
+                    current.Finish();
+                    Rectangle display = content.RectangleToClient(tabs.RectangleToScreen(tabs.ClientRectangle));
                     Bitmap frame = CaptureControlFrame(tabs);
                     if (frame == null) return;
                     current.Spare.Bounds = display;
                     current.Spare.BackColor = content.BackColor;
+                    current.Spare.TargetIndex = e.TabPageIndex;
                     current.Spare.Cover(frame);
+
                     if (!current.Spare.HasFrame) return;
                     PageTransitionLayer layer = current.Spare;
                     current.Spare = current.Active;

@@ -204,8 +204,8 @@ namespace WaterRocketGroundStation
         {
             if (boardParameterGrid.Columns.Count == 0) return;
             List<DataGridViewRow> ordered = boardParameterGrid.Rows.Cast<DataGridViewRow>()
-                .OrderBy(BottomPinnedSortKey)
-                .ThenBy(OriginalOrderSortKey)
+                .OrderBy(BottomParameterRank)
+                .ThenBy(BoardParameterOriginalIndex)
                 .ToList();
             foreach (DataGridViewRow row in ordered) boardParameterGrid.Rows.Remove(row);
             foreach (DataGridViewRow row in ordered) boardParameterGrid.Rows.Add(row);

@@ -168,7 +168,7 @@ namespace WaterRocketGroundStation {
                 if (!e.Control || e.KeyCode!=Keys.C) return;
                 CopyBoardParameterSelection(); e.Handled=true; e.SuppressKeyPress=true;
             };
-            boardParameterGrid.ParameterEnter += HandleParameterEnter;
+            boardParameterGrid.ParameterEnter += ApplyBoardParameterFromGridAsync;
             boardParameterGrid.EditingControlShowing += (sender,e)=> {
                 var editor = e.Control as TextBox;
                 bool valueCell = boardParameterGrid.CurrentCell != null &&

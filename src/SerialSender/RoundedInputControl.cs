@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace WaterRocketGroundStation
+{
+    internal sealed class RoundedInputControl : TextBox
+    {
+    }
+}
