@@ -25,7 +25,8 @@ namespace WaterRocketGroundStation {
         [DllImport("user32.dll")]static extern bool ShowWindow(IntPtr h,int cmd);
         [DllImport("user32.dll")]static extern IntPtr SendMessage(IntPtr h,int msg,IntPtr w,IntPtr l);
         const int ScrollStyles=0x00300000;
-        int BarSize { get { return Math.Max(10, (int)Math.Round(10*vertical.DeviceDpi/96.0)); } }
+        int BarSize { get { using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) return Math.Max(10, (int)Math.Round(10*screen.DpiX/96.0)); } }
+
         readonly Control control; bool light,busy,queued,needV,needH,layoutDirty,shownV,shownH;
         int cachedWidth=-1,textHorizontalPosition,listHorizontalPosition,geometryPasses,positionPasses;
         readonly StationScrollBar vertical=new StationScrollBar(false),horizontal=new StationScrollBar(true);

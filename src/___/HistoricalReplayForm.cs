@@ -52,7 +52,7 @@ internal sealed class HistoricalReplayForm : StationForm {
             for (int i = 0; i < samples.Count; i += stride) series.Points.AddXY(samples[i].T, samples[i].Angle[axis]);
             chart.Series.Add(series);
         }
-        cursor = new StripLine { StripWidth = 0, BorderWidth = 2, BorderColor = accent, BorderDashStyle = ChartDashStyle.Dash };
+        cursor = new StripLine { StripWidth = 0, BorderWidth = 2, BorderColor = fore, BorderDashStyle = ChartDashStyle.Dash };
         area.AxisX.StripLines.Add(cursor);
         if (samples.Count > 0) {
             area.AxisX.Minimum = samples[0].T;

@@ -89,7 +89,15 @@ namespace WaterRocketGroundStation
             return names;
         }
 
-        internal static object Create(Guid classId) { return Activator.CreateInstance(Type.GetTypeFromCLSID(classId, true)); }
+        // Windows reports COM failures as COMException; a runtime without COM (Mono on Linux) fails underneath the activator.
+        internal static object Create(Guid classId)
+        {
+            try { return Activator.CreateInstance(Type.GetTypeFromCLSID(classId, true)); }
+            catch (Exception ex) when (!(ex is COMException) && !(ex is UnauthorizedAccessException))
+            {
+                throw new NotSupportedException("此系统无法使用 DirectShow 摄像头组件（COM 不可用）", ex.InnerException ?? ex);
+            }
+        }
 
         internal static List<IMoniker> Devices()
         {
