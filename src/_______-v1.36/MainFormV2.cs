@@ -196,5 +196,30 @@ namespace WaterRocketGroundStation
 
             public void OnViewportResized(object sender,EventArgs e) { refreshEntryCards(); }
         }
+
+        private void ShowAddBoardParameterDialog(object sender,EventArgs e)
+        {
+            using(Form dialog=new StationForm{Text="新增调试参数",Width=980,Height=780,StartPosition=FormStartPosition.CenterParent,MinimumSize=new Size(940,740),MaximizeBox=false,MinimizeBox=false,Font=new Font("Microsoft YaHei UI",11F)})
+            {
+                DialogScope dialogScope=new DialogScope{dialog=dialog};
+                ParameterEntryScope scope=new ParameterEntryScope{dialogScope=dialogScope,owner=this,entries=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0,4,0,8)},entriesViewport=new BufferedPanel{Dock=DockStyle.Fill},entriesScroll=new ThemedVerticalScrollBar{Dock=DockStyle.Right}};
+                scope.emptyState=L("尚未添加参数\r\n点击左下角“+ 添加一组”开始填写",11F,Color.Silver);scope.emptyState.AutoSize=false;scope.emptyState.Dock=DockStyle.Fill;scope.emptyState.TextAlign=ContentAlignment.MiddleCenter;
+                scope.updateEntryScroll=scope.SyncEntryScroll;scope.refreshEntryCards=scope.LayoutEntryCards;scope.scrollEntries=scope.OnEntriesWheel;scope.addEntry=scope.AddEntryCard;
+                scope.entriesViewport.Controls.Add(scope.entries);scope.entriesViewport.Controls.Add(scope.emptyState);
+                scope.entriesScroll.ValueChanged+=scope.OnEntriesScrolled;scope.entriesViewport.Resize+=scope.OnViewportResized;scope.entriesViewport.MouseWheel+=scope.scrollEntries;scope.entries.MouseWheel+=scope.scrollEntries;
+                Panel frame=new Panel{Dock=DockStyle.Fill,Padding=new Padding(1)};frame.Controls.Add(scope.entriesViewport);frame.Controls.Add(scope.entriesScroll);
+                Button add=B("+  添加参数",scope.OnAddClicked),apply=B("确认新增",scope.OnApplyClicked),cancel=B("取消",dialogScope.OnCancel);
+                add.Width=158;apply.Width=152;cancel.Width=124;add.Height=apply.Height=cancel.Height=52;add.Dock=DockStyle.Left;apply.Dock=cancel.Dock=DockStyle.Right;SetButtonState(add,"positive");SetButtonState(apply,"positive");
+                Panel toolbar=new Panel{Dock=DockStyle.Fill,Padding=new Padding(8,12,8,7)};toolbar.Controls.Add(apply);toolbar.Controls.Add(cancel);toolbar.Controls.Add(add);
+                Label caption=L("填写参数信息；整型不接受小数，浮点型统一显示三位小数。可一次加入多组参数。",10.5F,Color.Silver);caption.AutoSize=false;caption.Dock=DockStyle.Fill;caption.TextAlign=ContentAlignment.MiddleLeft;
+                TableLayoutPanel panel=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(20,16,20,16),RowCount=3,ColumnCount=1};
+                panel.RowStyles.Add(new RowStyle(SizeType.Absolute,64));panel.RowStyles.Add(new RowStyle(SizeType.Percent,100));panel.RowStyles.Add(new RowStyle(SizeType.Absolute,82));
+                panel.Controls.Add(caption,0,0);panel.Controls.Add(frame,0,1);panel.Controls.Add(toolbar,0,2);dialog.Controls.Add(panel);
+                dialog.AcceptButton=apply;dialog.CancelButton=cancel;ApplyThemeToControl(dialog,lightThemeActive);scope.entriesScroll.SetTheme(lightThemeActive);
+                scope.AddEntryCard();
+                dialog.ShowDialog(this);
+            }
+        }
+
     }
 }

@@ -508,7 +508,7 @@ namespace WaterRocketGroundStation
         private Label nnInputCaption;
         private Label nnDtCaption;
         private Label nnPointHint, nnTraceHint;
-        private TextBox[] nnInputBoxes;
+        private TextBox[] nnInputBoxes = new TextBox[0];
         private int[] nnInputColIdx;
         private TextBox nnDtQueryBox;
         private TextBox nnPredictionBox;

@@ -210,7 +210,7 @@ public partial class MainFormV2 : StationForm {
             try {
                 ApplyTheme(false);
                 timer.Start();
-                AddBoardParameter(null,EventArgs.Empty);
+                ShowAddBoardParameterDialog(null,EventArgs.Empty);
             } catch { tick.result=false; }
         } finally { timer.Stop(); timer.Dispose(); }
         return tick.result;
