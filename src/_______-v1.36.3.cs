@@ -132,7 +132,8 @@ namespace WaterRocketGroundStation {
             });
         }
         internal void Skip() { var form = window; if (form != null && !form.IsDisposed && form.IsHandleCreated) try { form.BeginInvoke((MethodInvoker)delegate { canvas.Skip(); Completed = true; enter.Visible = true; enter.Enabled = !EnterRequested; enter.BringToFront(); }); } catch (InvalidOperationException) { } }
-        internal void SetPrepared() { if (Prepared) return; Prepared = true; var form = window; if (form != null && !form.IsDisposed && form.IsHandleCreated) try { form.BeginInvoke((MethodInvoker)delegate { enter.Enabled = Completed && !EnterRequested; }); } catch (InvalidOperationException) { } }
+        internal void SetPrepared() { if (Prepared) return; Prepared = true; var form = window; if (form != null && !form.IsDisposed && form.IsHandleCreated) try { form.BeginInvoke((MethodInvoker)delegate { enter.Enabled = Completed && !EnterRequested; if (Type.GetType("Mono.Runtime") != null) { form.BringToFront(); form.Activate(); } }); } catch (InvalidOperationException) { } }
+
         internal void EnterForTest() { var form = window; if (form != null && !form.IsDisposed && form.IsHandleCreated) try { form.BeginInvoke((MethodInvoker)delegate { enter.PerformClick(); }); } catch (InvalidOperationException) { } }
         internal void SavePreview(string path) {
             var form = window; if (form == null || form.IsDisposed) return;

@@ -85,7 +85,7 @@ namespace WaterRocketGroundStation
         }
         internal void Render(Graphics target,int milliseconds,Size size,bool cached=false){if(size.Width<=0||size.Height<=0)return;Stopwatch trace=RenderTrace==null?null:Stopwatch.StartNew();var saved=target.Save();target.ResetTransform();
             if(cached){if(viewportBackground==null||viewportBackground.Size!=size){if(viewportBackground!=null)viewportBackground.Dispose();viewportBackground=new Bitmap(size.Width,size.Height,PixelFormat.Format32bppPArgb);using(Graphics g=Graphics.FromImage(viewportBackground)){g.Clear(BackColor);float f=Math.Min(size.Width/1200f,size.Height/675f);g.DrawImage(background,new RectangleF((size.Width-1200*f)/2,(size.Height-675*f)/2,1200*f,675*f));}}
-                target.CompositingMode=CompositingMode.SourceCopy;target.DrawImageUnscaled(viewportBackground,0,0);target.CompositingMode=CompositingMode.SourceOver;}else target.Clear(BackColor);
+                target.DrawImageUnscaled(viewportBackground,0,0);target.CompositingMode=CompositingMode.SourceOver;}else target.Clear(BackColor);
             float scale=Math.Min(size.Width/1200f,size.Height/675f);target.TranslateTransform((size.Width-1200*scale)/2,(size.Height-675*scale)/2);target.ScaleTransform(scale,scale);
             target.SmoothingMode=SmoothingMode.AntiAlias;target.InterpolationMode=InterpolationMode.Bilinear;target.PixelOffsetMode=PixelOffsetMode.HighQuality;
             if(!cached)target.DrawImageUnscaled(background,0,0);
