@@ -30,7 +30,8 @@ namespace WaterRocketGroundStation {
             try {
                 page.Bounds = new Rectangle(Point.Empty, targetSize);
                 if (IsHandleCreated && (Visible || startupPreparing)) {
-                    foreach (Control ordinaryControl in AllControls(page)) {
+                    foreach (Control ordinaryControl in new Control[] { page }.Concat(AllControls(page))) {
+
                         if (!ordinaryControl.IsDisposed && !ordinaryControl.IsHandleCreated) {
                             IntPtr handle = ordinaryControl.Handle;
                         }
