@@ -118,7 +118,7 @@ namespace WaterRocketGroundStation
             waveMultiVisibilityCaption.Visible = waveMultiVisibility.Visible = multiTee;
             waveMultiAutoScaleHint.Visible = multiTee;
             var single = waveChart.ChartAreas["A0"]; single.Visible = !multiTee && !comparison;
-            for (int i = 0; i < 7; i++) { waveChart.ChartAreas["C" + i].Visible = false; var old = waveChart.Titles.FirstOrDefault(t => t.Name == "CT" + i); if (old != null) old.Visible = false; }
+            for (int i = 0; i < 7; i++) { waveChart.ChartAreas["C" + i].Visible = false; var old = waveChart.Titles.FirstOrDefault(t => t.Name == "WaveCompareTitle" + i); if (old != null) old.Visible = false; }
             if (multiTee)
             {
                 for (int c = 0; c < WaveChannelCount; c++) waveChart.Series[c].Enabled = false;
@@ -154,7 +154,7 @@ namespace WaterRocketGroundStation
                 ChartArea area = waveChart.ChartAreas["C" + q];
                 int row = selected.IndexOf(q);
                 area.Visible = row >= 0;
-                Title title = waveChart.Titles.FirstOrDefault(t => t.Name == "CT" + q);
+                Title title = waveChart.Titles.FirstOrDefault(t => t.Name == "WaveCompareTitle" + q);
                 if (row >= 0)
                 {
                     bool last = row == selected.Count - 1;
@@ -347,7 +347,7 @@ namespace WaterRocketGroundStation
                 waveChart.EndInit(); waveChart.ResumeLayout(false); resettingWaveZoom = false;
                 waveChart.Cursor = ThemeCursors.Arrow(lightThemeActive);
             }
-            ApplyWaveScale();
+            RebuildSingleWaveRenderForCurrentView(); ApplyWaveScale();
             foreach (ChartArea item in waveChart.ChartAreas)
             {
                 item.AxisX.ScaleView.Zoomable = true; item.AxisY.ScaleView.Zoomable = true;
