@@ -169,6 +169,11 @@ namespace WaterRocketGroundStation
             statusModel.MoveY = s.Position[1];
             statusModel.MoveZ = s.Position[2];
             if (statusModel.Visible) statusModel.Invalidate();
+        }
+
+        // 位置帧只占批次中的一部分，逐帧记入路径，避免只看批次末帧时丢失轨迹。
+        void AddLivePosition(Sample s)
+        {
             if (s.HasDifferentialGps)
             {
                 if (s.HasGps)

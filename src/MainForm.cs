@@ -93,7 +93,7 @@ namespace WaterRocketGroundStation {
             if(e.Alt&&e.KeyCode>=Keys.D0&&e.KeyCode<=Keys.D9)pageIndex=e.KeyCode==Keys.D0?0:(int)e.KeyCode-(int)Keys.D0;
             else if(e.Alt&&e.KeyCode>=Keys.NumPad0&&e.KeyCode<=Keys.NumPad9)pageIndex=e.KeyCode==Keys.NumPad0?0:(int)e.KeyCode-(int)Keys.NumPad0;
             if(pageIndex>=0&&pageIndex<pageNames.Length){ShowPage(pageNames[pageIndex]);e.Handled=e.SuppressKeyPress=true;return;}
-            if(!e.Control&&!e.Alt&&(e.KeyCode==Keys.Q||e.KeyCode==Keys.E)){
+            if(!e.Control&&!e.Alt&&(e.KeyCode==Keys.Q||e.KeyCode==Keys.E)&&!(ActiveControl is TextBoxBase&&ActiveControl.Visible)){
                 Control current=pages.ContainsKey(currentPageName)?pages[currentPageName]:this;
                 TabControl tabs=(from x in AllControls(current).OfType<TabControl>() where x.Visible&&x.TabCount>1 orderby x.Width*x.Height descending select x).FirstOrDefault();
                 if(tabs!=null){int delta=e.KeyCode==Keys.E?1:-1;tabs.SelectedIndex=(tabs.SelectedIndex+delta+tabs.TabCount)%tabs.TabCount;e.Handled=e.SuppressKeyPress=true;return;}

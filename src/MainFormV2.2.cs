@@ -85,7 +85,7 @@ namespace WaterRocketGroundStation
             FlowLayoutPanel modelActions = new FlowLayoutPanel { Dock = DockStyle.Fill };
             Button impModel = B("导入 OBJ 模型", SelectModel);
             Button clearModel = B("清除当前模型", ClearCurrentModel);
-            Button openLib = B("打开模型库", delegate { Process.Start(new ProcessStartInfo { FileName = modelLibraryDir, UseShellExecute = true }); });
+            Button openLib = B("打开模型库", delegate { try { Process.Start(new ProcessStartInfo { FileName = modelLibraryDir, UseShellExecute = true }); } catch (Exception ex) { ShowLargeMessage("模型库", ex.Message); } });
             impModel.Width = 190; clearModel.Width = 170; openLib.Width = 150;
             modelActions.Controls.Add(impModel); modelActions.Controls.Add(clearModel); modelActions.Controls.Add(openLib);
             form.Controls.Add(Caption("飞行器模型"), 0, 3); form.Controls.Add(modelActions, 1, 3);
@@ -210,6 +210,7 @@ namespace WaterRocketGroundStation
             {
                 string[] parts = savedAnalysisVisibility.Split(',');
                 for (int i = 0; i < analysisVisibility.Items.Count && i < parts.Length; i++) analysisVisibility.SetItemChecked(i, parts[i] == "1");
+                UpdateAnalysisVisibility();
             }
             analysisVisibility.ItemCheck += delegate { BeginInvoke(new MethodInvoker(UpdateAnalysisVisibility)); };
             metrics.Controls.AddRange(new Control[] { mh, formulaGuide, analysisVisibility });

@@ -318,7 +318,7 @@ namespace WaterRocketGroundStation
             };
             Button refresh = B("刷新", delegate { load(); });
             refresh.Width = 110;
-            Button open = B("打开日志文件夹", delegate { Process.Start(new ProcessStartInfo { FileName = Path.GetDirectoryName(eventLogPath), UseShellExecute = true }); });
+            Button open = B("打开日志文件夹", delegate { try { Process.Start(new ProcessStartInfo { FileName = Path.GetDirectoryName(eventLogPath), UseShellExecute = true }); } catch (Exception ex) { ShowLargeMessage("事件告警", ex.Message); } });
             open.Width = 170;
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = true, Padding = new Padding(4) };
             actions.Controls.Add(filter); actions.Controls.Add(refresh); actions.Controls.Add(open); actions.Controls.Add(summary);

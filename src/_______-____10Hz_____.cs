@@ -371,8 +371,8 @@ namespace WaterRocketGroundStation
                     outputLabel.ForeColor = Color.LightBlue;
                     outputLabel.Font = new Font("Microsoft YaHei UI", 11.5f, FontStyle.Bold);
                     outputLabel.TextAlign = ContentAlignment.MiddleLeft;
-                    controls.ok = cah.B("", null);
-                    controls.cancel = cah.B("", null);
+                    controls.ok = cah.B("导入到共享库", null);
+                    controls.cancel = cah.B("取消", null);
                     controls.ok.Width = 180;
                     controls.cancel.Width = 120;
                     controls.ok.Click += new EventHandler(controls.OnOkClick);

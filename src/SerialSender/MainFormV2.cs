@@ -313,13 +313,11 @@ namespace WaterRocketGroundStation
                 int localDirection = item.Item2;
                 Button button = B(item.Item1, delegate
                 {
-                    if (localDirection == -2)
+                    // 置顶/置底：选中行整体放到首/尾并保持视角（逐行移动一万格会越界而不动）。
+                    if (localDirection == -2 || localDirection == 2)
                     {
-                        move(-10000);
-                    }
-                    else if (localDirection == 2)
-                    {
-                        move(10000);
+                        MoveParameterRows(grid, grid.SelectedRows.Cast<DataGridViewRow>().ToList(), localDirection < 0 ? 0 : grid.Rows.Count);
+                        refresh();
                     }
                     else
                     {
@@ -349,6 +347,8 @@ namespace WaterRocketGroundStation
             hint.Dock = DockStyle.Fill;
             Button apply = B("应用顺序", delegate
             {
+                ApplyParameterOrder(grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells["Parameter"].Value)).ToArray());
+                StyleBoardParameterGrid(lightThemeActive); SaveNamingSettings(); commandState.Text = "参数顺序已保存";
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
             });

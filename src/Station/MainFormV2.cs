@@ -57,6 +57,7 @@ namespace WaterRocketGroundStation {
                 nnSessionList.Items.Add(s);
                 if (ReferenceEquals(s, nnCurrentSession)) nnSessionList.SelectedIndex = nnSessionList.Items.Count - 1;
             }
+            NnUpdateSessionLabel();
         }
         // 在切换 / 新建 / 删除模型之前，把当前 UI 选择写回原 session，避免对象标识变化后丢失 CustomConsts。
         private void NnSaveCollectConfig() {

@@ -174,7 +174,7 @@ public partial class MainFormV2 : StationForm {
 
     void SelectPython(object sender, EventArgs e) {
         OpenFileDialog d=new OpenFileDialog{Filter="Python 解释器|python.exe|可执行程序|*.exe"};
-        if(d.ShowDialog()==DialogResult.OK){pythonPath=d.FileName;ShowSuccessNotice("已选择 Python：\n"+pythonPath+"\n需安装 numpy；matplotlib 可选。");}
+        if(d.ShowDialog()==DialogResult.OK){pythonPath=d.FileName;SaveNamingSettings();ShowSuccessNotice("已选择 Python：\n"+pythonPath+"\n需安装 numpy；matplotlib 可选。");}
     }
 
     void ExportWorkspaceProfile(object sender,EventArgs e){
@@ -206,14 +206,14 @@ public partial class MainFormV2 : StationForm {
 
     void SelectMatlab(object sender, EventArgs e) {
         OpenFileDialog d=new OpenFileDialog{Filter="MATLAB / GNU Octave|matlab.exe;octave-cli.exe;octave.exe|可执行程序|*.exe"};
-        if(d.ShowDialog()==DialogResult.OK){matlabPath=d.FileName;ShowSuccessNotice("已选择 MATLAB 兼容环境：\n"+matlabPath);}
+        if(d.ShowDialog()==DialogResult.OK){matlabPath=d.FileName;SaveNamingSettings();ShowSuccessNotice("已选择 MATLAB 兼容环境：\n"+matlabPath);}
     }
 
     void OpenPythonSetup(object sender, EventArgs e) {
         string path=RuntimeComponentPath("配置Python环境.cmd");
         if(!File.Exists(path))path=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"配置Python环境.cmd");
         if(!File.Exists(path)){StationMessageBox.Show("运行组件中缺少“配置Python环境.cmd”。",Text);return;}
-        Process.Start(new ProcessStartInfo(path){UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(path)});
+        try{Process.Start(new ProcessStartInfo(path){UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(path)});}catch(Exception ex){StationMessageBox.Show(ex.Message,Text);}
     }
 
     void AddRow(TableLayoutPanel f, int row, string name, Control c) {

@@ -122,7 +122,7 @@ namespace WaterRocketGroundStation
             var sv = B("保存本次仿真 CSV", SaveSimulationCsv); sv.Width = 280; run.Controls.Add(sv);
             var tee = B("保存仿真 TEE", SaveSimulationTee); tee.Width = 210; run.Controls.Add(tee);
             var rd = B("读取仿真数据", LoadSimulationFile); rd.Width = 250; run.Controls.Add(rd);
-            var hideSettings = B("", null); var hideModel = B("", null); var hideChart = B("", null);
+            var hideSettings = B("隐藏设置", null); var hideModel = B("隐藏模型", null); var hideChart = B("隐藏图像", null);
             hideSettings.Width = hideModel.Width = hideChart.Width = 150;
             var runButtons = new[] { gs, gs2, gs3, sv, tee, rd, hideSettings, hideModel, hideChart };
             foreach (var rb in runButtons) { rb.Height = 46; rb.Font = new Font("Microsoft YaHei UI", 11.5f, FontStyle.Bold); }

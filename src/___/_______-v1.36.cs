@@ -77,7 +77,7 @@ private async void ConnectSerialAsync(object sender = null) {
         candidate.DtrEnable = candidate.RtsEnable = false;
         candidate.ReadTimeout = 250;
         candidate.WriteTimeout = 250;
-        candidate.ReceivedBytesThreshold = 1;
+        if (Type.GetType("Mono.Runtime") == null) candidate.ReceivedBytesThreshold = 1; // Mono 未实现该属性（默认值即为 1）
         candidate.ReadBufferSize = 262144;
         candidate.DataReceived += SerialData;
         candidate.ErrorReceived += SerialError;

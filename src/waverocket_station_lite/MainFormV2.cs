@@ -226,6 +226,7 @@ namespace WaterRocketGroundStation
             {
                 var sample = uiBatch[i];
                 telemetry.Add(sample);
+                AddLivePosition(sample);
                 if (liveWavePlotting)
                 {
                     if (double.IsNaN(liveWaveStartTime)) liveWaveStartTime = sample.T;
@@ -257,8 +258,9 @@ namespace WaterRocketGroundStation
                     string port = serial.PortName;
                     if (string.IsNullOrWhiteSpace(communicationSoftwarePath.Text))
                     {
+                        // 只在首次确认通道时提示，之后不再覆盖参数发送、校准等命令状态。
+                        if (!calibrationRunning && !boardCommandChannelReady) { commandState.Text = "地面站串口：电路板连接成功，可收发参数或开始校准"; commandState.ForeColor = Color.LimeGreen; }
                         boardCommandChannelReady = true;
-                        if (!calibrationRunning) { commandState.Text = "地面站串口：电路板连接成功，可收发参数或开始校准"; commandState.ForeColor = Color.LimeGreen; }
                     }
                     if (!connectionState.Text.StartsWith("● ANO 帧正常接收", StringComparison.Ordinal))
                     {

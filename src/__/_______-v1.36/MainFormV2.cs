@@ -343,7 +343,7 @@ namespace WaterRocketGroundStation
         private readonly System.Windows.Forms.Timer toastMotionTimer = new System.Windows.Forms.Timer();
         private readonly System.Windows.Forms.Timer pageWarmupTimer = new System.Windows.Forms.Timer();
         private readonly Stopwatch simulationPlaybackClock = new Stopwatch();
-        private readonly Stopwatch uiRefreshClock = new Stopwatch();
+        private readonly Stopwatch uiRefreshClock = Stopwatch.StartNew();
         private readonly Stopwatch uiWorkClock = new Stopwatch();
         private readonly Stopwatch toastMotionClock = new Stopwatch();
         private readonly Dictionary<Button, ButtonMotionState> buttonMotions = new Dictionary<Button, ButtonMotionState>();
@@ -451,7 +451,7 @@ namespace WaterRocketGroundStation
             new Dictionary<string, WaveAppearance>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, WaveAppearance> waveDefaults =
             new Dictionary<string, WaveAppearance>(StringComparer.OrdinalIgnoreCase);
-        private string cursorSchemePath;
+        private string cursorSchemePath = "";
         private bool waveAppearancePreviewForTest;
 
         // NN page state

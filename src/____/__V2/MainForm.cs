@@ -176,6 +176,8 @@ namespace WaterRocketGroundStation
         {
             if (formClosing || IsDisposed) return;
             if (currentPageName != initialPage && pageFactories.ContainsKey(initialPage)) ShowPage(initialPage);
+            // 模型在窗口显示后才后台加载：构造时控件尚无句柄，加载完成后无法回到界面线程。
+            if (currentPageName == "飞控状态" || currentPageName == "虚拟仿真") BeginBackgroundModelLoading();
             PageTransitionLayer.CommitTarget(this, false);
             startupFirstFrameReady = true;
             if (startupAnimation == null)

@@ -90,6 +90,7 @@ namespace WaterRocketGroundStation
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(namingConfigPath));
+                bool serialPage = pages.ContainsKey("串口通讯"); // 串口页尚未建立时沿用已读入的设置，避免启动预热时清空端口与板卡参数
                 File.WriteAllLines(namingConfigPath, new[] {
                     "Template=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(namingTemplate.Text ?? "")),
                     "Parameters=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(namingParameters.Text ?? "")),
@@ -101,18 +102,18 @@ namespace WaterRocketGroundStation
                     "Display=" + Values(new[] { xSpan, manualY, waveLineWidth, modelFaceLimit, simulationRate, duration }),
                     "AutoY=" + autoY.Checked,
                     "CsvFrequency=" + V(csvFrequency.Value),
-                    "SerialPort=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(portBox.Text ?? "")),
-                    "SerialBaud=" + (baudBox.Text ?? "9600").Trim(),
-                    "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(communicationSoftwarePath.Text ?? "")),
+                    "SerialPort=" + Convert.ToBase64String(Encoding.UTF8.GetBytes((serialPage ? portBox.Text : savedPort) ?? "")),
+                    "SerialBaud=" + ((serialPage ? baudBox.Text : savedBaud) ?? "9600").Trim(),
+                    "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes((serialPage ? communicationSoftwarePath.Text : savedCommunicationSoftwarePath) ?? "")),
                     "CommAutoStart=" + savedCommunicationAutoStart,
                     "CommAutoStartOptIn=" + savedCommunicationAutoStart,
                     "ModelView=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(modelView.Text ?? "")),
                     "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(pythonPath ?? "")),
                     "MatlabPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(matlabPath ?? "")),
                     "ParserMode=" + (ProtocolProfile.IncludePwmMag ? "extended" : "original"),
-                    "ConnectionMode=" + (connectionModeBox.SelectedIndex == 1 ? "multi" : "single"),
-                    "AlertsEnabled=" + alertsEnabledBox.Checked,
-                    "AlertSoundEnabled=" + alertSoundEnabledBox.Checked,
+                    "ConnectionMode=" + (serialPage ? (connectionModeBox.SelectedIndex == 1 ? "multi" : "single") : savedConnectionMode),
+                    "AlertsEnabled=" + savedAlertsEnabled,
+                    "AlertSoundEnabled=" + savedAlertSoundEnabled,
                     "LightTheme=" + lightThemeActive,
                     "StartupAnimation=" + startupAnimationBox.Checked,
                     "AlertTemplate=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(CurrentAlertTemplateText())),
@@ -123,9 +124,9 @@ namespace WaterRocketGroundStation
                     "ModelPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(activeModelPath ?? "")),
                     "UserNames=" + string.Join("|", userDataNames.Select(x => Convert.ToBase64String(Encoding.UTF8.GetBytes(x.Text ?? "")))),
                     "UserEnabled=" + string.Join(",", userDataEnabled.Select(x => x.Checked ? "1" : "0")),
-                    "AnalysisVisibility=" + string.Join(",", Enumerable.Range(0, analysisVisibility.Items.Count).Select(i => analysisVisibility.GetItemChecked(i) ? "1" : "0")),
-                    "BoardParameters=" + string.Join(";", boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells["Parameter"].Value) + "=" + Convert.ToString(row.Cells["Value"].Value))),
-                    "BoardParameterDefinitions=" + SerializeBoardParameterDefinitions(),
+                    "AnalysisVisibility=" + (analysisVisibility.Items.Count == 0 ? savedAnalysisVisibility : string.Join(",", Enumerable.Range(0, analysisVisibility.Items.Count).Select(i => analysisVisibility.GetItemChecked(i) ? "1" : "0"))),
+                    "BoardParameters=" + (!serialPage ? savedBoardParameters : string.Join(";", boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells["Parameter"].Value) + "=" + Convert.ToString(row.Cells["Value"].Value)))),
+                    "BoardParameterDefinitions=" + (serialPage ? SerializeBoardParameterDefinitions() : savedBoardParameterDefinitions),
                     "BottomParameters=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("|", bottomParameters)))
                 }, new UTF8Encoding(false));
             }

@@ -256,7 +256,7 @@ namespace WaterRocketGroundStation
                 if (!transitionStarted) existingTarget.Update();
                 if (name == "飞控状态" || name == "虚拟仿真")
                 {
-                    if (!backgroundModelLoadingStarted) BeginBackgroundModelLoading();
+                    if (!backgroundModelLoadingStarted && IsHandleCreated) BeginBackgroundModelLoading();
                 }
             }
             finally

@@ -47,7 +47,7 @@ public partial class MainFormV2:StationForm{
     if(isFunction)code.AppendLine("try, wrgs_result=feval('"+function+"',wrgs); catch first_error, try, feval('"+function+"',wrgs.output_csv,wrgs.duration); catch, rethrow(first_error); end, end");
     else code.AppendLine("run('"+srcPath+"');");
     code.AppendLine("if ~exist(wrgs.output_csv,'file') && ~isempty(wrgs_result)");
-    code.AppendLine(" if istable(wrgs_result), writetable(wrgs_result,wrgs.output_csv); elseif isnumeric(wrgs_result) && size(wrgs_result,2)>=4, fid=fopen(wrgs.output_csv,'w'); fprintf(fid,'time,roll,pitch,yaw\\n'); fclose(fid); dlmwrite(wrgs.output_csv,wrgs_result(:,1:4),'-append','delimiter',',','precision','%.12g'); else, error('wrgs_result must be a table or numeric matrix with time,roll,pitch,yaw columns'); end");
+    code.AppendLine(" if isa(wrgs_result,'table'), writetable(wrgs_result,wrgs.output_csv); elseif isnumeric(wrgs_result) && size(wrgs_result,2)>=4, fid=fopen(wrgs.output_csv,'w'); fprintf(fid,'time,roll,pitch,yaw\\n'); fclose(fid); dlmwrite(wrgs.output_csv,wrgs_result(:,1:4),'-append','delimiter',',','precision','%.12g'); else, error('wrgs_result must be a table or numeric matrix with time,roll,pitch,yaw columns'); end");
     code.AppendLine("end");
     code.AppendLine("if ~exist(wrgs.output_csv,'file'), error('The .m program did not create output CSV or wrgs_result'); end");
     File.WriteAllText(wrapper,code.ToString(),new UTF8Encoding(false));

@@ -64,8 +64,8 @@ namespace WaterRocketGroundStation
             count.Width = 180;
             count.Height = 42;
             count.TextAlign = ContentAlignment.MiddleLeft;
-            var apply = B("", null);
-            var reset = B("", null);
+            var apply = B("应用颜色", null);
+            var reset = B("恢复默认颜色", null);
             var close = B("取消", (s, ev) => { dialog.DialogResult = DialogResult.Cancel; });
             apply.Name = "ApplyBatchParameterColor";
             reset.Name = "ResetBatchParameterColor";
