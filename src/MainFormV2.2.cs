@@ -232,7 +232,7 @@ namespace WaterRocketGroundStation
                 userForm.Controls.Add(Caption("0x" + (0xF1 + i).ToString("X2")), sectionColumn + 1, row);
                 userDataNames[i].Anchor = AnchorStyles.Left | AnchorStyles.Right;
                 userForm.Controls.Add(userDataNames[i], sectionColumn + 2, row);
-                userDataEnabled[i].CheckedChanged += delegate { RefreshWaveCurveChoices(); RefreshWaveCompareCurveChoices(); };
+                userDataEnabled[i].CheckedChanged += delegate { if (waveQuantity.Items.Count > 0) RefreshWaveCurveChoices(); RefreshWaveCompareCurveChoices(); };
                 userDataNames[i].TextChanged += delegate { if (applyingRecordedNames) return; userNamesDirty = true; userNameRefreshTimer.Stop(); userNameRefreshTimer.Start(); };
                 userDataNames[i].Leave += delegate { FlushUserDataNames(); };
             }
