@@ -95,9 +95,12 @@ namespace WaterRocketGroundStation
                 || tabTransitions.Values.Any(state => state.Active.HasFrame)
                 || OwnedForms.Any(form => form.Visible)
                 || MouseButtons != MouseButtons.None)) return;
+            // Mono 的片头线程与主窗口共用一个 X 连接，片头播放时在主线程建页面会卡在等待 X 事件上：进入地面站后再预热。
+            if (startupPending && Type.GetType("Mono.Runtime") != null) { startupAnimation.SetPrepared(); return; }
             if (pageWarmupQueue.Count > 0)
             {
                 var page = EnsurePage(pageWarmupQueue.Dequeue());
+
                 if (page != null)
                 {
                     if (!page.Visible) PreparePageForDisplay(page);
