@@ -33,6 +33,8 @@ namespace WaterRocketGroundStation
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // Mono posts every await continuation through a control of the first thread that sets this context; make it this one, not the intro's.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var animation = StartupAnimationSession.StartSaved();
             using (var form = new MainFormV2("飞控状态", true, animation)) Application.Run(form);
             if (animation != null) animation.Dispose();
