@@ -147,15 +147,9 @@ namespace WaterRocketGroundStation
             if (statusDetailGrid.Rows.Count >= 7)
             {
                 statusDetailGrid.Rows[0].Cells[2].Value = flightMode;
-                statusDetailGrid.Rows[1].Cells[2].Value = s.HasDifferentialGps ? "有效" : "NULL";
                 statusDetailGrid.Rows[2].Cells[2].Value = s.Position[2].ToString("F2") + " m";
                 statusDetailGrid.Rows[3].Cells[2].Value = horizontalSpeed.ToString("F2") + " m/s";
                 statusDetailGrid.Rows[4].Cells[2].Value = s.Velocity[2].ToString("F2") + " m/s";
-                if (s.HasGps)
-                {
-                    statusDetailGrid.Rows[5].Cells[2].Value = s.Latitude.ToString("F7") + " °";
-                    statusDetailGrid.Rows[6].Cells[2].Value = s.Longitude.ToString("F7") + " °";
-                }
             }
             liveHorizon.Roll = s.Angle[0];
             liveHorizon.Pitch = s.Angle[1];
@@ -176,8 +170,14 @@ namespace WaterRocketGroundStation
         {
             if (s.HasDifferentialGps)
             {
+                if (statusDetailGrid.Rows.Count >= 7) statusDetailGrid.Rows[1].Cells[2].Value = "有效";
                 if (s.HasGps)
                 {
+                    if (statusDetailGrid.Rows.Count >= 7)
+                    {
+                        statusDetailGrid.Rows[5].Cells[2].Value = s.Latitude.ToString("F7") + " °";
+                        statusDetailGrid.Rows[6].Cells[2].Value = s.Longitude.ToString("F7") + " °";
+                    }
                     gpsText.Text = gpsPathText.Text = string.Format("差分 GPS：{0:F7}, {1:F7}", s.Latitude, s.Longitude);
                     path.AddGps(s.Latitude, s.Longitude);
                 }

@@ -67,8 +67,62 @@ namespace WaterRocketGroundStation.Tests
                 Assert.True(Ui.Until(() => path.Track.Count >= 5, 3000), "points: " + path.Track.Count);
                 // the simulated rocket drifts 0.6 m/s east and 0.25 m/s north: every point lies on that line (cm steps)
                 Assert.All(path.Track, p => Assert.InRange(p.Y - p.X * 0.25f / 0.6f, -0.011f, 0.011f));
+                Assert.Equal("有效", Cell(Details(form), 1, 2));   // 差分 GPS on 飞控状态, from the same frames
                 Disconnect(form);
             }
+        }
+
+        [Fact]
+        public void GpsFramesFillTheLatitudeAndLongitudeRowsOfTheStatusTable()
+        {
+            using (MainFormV2 form = Ui.StartStation())
+            using (Closing(form))
+            {
+                Connect(form, " --gps");
+                DataGridView details = Details(form);
+                Assert.True(Ui.Until(() => Cell(details, 5, 2) != "NULL" && Cell(details, 6, 2) != "NULL", 3000), Cell(details, 5, 2));
+                // the pad is at 22.5° N, 113.9° E and the rocket drifts a few metres from it
+                Assert.InRange(double.Parse(Cell(details, 5, 2).Replace(" °", ""), CultureInfo.InvariantCulture), 22.4999, 22.5011);
+                Assert.InRange(double.Parse(Cell(details, 6, 2).Replace(" °", ""), CultureInfo.InvariantCulture), 113.8999, 113.9011);
+                Assert.Equal("有效", Cell(details, 1, 2));
+                Disconnect(form);
+            }
+        }
+
+        [Fact]
+        public void ASavedToolWithAutoOpenOnIsStartedWithTheStation()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Conf));
+            File.WriteAllLines(Conf, new[] { "StartupAnimation=False", "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes("/bin/true")), "CommAutoStartOptIn=True" });
+            using (MainFormV2 form = OpenSerialPage(Ui.StartStation()))
+                Assert.Contains(Ui.All(form).OfType<TextBoxBase>(), t => t.Text.Contains("自动启动外部通讯软件。"));
+        }
+
+        [Fact]
+        public void AToolThatFailsToStartLeavesBoardCommandsToTheSerialPort()
+        {
+            string notAProgram = Path.GetTempFileName();
+            using (MainFormV2 form = Ui.StartStation())
+            using (Closing(form))
+            {
+                Connect(form);
+                Answer(dialog =>
+                {
+                    Ui.All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = notAProgram;
+                    Ui.All(dialog).OfType<Button>().First(b => b.Text.Contains("Open")).PerformClick();
+                });
+                Click(form, "导入通讯软件");
+                Assert.Null(dialogFailure);
+                Click(form, "立即打开");
+                Assert.True(Shown(form, "外部通讯软件：启动失败"));
+                ParameterRangeSelectionGrid grid = Ui.All(form).OfType<ParameterRangeSelectionGrid>().Single();
+                DataGridViewRow roll = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Parameter"].Value == "Kp_att_roll");
+                roll.Cells["Value"].Value = "77.000";
+                Click(form, "读取参数");
+                Assert.True(Ui.Until(() => (string)roll.Cells["Value"].Value == "10.000", 3000), "GET: " + roll.Cells["Value"].Value);
+                Disconnect(form);
+            }
+            File.Delete(notAProgram);
         }
 
         [Fact]
@@ -209,10 +263,10 @@ namespace WaterRocketGroundStation.Tests
         }
 
         // As a user: open 串口通讯, start the board, 刷新端口, pick the port at 115200, 连接.
-        void Connect(MainFormV2 form)
+        void Connect(MainFormV2 form, string options = "")
         {
             OpenSerialPage(form);
-            StartBoard();
+            StartBoard(options);
             Click(form, "刷新端口");
             ComboBox port = null;
             Assert.True(Ui.Until(() => (port = Ui.All(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(Link))) != null, 3000), "port not listed");
@@ -245,6 +299,11 @@ namespace WaterRocketGroundStation.Tests
         static bool Shown(MainFormV2 form, string text)
         {
             return Ui.All(form).OfType<Label>().Any(l => l.Visible && l.Text == text);
+        }
+
+        static DataGridView Details(MainFormV2 form)
+        {
+            return Ui.All(form).OfType<DataGridView>().First(g => g.Columns.Count == 3 && g.Columns[2].HeaderText == "当前值");
         }
 
         static string Cell(DataGridView grid, int row, int column)
@@ -297,12 +356,12 @@ namespace WaterRocketGroundStation.Tests
             watchdog.Start();
         }
 
-        void StartBoard()
+        void StartBoard(string options = "")
         {
             string script = AppDomain.CurrentDomain.BaseDirectory;
             while (script != null && !File.Exists(Path.Combine(script, "stubs", "board", "board.py"))) script = Path.GetDirectoryName(script.TrimEnd('/'));
             Assert.NotNull(script);
-            board = Process.Start(new ProcessStartInfo("python3", Path.Combine(script, "stubs", "board", "board.py") + " --link " + Link) { UseShellExecute = false });
+            board = Process.Start(new ProcessStartInfo("python3", Path.Combine(script, "stubs", "board", "board.py") + " --link " + Link + options) { UseShellExecute = false });
             Assert.True(Ui.Until(() => File.Exists(Link) || board.HasExited, 5000) && !board.HasExited, "board stand-in did not start");
         }
 

@@ -25,7 +25,7 @@ namespace WaterRocketGroundStation
         private const uint WM_CAP_START = 1024;
         private const uint WM_CAP_DRIVER_CONNECT = 1034;
         private const uint WM_CAP_DRIVER_DISCONNECT = 1035;
-        private const uint WM_CAP_FILE_SET_CAPTURE_FILE = 1044;
+        private const uint WM_CAP_FILE_SET_CAPTURE_FILE = 1144; // WM_CAP_UNICODE_START + 20: the path goes through the Unicode SendMessage
         private const uint WM_CAP_DLG_VIDEOFORMAT = 1065;
         private const uint WM_CAP_DLG_VIDEOSOURCE = 1066;
         private const uint WM_CAP_SET_PREVIEW = 1074;

@@ -45,7 +45,7 @@ namespace WaterRocketGroundStation
                     csvFrequency.Value = Math.Max(csvFrequency.Minimum, Math.Min(csvFrequency.Maximum, savedFrequency));
                 // 串口和其它连接参数会在创建串口控件后恢复。
                 savedPort = DecodeConfigText(ConfigValue(lines, "SerialPort"), ""); savedBaud = ConfigValue(lines, "SerialBaud") ?? "9600";
-                savedCommunicationSoftwarePath = DecodeConfigText(ConfigValue(lines, "CommSoftware"), "");
+                savedCommunicationSoftwarePath = DecodeConfigText(ConfigValue(lines, "CommSoftware"), ""); communicationSoftwarePath.Text = savedCommunicationSoftwarePath;
                 // 只从 v1.31 起采用显式 opt-in 开关；旧配置中的自动启动值不再生效。
                 bool commAutoStart;
                 savedCommunicationAutoStart = bool.TryParse(ConfigValue(lines, "CommAutoStartOptIn"), out commAutoStart) && commAutoStart;
