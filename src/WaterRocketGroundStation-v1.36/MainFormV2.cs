@@ -63,6 +63,7 @@ namespace WaterRocketGroundStation
             args.Append(" --layers " + ((int)nnLayers.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --width1 " + ((int)nnWidth1.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --width2 " + ((int)nnWidth2.Value).ToString(CultureInfo.InvariantCulture));
+            args.Append(" --width3 " + ((int)nnWidth3.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --lr " + ((double)nnLearningRate.Value).ToString("G", CultureInfo.InvariantCulture));
             args.Append(" --wd " + ((double)nnWeightDecay.Value).ToString("G", CultureInfo.InvariantCulture));
             args.Append(" --patience " + ((int)nnPatience.Value).ToString(CultureInfo.InvariantCulture));
