@@ -58,6 +58,7 @@ namespace WaterRocketGroundStation
                 if (names.Count > 0) args.Append(" --files \"" + string.Join(";", names.ToArray()) + "\"");
             }
             args.Append(" --inputs " + string.Join(",", inputs.ToArray()));
+            foreach (var kv in nnExtraConsts) args.Append(" --const \"const_" + kv.Key + "=" + kv.Value.ToString("R", CultureInfo.InvariantCulture) + "\"");
             args.Append(" --outputs " + string.Join(",", outputs.ToArray()));
             args.Append(" --epochs " + ((int)nnEpochs.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --layers " + ((int)nnLayers.Value).ToString(CultureInfo.InvariantCulture));

@@ -34,6 +34,9 @@ def load_set(path, inputs, outputs, args):
     if not rows:
         log("[警告] 数据集 %s 为空，已自动跳过" % name); return None
     header = [h.strip() for h in rows[0]]
+    for c, v in (kv.rsplit("=", 1) for kv in args.const):   # 训练页“添加自定义输入”的常量：注入缺少该列的数据集
+        if c not in header:
+            header.append(c); rows[1:] = [r + [v] for r in rows[1:]]
     cols = list(dict.fromkeys(inputs + outputs))
     missing = [c for c in cols if c not in header]
     if missing:
@@ -116,6 +119,7 @@ def main():
     p.add_argument("--files", default="")
     p.add_argument("--inputs", nargs="+", required=True)
     p.add_argument("--outputs", nargs="+", required=True)
+    p.add_argument("--const", action="append", default=[])
     p.add_argument("--epochs", type=int, default=3000)
     p.add_argument("--layers", type=int, default=3)
     p.add_argument("--width1", type=int, default=0)
