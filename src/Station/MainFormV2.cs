@@ -76,6 +76,7 @@ namespace WaterRocketGroundStation {
             if (nnCurrentSession != null && !ReferenceEquals(nnCurrentSession, session)) NnSaveCollectConfig();
             nnCurrentSession = session;
             NnUpdateSessionLabel();
+            if (nnCurrentLibraryPath != null) nnCurrentLibraryPath.Text = session == null ? "尚未开始模型" : NnSessionDataDir;
             NnRefreshDatasetList();
             NnRefreshTrainSummary();   // 右下角 + 训练页的数据集数量
             NnRefreshTrainSets();

@@ -225,6 +225,7 @@ namespace WaterRocketGroundStation
         {
             if (nnTrainSets == null || nnTrainSets.IsDisposed) { return; }
             nnTrainSets.Items.Clear();
+            if (nnSharedDatasetList != null) { nnSharedDatasetList.Items.Clear(); }
             JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             List<KeyValuePair<string, bool>> sources = new List<KeyValuePair<string, bool>>();
             if (!string.IsNullOrEmpty(nnSessionDir) && Directory.Exists(NnSessionDataDir)) { sources.AddRange(Directory.GetFiles(NnSessionDataDir, "*.json").Select(x => new KeyValuePair<string, bool>(x, false))); }
@@ -238,6 +239,7 @@ namespace WaterRocketGroundStation
                     int rows = Convert.ToInt32(meta["frame_count"], System.Globalization.CultureInfo.InvariantCulture); double duration = Convert.ToDouble(meta["end_time"], System.Globalization.CultureInfo.InvariantCulture);
                     string text = (source.Value ? "[共享] " : "[当前] ") + meta["name"] + "  |  " + rows + " 行  |  " + duration.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " s";
                     nnTrainSets.Items.Add(new NnDatasetItem { Path = file, Text = text, Shared = source.Value });
+                    if (source.Value && nnSharedDatasetList != null) { nnSharedDatasetList.Items.Add(new NnDatasetItem { Path = file, Text = text, Shared = true }); }
                 }
                 catch { }
             }
