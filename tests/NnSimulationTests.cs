@@ -60,23 +60,34 @@ namespace WaterRocketGroundStation.Tests
             using (MainFormV2 form = Ui.StartStation())
             {
                 Panel page = OpenPage(form, "神经网络训练");
-                TabControl tabs = StartModelAndTrain(page, 100);
+                TabControl tabs = StartModelAndTrain(page, 100, delegate
+                {
+                    Click(page, "展开高级参数");
+                    Beside(page, "网络层数(1-5)").Value = 3;
+                    Beside(page, "隐层1宽(0=自动)").Value = 16; Beside(page, "隐层2宽(0=自动)").Value = 12; Beside(page, "隐层3宽(0=自动)").Value = 8;
+                    answers.Enqueue(d => { TextBox[] boxes = Ui.All(d).OfType<TextBox>().ToArray(); boxes[0].Text = "mass"; boxes[1].Text = "2"; Click(d, "确定"); });
+                    Click(page, "添加自定义输入");                           // injected into every dataset
+                });
                 Assert.True(Ui.Until(() => Text(page, "训练完成：") != null || messages.Count > 0, 60000), "training did not end");
                 Assert.Empty(messages);
                 string dir = Directory.GetDirectories(Path.Combine(root, "飞行数据", "神经网络模型")).Single();
                 NnModel model = NnModel.Load(Path.Combine(dir, "model.json"));
-                Assert.Equal(new[] { "time", "throttle" }, model.InputColumns);
+                Assert.Equal(new[] { "time", "throttle", "const_mass" }, model.InputColumns);
+                Assert.Equal(new[] { 16, 12, 8 }, model.HiddenSizes);
                 Assert.Equal(new[] { "thrust" }, model.OutputColumns);
+                Assert.NotNull(Text(page, Path.Combine(dir, "数据集")));        // 数据收集: 当前模型库 path and 共享库 list
+                Assert.Contains(Ui.All(page).OfType<ListBox>(), l => !(l is CheckedListBox) && l.Items.Cast<object>().Any(i => i.ToString().Contains("bench")));
                 Assert.True(model.ValR2Total > 0.9, "R² " + model.ValR2Total);
                 Assert.Contains(Ui.All(page).OfType<Label>(), l => l.Text.StartsWith("当前模型：" + Path.GetFileName(dir) + "　|") && l.Text.EndsWith("训练完成"));
 
                 tabs.SelectedIndex = 2; Ui.Pump(50);                        // 模型推理 has loaded the new model
                 Input(page, "time").Text = "1";
                 Input(page, "throttle").Text = "0.5";
+                Input(page, "mass（常量）").Text = "2";
                 Click(page, "单点预测");
                 string shown = Text(page, "预测结果").Text;
                 double thrust = double.Parse(Regex.Match(shown, @"thrust = (\S+)").Groups[1].Value, CultureInfo.InvariantCulture);
-                Assert.Equal(model.Predict(new[] { 1, 0.5 })[0], thrust, 4);
+                Assert.Equal(model.Predict(new[] { 1, 0.5, 2 })[0], thrust, 4);
                 Assert.InRange(thrust, 1.7, 2.3);                             // thrust = 2·throttle + 1
             }
         }
@@ -191,13 +202,14 @@ namespace WaterRocketGroundStation.Tests
                 + "\"input_columns\":[\"time\",\"throttle\"],\"output_columns\":[\"thrust\"],\"constant_columns\":[],\"columns\":[\"time\",\"throttle\",\"thrust\"]}");
         }
 
-        TabControl StartModelAndTrain(Panel page, int epochs)
+        TabControl StartModelAndTrain(Panel page, int epochs, Action setUp = null)
         {
             Click(page, "新开模型");
             TabControl tabs = Ui.All(page).OfType<TabControl>().First(t => t.TabPages.Cast<TabPage>().Any(p => p.Text == "模型训练"));
             tabs.SelectedIndex = 1; Ui.Pump(50);
             Beside(page, "训练轮数").Value = epochs;
             Beside(page, "集成数").Value = 1;
+            setUp?.Invoke();
             Click(page, "开始训练");
             return tabs;
         }
