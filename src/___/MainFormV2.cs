@@ -322,6 +322,7 @@ namespace WaterRocketGroundStation
             {
                 nnTrainInputs.Items.Add(new NnTrainColumnItem { Name = "const_" + kv.Key, Display = "常量 " + kv.Key }, true);
             }
+            nnTrainInputs.Invalidate(); nnTrainOutputs.Invalidate();
         }
 
         private string NnTrainingColumnDisplay(string column, Dictionary<string, string> importedNames)

@@ -211,6 +211,7 @@ namespace WaterRocketGroundStation
                 waveVisibility.Items.Add(name, userChecked);
             }
             UpdateWaveVisibility();
+            waveVisibility.Invalidate();
         }
 
         void RefreshWaveCompareCurveChoices()
