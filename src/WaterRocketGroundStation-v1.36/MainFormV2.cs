@@ -58,11 +58,13 @@ namespace WaterRocketGroundStation
                 if (names.Count > 0) args.Append(" --files \"" + string.Join(";", names.ToArray()) + "\"");
             }
             args.Append(" --inputs " + string.Join(",", inputs.ToArray()));
+            foreach (var kv in nnExtraConsts) args.Append(" --const \"const_" + kv.Key + "=" + kv.Value.ToString("R", CultureInfo.InvariantCulture) + "\"");
             args.Append(" --outputs " + string.Join(",", outputs.ToArray()));
             args.Append(" --epochs " + ((int)nnEpochs.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --layers " + ((int)nnLayers.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --width1 " + ((int)nnWidth1.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --width2 " + ((int)nnWidth2.Value).ToString(CultureInfo.InvariantCulture));
+            args.Append(" --width3 " + ((int)nnWidth3.Value).ToString(CultureInfo.InvariantCulture));
             args.Append(" --lr " + ((double)nnLearningRate.Value).ToString("G", CultureInfo.InvariantCulture));
             args.Append(" --wd " + ((double)nnWeightDecay.Value).ToString("G", CultureInfo.InvariantCulture));
             args.Append(" --patience " + ((int)nnPatience.Value).ToString(CultureInfo.InvariantCulture));
