@@ -216,6 +216,43 @@ namespace WaterRocketGroundStation.Tests
         }
 
         [Fact]
+        public void AModelChosenAgainKeepsEveryFieldItHadTickedForCollection()
+        {
+            using (MainFormV2 form = Ui.StartStation())
+            using (Closing(form))
+            {
+                Connect(form);
+                Ui.Find<Button>(form, "神经网络训练").PerformClick();
+                Click(form, "＋ 新开模型");
+                ListBox models = Ui.All(form).OfType<ListBox>().First(l => l.SelectedItem is NnSessionInfo);
+                var first = (NnSessionInfo)models.SelectedItem;
+                Control page = Ui.All(form).OfType<Label>().First(l => l.Text == "数据集名称").Parent;
+                CheckedListBox outputs = page.Controls.OfType<CheckedListBox>().First(), inputs = page.Controls.OfType<CheckedListBox>().Last();
+                Assert.True(Ui.Until(() => Tick(inputs, "rate_pitch") && Tick(inputs, "accel_z") && Tick(outputs, "pitch"), 3000), "fields not seen");
+                page.Controls.OfType<TextBox>().Single().Text = "flight1";
+                for (int run = 0; run < 2; run++)
+                {
+                    Click(form, "开始收集"); Ui.Pump(500); Click(form, "停止并保存");
+                    Click(form, "＋ 新开模型");
+                    models.SelectedItem = first;   // each 开始收集 refreshes the lists; the model keeps its choice
+                    Assert.Equal(new[] { "rate_pitch", "accel_z", "pitch" }, Ticked(inputs).Concat(Ticked(outputs)));
+                }
+                foreach (string csv in Directory.GetFiles(Path.Combine(first.Dir, "数据集"), "*.csv"))
+                    Assert.Equal("time,rate_pitch,accel_z,pitch,updated_mask", File.ReadLines(csv).First());
+                Disconnect(form);
+            }
+        }
+
+        static bool Tick(CheckedListBox list, string name)
+        {
+            int i = list.Items.Cast<NnTrainColumnItem>().ToList().FindIndex(c => c.Name == name);
+            if (i >= 0) list.SetItemChecked(i, true);
+            return i >= 0;
+        }
+
+        static string[] Ticked(CheckedListBox list) { return list.CheckedItems.Cast<NnTrainColumnItem>().Select(c => c.Name).ToArray(); }
+
+        [Fact]
         public void PortAndBoardParametersStayWhenASessionEndsBeforeTheSerialPageIsBuilt()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Conf));

@@ -132,8 +132,8 @@ namespace WaterRocketGroundStation {
             nnInputList = new StationCheckedListBox { CheckOnClick = true, HorizontalScrollbar = true, Font = new Font("Microsoft YaHei UI", 12f) };
             nnOutputList = new StationCheckedListBox { CheckOnClick = true, HorizontalScrollbar = true, Font = new Font("Microsoft YaHei UI", 12f) };
             // 勾选输入/输出后立即写回会话（避免切走再回来丢失）
-            nnInputList.ItemCheck += delegate { NnSaveCollectConfig(); };
-            nnOutputList.ItemCheck += delegate { NnSaveCollectConfig(); };
+            nnInputList.ItemCheck += delegate { if (IsHandleCreated) BeginInvoke(new MethodInvoker(NnSaveCollectConfig)); };
+            nnOutputList.ItemCheck += delegate { if (IsHandleCreated) BeginInvoke(new MethodInvoker(NnSaveCollectConfig)); };
             NnRefreshInputList();
             nnDatasetNameBox = new TextBox { Text = "", Font = new Font("Microsoft YaHei UI", 12f) };
             nnDatasetNameBox.TextChanged += delegate { NnSaveCollectConfig(); };
