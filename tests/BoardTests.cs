@@ -386,7 +386,7 @@ namespace WaterRocketGroundStation.Tests
             watchdog.Tick += delegate
             {
                 Form open = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !(f is MainFormV2));
-                if (open == null || dialog.IsDisposed && open == dialog) { watchdog.Stop(); watchdog.Dispose(); return; }
+                if (open == null || dialog.IsDisposed || !dialog.Visible) { watchdog.Stop(); watchdog.Dispose(); return; }   // not into the next test's dialogs
                 dialogFailure = dialogFailure ?? "dialog stayed open: " + open.Text;
                 open.DialogResult = DialogResult.Cancel;
             };
