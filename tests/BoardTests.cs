@@ -237,9 +237,11 @@ namespace WaterRocketGroundStation.Tests
                     models.SelectedItem = first;   // each 开始收集 refreshes the lists; the model keeps its choice
                     Assert.Equal(new[] { "rate_pitch", "accel_z", "pitch" }, Ticked(inputs).Concat(Ticked(outputs)));
                 }
-                foreach (string csv in Directory.GetFiles(Path.Combine(first.Dir, "数据集"), "*.csv"))
-                    Assert.Equal("time,rate_pitch,accel_z,pitch,updated_mask", File.ReadLines(csv).First());
+                string[] sets = Directory.GetFiles(Path.Combine(first.Dir, "数据集"), "*.csv");
+                Assert.Equal(2, sets.Length);
+                Assert.All(sets, csv => Assert.Equal("time,rate_pitch,accel_z,pitch,updated_mask", File.ReadLines(csv).First()));
                 Disconnect(form);
+                Directory.Delete(Path.GetDirectoryName(first.Dir), true);   // the models made here, in the default storage beside the tests
             }
         }
 
