@@ -45,6 +45,7 @@ namespace WaterRocketGroundStation
         int attempt = ++connectionAttemptId;
         bool wasConnected = serial.IsOpen;
         string originalPort = serial.PortName;
+        int originalBaud = serial.BaudRate;
         if (wasConnected) reconnectScheduled = false;
         connectionAttempting = true;
         connectButton.Enabled = false; refreshPortsButton.Enabled = false;
@@ -80,12 +81,12 @@ namespace WaterRocketGroundStation
             });
             if (formClosing || attempt != connectionAttemptId) {
                 DisposeSerialCandidate(candidate);
-                if (wasConnected && !formClosing) RestoreOriginalSerialConnection(originalPort, baud);
+                if (wasConnected && !formClosing) RestoreOriginalSerialConnection(originalPort, originalBaud);
                 return;
             }
             ActivateSerialCandidate(candidate, port, attempt);
         } catch (Exception ex) {
-            if (wasConnected && !formClosing) RestoreOriginalSerialConnection(originalPort, int.Parse(baudBox.Text.Trim()));
+            if (wasConnected && !formClosing) RestoreOriginalSerialConnection(originalPort, originalBaud);
             else if (!formClosing) {
                 SetConnectionUi("● 连接失败\n" + FriendlySerialError(ex, portBox.Text.Trim()), Color.FromArgb(255, 96, 96), "状态：COM 打开失败，请检查波特率、端口占用或权限", "连接 " + portBox.Text.Trim(), Color.FromArgb(0, 126, 160));
                 latencyLabel.Text = "延迟 -- ms 断开";
