@@ -94,7 +94,12 @@ private async void ConnectSerialAsync(object sender = null) {
                 SetConnectionUi("● 2 秒暂未连接\n" + name, Color.OrangeRed,
                     "状态：2 秒内未建立蓝牙串口，后台将继续等待；稍后成功会自动切换为 ANO 正常接收",
                     "重新连接", Color.FromArgb(150, 45, 45));
-            _ = opening.ContinueWith(_ => DisposeSerialCandidate(candidate));
+            _ = opening.ContinueWith(t => {
+                if (openError == null && candidate.IsOpen && attempt == connectionAttemptId && !formClosing && !IsDisposed) {
+                    ActivateSerialCandidate(candidate, name, attempt);
+                    if (Type.GetType("Mono.Runtime") != null) Task.Run(async () => { while (candidate.IsOpen) { SerialData(candidate, null); await Task.Delay(10); } });
+                } else Task.Run(() => DisposeSerialCandidate(candidate));
+            }, TaskScheduler.FromCurrentSynchronizationContext());
             return;
         }
         await opening;
