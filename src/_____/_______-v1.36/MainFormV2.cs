@@ -345,20 +345,22 @@ namespace WaterRocketGroundStation
                     current.Finish();
                     Rectangle display = content.RectangleToClient(tabs.RectangleToScreen(tabs.ClientRectangle));
                     Bitmap frame = CaptureControlFrame(tabs);
-                    if (frame == null) return;
+                    if (frame == null) { if (content.IsHandleCreated) SendMessage(content.Handle, WmSetRedraw, new IntPtr(1), IntPtr.Zero); content.Invalidate(true); return; }
                     current.Spare.Bounds = display;
                     current.Spare.BackColor = content.BackColor;
                     current.Spare.TargetIndex = e.TabPageIndex;
                     current.Spare.Cover(frame);
 
-                    if (!current.Spare.HasFrame) return;
+                    if (!current.Spare.HasFrame) { if (content.IsHandleCreated) SendMessage(content.Handle, WmSetRedraw, new IntPtr(1), IntPtr.Zero); content.Invalidate(true); return; }
                     PageTransitionLayer layer = current.Spare;
                     current.Spare = current.Active;
                     current.Active = layer;
                     content.Controls.Add(current.Active);
                     current.Active.Visible = true;
                     current.Active.BringToFront();
-                    content.Controls.SetChildIndex(current.Active, Math.Max(0, content.Controls.GetChildIndex(tabs)));
+                    Control host = tabs;
+                    while (host.Parent != null && host.Parent != content) host = host.Parent;
+                    content.Controls.SetChildIndex(current.Active, Math.Max(0, content.Controls.GetChildIndex(host, false)));
                 };
                 tabs.SelectedIndexChanged += (sender, _) =>
                 {
