@@ -74,7 +74,7 @@ namespace WaterRocketGroundStation
             string file=ChooseOutputFile(Path.Combine(dataDir,"数据"),".csv","真实数据","CSV 飞行数据");
             if(string.IsNullOrEmpty(file))return;
             lock(csvLock)
-            {   csvWriter=new StreamWriter(file,false,new UTF8Encoding(true));csvWriter.AutoFlush=true;WriteRawDataHeader(csvWriter,false);
+            {   try{csvWriter=new StreamWriter(file,false,new UTF8Encoding(true));csvWriter.AutoFlush=true;WriteRawDataHeader(csvWriter,false);}catch(Exception x){if(csvWriter!=null){csvWriter.Dispose();csvWriter=null;}StationMessageBox.Show("无法写入 CSV 文件："+x.Message,Text);return;}
                 // 记录频率是写入上限，而不是飞控发送频率。
                 csvHz=requestedHz;csvStartTime=double.NaN;lastCsvSampleT=double.NegativeInfinity;csvRecording=true;
             }
