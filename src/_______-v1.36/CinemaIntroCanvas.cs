@@ -71,7 +71,7 @@ namespace WaterRocketGroundStation
         private static double Ease(double x){x=Clamp(x);return x*x*(3-2*x);}
         private static double Part(double p,double from,double to){return Ease((p-from)/(to-from));}
         private static Color Alpha(Color c,double a){return Color.FromArgb((int)Math.Round(255*Clamp(a)),c.R,c.G,c.B);}
-        internal void Replay(){PositionMs=reducedMotion?DurationMs:0;playbackMs=0;lastTickMs=0;visualNotified=false;clock.Restart();if(reducedMotion){clock.Stop();Invalidate();if(Completed!=null)Completed(this,EventArgs.Empty);}else{timer.Start();Invalidate();}}
+        internal void Replay(){PositionMs=reducedMotion?DurationMs:0;playbackMs=reducedMotion?DurationMs:0;lastTickMs=0;visualNotified=false;clock.Restart();if(reducedMotion){visualNotified=true;Invalidate();if(VisualCompleted!=null)VisualCompleted();if(CompletionReady==null||CompletionReady()){clock.Stop();if(Completed!=null)Completed(this,EventArgs.Empty);}else timer.Start();}else{timer.Start();Invalidate();}}
         internal void Skip(){timer.Stop();clock.Stop();PositionMs=DurationMs;Invalidate();}
         internal event Action FirstFramePresented;
         protected override void OnPaint(PaintEventArgs e)
