@@ -288,7 +288,7 @@ internal sealed class StationScrollBar : Control
         base.Dispose(disposing);
     }
     protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); Wheel(e.Delta); }
-    protected override bool IsInputKey(Keys key) { return true; }
+    protected override bool IsInputKey(Keys key) { Keys code = key & Keys.KeyCode; return code == Keys.Home || code == Keys.End || code == Keys.PageUp || code == Keys.PageDown || code == Keys.Up || code == Keys.Down || code == Keys.Left || code == Keys.Right || base.IsInputKey(key); }
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
