@@ -22,8 +22,9 @@ public partial class MainFormV2:StationForm{
     var gains=new double[9];for(int i=0;i<3;i++){gains[i*3]=(double)kp[i].Value;gains[i*3+1]=(double)ki[i].Value;gains[i*3+2]=(double)kd[i].Value;}
     var pert=string.Join(";",perturbations.OrderBy(x=>x.Time).Select(x=>x.Time.ToString(CultureInfo.InvariantCulture)+":"+JoinArgs(x.Angles)));
     using(var process=Process.Start(new ProcessStartInfo(pythonPath,string.Format("\"{0}\" --model \"{1}\" --output \"{2}\" --duration {3} --initial {4} --setpoint {5} --gains {6} --deadband 0,0,0 --perturbations \"{7}\"",script,customScriptPath,output,((double)duration.Value).ToString(CultureInfo.InvariantCulture),JoinArgs(new[]{(double)r0.Value,(double)p0.Value,(double)y0.Value}),JoinArgs(desiredAngle.Select(x=>(double)x.Value).ToArray()),JoinArgs(gains),pert)){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true})){
+      var outTask=process.StandardOutput.ReadToEndAsync();var errTask=process.StandardError.ReadToEndAsync();
       if(!process.WaitForExit(120000)){try{process.Kill();}catch{}throw new Exception("Python 计算超过 120 秒");}
-      var error=process.StandardError.ReadToEnd();if(process.ExitCode!=0)throw new Exception(error);
+      var error=errTask.Result;if(process.ExitCode!=0)throw new Exception(error);
     }
     return LoadTable(output);
  }
@@ -55,8 +56,9 @@ public partial class MainFormV2:StationForm{
     var args=octave?"--quiet --no-gui \""+wrapper+"\"":"-batch \"run('"+wrapper.Replace("'","''")+"')\"";
     var psi=new ProcessStartInfo(exe,args){UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true,WorkingDirectory=folder};
     using(var process=Process.Start(psi)){
-      string stdout=process.StandardOutput.ReadToEnd(),stderr=process.StandardError.ReadToEnd();
+      var outTask=process.StandardOutput.ReadToEndAsync();var errTask=process.StandardError.ReadToEndAsync();
       if(!process.WaitForExit(120000)){try{process.Kill();}catch{}throw new Exception("MATLAB/Octave 计算超过 120 秒");}
+      string stdout=outTask.Result,stderr=errTask.Result;
       if(process.ExitCode!=0)throw new Exception((stderr+Environment.NewLine+stdout).Trim());
     }
     if(!File.Exists(output))throw new Exception(".m 程序没有生成 CSV。函数可接收 wrgs 结构并返回 table/数值矩阵，脚本可设置 wrgs_result；也兼容 函数(outputCsv,duration)。");
