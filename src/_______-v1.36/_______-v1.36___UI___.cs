@@ -18,6 +18,15 @@ using System.Windows.Forms.DataVisualization.Charting;
 using Microsoft.Win32;
 namespace WaterRocketGroundStation {
 public partial class MainFormV2 : StationForm {
+    static IEnumerable<string> ReadableFiles(string root){
+      Stack<string> dirs=new Stack<string>();dirs.Push(root);
+      while(dirs.Count>0){
+        string dir=dirs.Pop();string[] found,subs;
+        try{found=Directory.GetFiles(dir);subs=Directory.GetDirectories(dir);}catch(UnauthorizedAccessException){continue;}catch(IOException){continue;}
+        foreach(string f in found)yield return f;
+        foreach(string s in subs)dirs.Push(s);
+      }
+    }
     string DatasetGroupKey(string file){
       string name=Path.GetFileNameWithoutExtension(file);
       string group=Regex.Replace(name,"(?i)(?:__|[_\\-\\s])N\\d+$","");
@@ -58,7 +67,7 @@ public partial class MainFormV2 : StationForm {
       };
       Button choose=B("上传数据文件夹",(_,__)=>{FolderBrowserDialog dialog=new FolderBrowserDialog{Description="选择包含 CSV 或 TEE 原始数据的文件夹"};if(dialog.ShowDialog()!=DialogResult.OK)return;datasetFolder=dialog.SelectedPath;folder.Text=datasetFolder;grid.Rows.Clear();groups.Rows.Clear();
         List<DatasetFileAnalysis> parsed=new List<DatasetFileAnalysis>();List<string> failed=new List<string>(),skippedMetrics=new List<string>();
-        string[] files=Directory.GetFiles(dialog.SelectedPath,"*.*",SearchOption.AllDirectories).Where(x=>string.Equals(Path.GetExtension(x),".csv",StringComparison.OrdinalIgnoreCase)||string.Equals(Path.GetExtension(x),".tee",StringComparison.OrdinalIgnoreCase)).OrderBy(x=>x,StringComparer.CurrentCultureIgnoreCase).ToArray();
+        string[] files=ReadableFiles(dialog.SelectedPath).Where(x=>string.Equals(Path.GetExtension(x),".csv",StringComparison.OrdinalIgnoreCase)||string.Equals(Path.GetExtension(x),".tee",StringComparison.OrdinalIgnoreCase)).OrderBy(x=>x,StringComparer.CurrentCultureIgnoreCase).ToArray();
         foreach(string file in files){
           if(IsAnalysisMetricsFile(file)){skippedMetrics.Add(Path.GetFileName(file));continue;}
           try{List<Sample> data=LoadTable(file);if(data.Count<2)throw new Exception("有效样本不足 2 个");bool guided=IsGuidedMode(data);Metric[] metrics=Enumerable.Range(0,3).Select(axis=>guided?CalculateGuidedMetric(data,axis):Simulator.Calculate(data,axis,double.NaN)).ToArray();DatasetFileAnalysis analysis=new DatasetFileAnalysis{FilePath=file,GroupKey=DatasetGroupKey(file),Data=data,Metrics=metrics,Guided=guided,Duration=Math.Max(0,data.Last().T-data.First().T)};parsed.Add(analysis);
