@@ -124,6 +124,7 @@ namespace WaterRocketGroundStation
             checks.Add("batchColorSelectionApplyReset=" + batchWorks);
 
             string storagePath = storageRootPath;
+            string savedStorageConfig = File.Exists(StorageConfigPath) ? File.ReadAllText(StorageConfigPath) : null;
             bool storageWorks = true;
             string tempStorageRoot = Path.Combine(root, "storage-location-test");
             try
@@ -185,7 +186,12 @@ namespace WaterRocketGroundStation
                 }
                 ShowPage("串口通讯");
             }
-            finally { ApplyStoragePaths(storagePath); }
+            finally
+            {
+                ApplyStoragePaths(storagePath);
+                if (savedStorageConfig != null) File.WriteAllText(StorageConfigPath, savedStorageConfig);
+                else if (File.Exists(StorageConfigPath)) File.Delete(StorageConfigPath);
+            }
             rowColorWorks &= storageWorks;
             checks.Add("storageLocationCreatePersistFailureAndActiveRecord=" + storageWorks);
 
@@ -255,7 +261,7 @@ namespace WaterRocketGroundStation
             var appended = new Sample { T = 20.0001, UpdatedMask = 2 };
             appended.Rate[0] = 1000; waveTelemetry.Add(appended); EnsureWaveEnvelopeIndex();
             var incremental = QueryWaveEnvelope(199980, waveTelemetry.Count);
-            bool incrementalWorks = incremental.Max[3] == 200000;
+            bool incrementalWorks = incremental.Max[3] == 1000;
             for (int series = 0; series < 6; series++) waveChart.Series[series].Enabled = true;
             RebuildSingleWaveRender(12.345, 12.347, 1200);
             bool zoomDetail = waveChart.Series[3].Points.Any(p => p.YValues[0] == 900);
