@@ -237,8 +237,11 @@ namespace WaterRocketGroundStation.Tests
                     models.SelectedItem = first;   // each 开始收集 refreshes the lists; the model keeps its choice
                     Assert.Equal(new[] { "rate_pitch", "accel_z", "pitch" }, Ticked(inputs).Concat(Ticked(outputs)));
                 }
+                page.Controls.OfType<TextBox>().Single().Text = "pad/boost";   // not a file name: kept as one data set
+                Click(form, "开始收集"); Ui.Pump(500); Click(form, "停止并保存");
                 string[] sets = Directory.GetFiles(Path.Combine(first.Dir, "数据集"), "*.csv");
-                Assert.Equal(2, sets.Length);
+                Assert.Equal(3, sets.Length);
+                Assert.Contains(Path.Combine(first.Dir, "数据集", "pad_boost.csv"), sets);
                 Assert.All(sets, csv => Assert.Equal("time,rate_pitch,accel_z,pitch,updated_mask", File.ReadLines(csv).First()));
                 Disconnect(form);
                 Directory.Delete(Path.GetDirectoryName(first.Dir), true);   // the models made here, in the default storage beside the tests

@@ -174,6 +174,7 @@ public partial class MainFormV2 : StationForm {
             string raw = nnDatasetNameBox.Text.Trim();
             if (raw.Length == 0) raw = "数据集_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
             raw = raw.Replace(",", "").Replace("\"", "").Replace("\r", "").Replace("\n", "");
+            foreach (char bad in Path.GetInvalidFileNameChars()) raw = raw.Replace(bad, '_');
             string path = Path.Combine(NnSessionDataDir, raw + ".csv");
             int n = 2; while (File.Exists(path)) { path = Path.Combine(NnSessionDataDir, raw + "_N" + n + ".csv"); n++; }
             StringBuilder header = new StringBuilder("time");
