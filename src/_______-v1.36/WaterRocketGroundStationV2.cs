@@ -46,11 +46,13 @@ namespace WaterRocketGroundStation
             string p = ChooseNamedOutputFile(Path.Combine(dataDir, "数据集分析", "指标导出"), ".csv", "分析指标", "CSV 分析指标");
             if (string.IsNullOrEmpty(p)) return;
             var cols = metricGrid.Columns.Cast<DataGridViewColumn>().Where(x => x.Visible).ToList();
-            using (var w = new StreamWriter(p, false, new UTF8Encoding(true))) {
-                w.WriteLine("# WaterRocket Analysis Metrics v1 - derived table, not raw telemetry");
-                w.WriteLine(string.Join(",", cols.Select(x => x.HeaderText)));
-                foreach (DataGridViewRow r in metricGrid.Rows) w.WriteLine(string.Join(",", cols.Select(x => Convert.ToString(r.Cells[x.Index].Value))));
-            }
+            try {
+                using (var w = new StreamWriter(p, false, new UTF8Encoding(true))) {
+                    w.WriteLine("# WaterRocket Analysis Metrics v1 - derived table, not raw telemetry");
+                    w.WriteLine(string.Join(",", cols.Select(x => x.HeaderText)));
+                    foreach (DataGridViewRow r in metricGrid.Rows) w.WriteLine(string.Join(",", cols.Select(x => Convert.ToString(r.Cells[x.Index].Value))));
+                }
+            } catch (Exception x) { StationMessageBox.Show("无法写入 CSV 文件：" + x.Message, Text); return; }
             ShowSuccessNotice("分析指标已保存：\n" + p);
         }
 

@@ -97,7 +97,7 @@ public partial class MainFormV2:StationForm{
  }
  void SaveSimulationCsv(object sender,EventArgs e){if(simulation.Count==0){StationMessageBox.Show("请先运行仿真。",Text);return;}
   string path=ChooseOutputFile(Path.Combine(simulationDir,"数据"),".csv","仿真数据","CSV 仿真数据");if(string.IsNullOrEmpty(path))return;
-  using(var sw=new StreamWriter(path,false,new UTF8Encoding(true))){WriteRawDataHeader(sw,false);foreach(var s in simulation)sw.WriteLine(TeeLine(s));}
+  try{using(var sw=new StreamWriter(path,false,new UTF8Encoding(true))){WriteRawDataHeader(sw,false);foreach(var s in simulation)sw.WriteLine(TeeLine(s));}}catch(Exception x){StationMessageBox.Show("无法写入 CSV 文件："+x.Message,Text);return;}
   ShowSuccessNotice("仿真数据已保存：\n"+path);
  }
  void SaveSimulationTee(object sender,EventArgs e){if(simulation.Count==0){StationMessageBox.Show("请先运行仿真。",Text);return;}
@@ -139,12 +139,14 @@ public partial class MainFormV2:StationForm{
    }
    string p=ChooseOutputFile(Path.Combine(dataDir,"数据"),".csv","飞行路径","CSV 飞行路径");
    if(string.IsNullOrEmpty(p))return;
-   using(var w=new StreamWriter(p,false,new UTF8Encoding(true)))
-   {
-      w.WriteLine("longitude,latitude");
-      foreach(var pt in path.Track)
-         w.WriteLine(pt.X.ToString("G9",CultureInfo.InvariantCulture)+","+pt.Y.ToString("G9",CultureInfo.InvariantCulture));
-   }
+   try{
+      using(var w=new StreamWriter(p,false,new UTF8Encoding(true)))
+      {
+         w.WriteLine("longitude,latitude");
+         foreach(var pt in path.Track)
+            w.WriteLine(pt.X.ToString("G9",CultureInfo.InvariantCulture)+","+pt.Y.ToString("G9",CultureInfo.InvariantCulture));
+      }
+   }catch(Exception x){StationMessageBox.Show("无法写入 CSV 文件："+x.Message,Text);return;}
    ShowSuccessNotice("GPS 路径已保存：\n"+p);
  }
 
