@@ -183,11 +183,11 @@ e.Handled=e.SuppressKeyPress=true;}
                 if (smoothUi && lightThemeActive) {
                     button.BackColor = active ? Color.FromArgb(0, 112, 153) : Color.FromArgb(248, 250, 251);
                     button.FlatAppearance.BorderColor = active ? Color.FromArgb(0, 92, 126) : Color.FromArgb(191, 207, 216);
-                    button.ForeColor = active ? Color.White : Color.FromArgb(32, 57, MultiTeeSlotGapPixels);
+                    button.ForeColor = active ? Color.White : Color.FromArgb(32, 57, 70);
                     button.FlatAppearance.MouseOverBackColor = active ? Color.FromArgb(0, 124, 168) : Color.FromArgb(231, 239, 243);
                     button.FlatAppearance.MouseDownBackColor = Color.FromArgb(215, 230, 237);
                 } else if (smoothUi) {
-                    button.BackColor = active ? Color.FromArgb(9, 94, 121) : Color.FromArgb(8, 38, MultiTeeTitlePixelHeight);
+                    button.BackColor = active ? Color.FromArgb(9, 94, 121) : Color.FromArgb(8, 38, 54);
                     button.FlatAppearance.BorderColor = active ? ThemePalette.AccentBrightDark : Color.FromArgb(25, 94, 118);
                     button.ForeColor = active ? Color.White : Color.FromArgb(185, 215, 226);
                     button.FlatAppearance.MouseOverBackColor = Color.FromArgb(12, 57, 75);

@@ -302,7 +302,7 @@ namespace WaterRocketGroundStation
                 dialogState.dialog.StartPosition = FormStartPosition.CenterParent;
                 dialogState.dialog.ClientSize = new Size(900, 650);
                 dialogState.dialog.MinimumSize = new Size(760, 560);
-                dialogState.dialog.BackColor = Color.FromArgb(5, 19, WaveChannelCount);
+                dialogState.dialog.BackColor = Color.FromArgb(5, 19, 31);
                 dialogState.dialog.ForeColor = Color.White;
                 try
                 {

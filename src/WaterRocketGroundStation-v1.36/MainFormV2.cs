@@ -135,7 +135,7 @@ namespace WaterRocketGroundStation
                     if (nnProgressBar != null) nnProgressBar.Value = (int)Math.Min(100, captured.Progress);
                     if (nnTrainingState != null)
                     {
-                        nnTrainingState.ForeColor = captured.Interrupted ? Color.FromArgb(242, 172, MultiTeeSlotGapPixels) : (ok ? Color.White : Color.FromArgb(242, 108, 108));
+                        nnTrainingState.ForeColor = captured.Interrupted ? Color.FromArgb(242, 172, 70) : (ok ? Color.White : Color.FromArgb(242, 108, 108));
                         nnTrainingState.Text = captured.Interrupted ? "训练已中断（模型已保存当前进度，可打包用于推理）" : (ok ? "训练完成：模型已保存，可在“模型推理”中加载" : "训练失败，详见日志。");
                     }
                     if (nnTrainOutput != null && !nnTrainOutput.IsDisposed)
@@ -183,7 +183,7 @@ namespace WaterRocketGroundStation
             if (session == null || session.TrainProcess == null) return;
             session.Interrupted = true;
             try { session.TrainProcess.Kill(); } catch { }
-            if (nnTrainingState != null) { nnTrainingState.ForeColor = Color.FromArgb(242, 172, MultiTeeSlotGapPixels); nnTrainingState.Text = "正在中断训练…"; }
+            if (nnTrainingState != null) { nnTrainingState.ForeColor = Color.FromArgb(242, 172, 70); nnTrainingState.Text = "正在中断训练…"; }
         }
 
         private void NnRefreshModels()

@@ -60,7 +60,7 @@ private async void ConnectSerialAsync(object sender = null) {
             StopLiveWavePlotting();
             if (!switching) {
                 SetConnectionUi("● 已断开连接\n" + oldName, Color.OrangeRed,
-                    "状态：串口已断开连接（" + oldName + "）", "重新连接", Color.FromArgb(15, MaxMultiTeeFiles, 91));
+                    "状态：串口已断开连接（" + oldName + "）", "重新连接", Color.FromArgb(15, 64, 91));
                 return;
             }
         }

@@ -171,7 +171,7 @@ namespace WaterRocketGroundStation
                 stack.Controls.Add(english_label,0,1);stack.Controls.Add(english,1,1);stack.SetColumnSpan(english,2);stack.Controls.Add(value_label,0,2);stack.Controls.Add(value,1,2);stack.SetColumnSpan(value,2);
                 stack.Controls.Add(chinese_label,0,3);stack.Controls.Add(chinese,1,3);stack.SetColumnSpan(chinese,2);stack.Controls.Add(type_label,0,4);stack.Controls.Add(segments,1,4);stack.SetColumnSpan(segments,2);
                 card.Tag=Tuple.Create(english,value,chinese,type);card.Controls.Add(stack);entries.Controls.Add(card);owner.ApplyThemeToControl(card,owner.lightThemeActive);
-                stack.BackColor=Color.Transparent;remove.ForeColor=Color.White;remove.BackColor=owner.lightThemeActive?Color.FromArgb(190,51,51):Color.FromArgb(139,45,53);remove.FlatAppearance.BorderColor=owner.lightThemeActive?Color.FromArgb(158,WaveChannelCount,WaveChannelCount):Color.FromArgb(221,91,101);remove.FlatAppearance.BorderSize=1;owner.SyncSmoothButtonBase(remove);
+                stack.BackColor=Color.Transparent;remove.ForeColor=Color.White;remove.BackColor=owner.lightThemeActive?Color.FromArgb(190,51,51):Color.FromArgb(139,45,53);remove.FlatAppearance.BorderColor=owner.lightThemeActive?Color.FromArgb(158,31,31):Color.FromArgb(221,91,101);remove.FlatAppearance.BorderSize=1;owner.SyncSmoothButtonBase(remove);
                 updateTypeChoice();card.MouseWheel+=scrollEntries;stack.MouseWheel+=scrollEntries;
                 new ToolTip().SetToolTip(remove,"删除这一组参数");refreshEntryCards();entriesScroll.ScrollBy(int.MaxValue);english.Focus();
             }

@@ -286,7 +286,7 @@ namespace WaterRocketGroundStation {
             tabs.DrawItem += (sender, e) => {
                 Color[] colors = {
                     Color.FromArgb(26, 128, 180),
-                    Color.FromArgb(WaveChannelCount, 158, 111),
+                    Color.FromArgb(31, 158, 111),
                     Color.FromArgb(221, 128, 34)
                 };
                 Color tabColor = colors[Math.Max(0, Math.Min(colors.Length - 1, e.Index))];

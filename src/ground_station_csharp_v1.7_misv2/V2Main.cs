@@ -191,12 +191,12 @@ lightThemeActive = light;
                     a.BackColor = panel; a.AxisX.LabelStyle.ForeColor = a.AxisY.LabelStyle.ForeColor = fore;
                     a.AxisX.TitleForeColor = a.AxisY.TitleForeColor = fore;
                     a.AxisX.MajorGrid.LineColor = a.AxisY.MajorGrid.LineColor = light ? Color.FromArgb(190, 202, 210) : Color.FromArgb(35, 75, 100);
-                    a.AxisX.MinorGrid.LineColor = a.AxisY.MinorGrid.LineColor = light ? Color.FromArgb(218, 226, 231) : Color.FromArgb(18, 50, MultiTeeSlotGapPixels);
+                    a.AxisX.MinorGrid.LineColor = a.AxisY.MinorGrid.LineColor = light ? Color.FromArgb(218, 226, 231) : Color.FromArgb(18, 50, 70);
                     a.AxisX.LineColor = a.AxisY.LineColor = light ? Color.FromArgb(51, 75, 89) : Color.FromArgb(120, 175, 205);
                     a.AxisX.MajorTickMark.LineColor = a.AxisY.MajorTickMark.LineColor = light ? Color.FromArgb(51, 75, 89) : Color.FromArgb(69, 168, 205);
                     foreach (System.Windows.Forms.DataVisualization.Charting.Axis axis in new[] { a.AxisX, a.AxisY })
                     {
-                        axis.ScrollBar.BackColor = light ? Color.FromArgb(236, 242, 245) : Color.FromArgb(6, WaveChannelCount, 43);
+                        axis.ScrollBar.BackColor = light ? Color.FromArgb(236, 242, 245) : Color.FromArgb(6, 31, 43);
                         axis.ScrollBar.ButtonColor = light ? Color.FromArgb(151, 177, 190) : Color.FromArgb(45, 137, 164);
                         axis.ScrollBar.LineColor = light ? Color.FromArgb(95, 122, 136) : Color.FromArgb(83, 182, 207);
                     }
@@ -214,7 +214,7 @@ lightThemeActive = light;
                     foreach (ChartArea a in ch.ChartAreas)
                     {
                         a.BackColor = plotBg;
-                        a.AxisX.MajorGrid.LineColor = a.AxisY.MajorGrid.LineColor = light ? Color.FromArgb(205, 216, 222) : Color.FromArgb(22, MultiTeeSlotGapPixels, 87);
+                        a.AxisX.MajorGrid.LineColor = a.AxisY.MajorGrid.LineColor = light ? Color.FromArgb(205, 216, 222) : Color.FromArgb(22, 70, 87);
                         a.AxisX.MinorGrid.LineColor = a.AxisY.MinorGrid.LineColor = light ? Color.FromArgb(229, 235, 238) : Color.FromArgb(12, 45, 60);
                         a.AxisX.LineColor = a.AxisY.LineColor = light ? Color.FromArgb(84, 112, 126) : Color.FromArgb(71, 171, 198);
                     }
@@ -243,7 +243,7 @@ if (smoothUi && c is ListBox) ((ListBox)c).BorderStyle = BorderStyle.FixedSingle
                                 if (tc != null)
                 {
                 tc.SurfaceColor = tc.MinimalChrome ? panel : bg;
-                    tc.FrameColor = light ? Color.FromArgb(184, 201, 210) : Color.FromArgb(20, MultiTeeSlotGapPixels, 88);
+                    tc.FrameColor = light ? Color.FromArgb(184, 201, 210) : Color.FromArgb(20, 70, 88);
                     tc.Invalidate();
                 }
             }
@@ -254,7 +254,7 @@ if (smoothUi && c is ListBox) ((ListBox)c).BorderStyle = BorderStyle.FixedSingle
 else if (role == "accent-orange") c.BackColor = light ? Color.FromArgb(196, 91, 0) : Color.FromArgb(221, 128, 34);
 else if (role == "accent-line") c.BackColor = light ? Color.FromArgb(0, 78, 116) : Color.FromArgb(45, 216, 255);
 else if (role == "top-header") c.BackColor = light ? Color.White : (smoothUi ? Color.FromArgb(4, 24, 36) : Color.FromArgb(5, 25, 43));
-else if (role == "status-strip") c.BackColor = light ? Color.FromArgb(232, 238, 241) : (smoothUi ? Color.FromArgb(6, 36, 50) : Color.FromArgb(6, WaveChannelCount, 50));
+else if (role == "status-strip") c.BackColor = light ? Color.FromArgb(232, 238, 241) : (smoothUi ? Color.FromArgb(6, 36, 50) : Color.FromArgb(6, 31, 50));
 else if (role == "page-root" || object.ReferenceEquals(c, content) || object.ReferenceEquals(c, mainBody) || c is TabPage) c.BackColor = bg;
 else if (object.ReferenceEquals(c, navigation)) c.BackColor = light ? Color.FromArgb(235, 240, 243) : (smoothUi ? Color.FromArgb(4, 26, 38) : Color.FromArgb(7, 24, 40));
 else c.BackColor = panel;

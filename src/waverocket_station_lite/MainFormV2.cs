@@ -62,7 +62,7 @@ namespace WaterRocketGroundStation
             accel.Position = new ElementPosition(7, 15, 89, 77);
             analysisChart.ChartAreas.Add(angle);
             analysisChart.ChartAreas.Add(accel);
-            Color[] colors = { Color.FromArgb(49, 230, 139), Color.FromArgb(255, 148, 66), Color.FromArgb(MultiTeeTitlePixelHeight, 197, 240) };
+            Color[] colors = { Color.FromArgb(49, 230, 139), Color.FromArgb(255, 148, 66), Color.FromArgb(54, 197, 240) };
             for (int i = 0; i < 3; i++)
             {
                 var s = Line(new[] { "Roll", "Pitch", "Yaw" }[i], "angle", colors[i]);
