@@ -241,7 +241,7 @@ e.Handled=e.SuppressKeyPress=true;}
             };
             RegisterSmoothButtons(this);
             smoothToast.Visible = false; smoothToast.BackColor = Color.FromArgb(13, 102, 133); smoothToast.Size = new Size(700, 94);
-            smoothToast.Padding = new Padding(MultiTeeHeaderGapPixels, 10, MultiTeeHeaderGapPixels, 10);
+            smoothToast.Padding = new Padding(18, 10, 18, 10);
             smoothToastText.AutoSize = false; smoothToastText.Dock = DockStyle.Fill; smoothToastText.TextAlign = ContentAlignment.MiddleLeft;
             smoothToast.Controls.Add(smoothToastText); mainBody.Controls.Add(smoothToast); smoothToast.BringToFront();
             toastMotionTimer.Interval = 15; toastMotionTimer.Tick += delegate { UpdateSmoothToastPosition(); };
@@ -288,7 +288,7 @@ e.Handled=e.SuppressKeyPress=true;}
             button.FlatAppearance.MouseOverBackColor = button.BackColor; button.FlatAppearance.MouseDownBackColor = button.BackColor;
         }
         private void PositionSmoothToast(int y) {
-            smoothToast.SetBounds(Math.Max(MultiTeeHeaderGapPixels, mainBody.ClientSize.Width - smoothToast.Width - 24), y, smoothToast.Width, smoothToast.Height);
+            smoothToast.SetBounds(Math.Max(18, mainBody.ClientSize.Width - smoothToast.Width - 24), y, smoothToast.Width, smoothToast.Height);
             smoothToast.BringToFront();
         }
         private void UpdateSmoothToastPosition() {

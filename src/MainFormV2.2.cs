@@ -119,7 +119,7 @@ namespace WaterRocketGroundStation
             // Give the two mode descriptions enough room before the list scrolls,
             // without leaving a gap after the control's right edge when collapsed.
             parserModeBox.DropDownWidth = 520;
-            parserModeBox.Width = ParameterSetIntervalMs;
+            parserModeBox.Width = 500;
             parserModeBox.SelectedIndex = ProtocolProfile.IncludePwmMag ? 1 : 0;
             parserModeBox.SelectedIndexChanged += delegate { ProtocolProfile.IncludePwmMag = parserModeBox.SelectedIndex == 1; savedParserMode = ProtocolProfile.IncludePwmMag ? "extended" : "original"; RefreshProtocolDependentChoices(); };
             Label parserModeLabel = Caption("地面站解析模式");
@@ -259,14 +259,14 @@ namespace WaterRocketGroundStation
             AddSettingsCategory(categories, "常用与文件", new Control[] { storage, commonRows, namingSection, namingForm }, delegate(int width)
             {
                 storage.SetBounds(0, 0, width, 142);
-                int commonTop = 148 + LayoutSettingsGroup(commonRows, 148, width) + MultiTeeHeaderGapPixels;
+                int commonTop = 148 + LayoutSettingsGroup(commonRows, 148, width) + 18;
                 namingSection.SetBounds(14, commonTop, width - 28, 30);
                 namingForm.SetBounds(0, commonTop + 36, width, 314);
                 return commonTop + 366;
             });
             AddSettingsCategory(categories, "计算与通讯", new Control[] { modelRows, communicationSection, communicationRows }, delegate(int width)
             {
-                int modelHeight = LayoutSettingsGroup(modelRows, 0, width) + MultiTeeHeaderGapPixels;
+                int modelHeight = LayoutSettingsGroup(modelRows, 0, width) + 18;
                 communicationSection.SetBounds(14, modelHeight, width - 28, 30);
                 return modelHeight + 52 + LayoutSettingsGroup(communicationRows, modelHeight + 36, width);
             });
@@ -275,18 +275,18 @@ namespace WaterRocketGroundStation
                 // Keep user-data rows and the analysis-column checklist side by side
                 // on wide pages and stacked on narrow ones.
                 bool split = width >= 1000;
-                int userWidth = split ? (int)((width - MultiTeeHeaderGapPixels) * 0.6) : width;
+                int userWidth = split ? (int)((width - 18) * 0.6) : width;
                 users.SetBounds(0, 0, userWidth, 396);
                 uh.SetBounds(16, 12, userWidth - 32, 32);
                 userForm.SetBounds(16, 60, userWidth - 32, 308);
-                int metricWidth = split ? width - userWidth - MultiTeeHeaderGapPixels : width;
+                int metricWidth = split ? width - userWidth - 18 : width;
                 analysisVisibility.IntegralHeight = false;
                 int desiredMetricListHeight = Math.Max(350, analysisVisibility.Items.Count * Math.Max(analysisVisibility.ItemHeight, analysisVisibility.Font.Height + 8) + 8);
                 desiredMetricListHeight = Math.Min(desiredMetricListHeight, Math.Max(520, PageHeight(page) - 180));
                 int metricGroupHeight = desiredMetricListHeight + 130;
-                metrics.SetBounds(split ? userWidth + MultiTeeHeaderGapPixels : 0, split ? 0 : 414, metricWidth, metricGroupHeight);
+                metrics.SetBounds(split ? userWidth + 18 : 0, split ? 0 : 414, metricWidth, metricGroupHeight);
                 mh.SetBounds(16, 12, metricWidth - 32, 32);
-                formulaGuide.SetBounds(16, MultiTeeTitlePixelHeight, Math.Min(300, metricWidth - 32), 44);
+                formulaGuide.SetBounds(16, 54, Math.Min(300, metricWidth - 32), 44);
                 analysisVisibility.SetBounds(16, 114, metricWidth - 32, desiredMetricListHeight);
                 return (split ? Math.Max(396, metricGroupHeight) : 414 + metricGroupHeight) + 20;
             });

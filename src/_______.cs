@@ -210,7 +210,7 @@ namespace WaterRocketGroundStation
                     preview.Show(this);
                     Application.DoEvents();
                     DataGridView grid = AllControls(preview).OfType<DataGridView>().Single();
-                    foreach (Size previewSize in new[] { new Size(900, 650), new Size(720, ParameterSetIntervalMs) })
+                    foreach (Size previewSize in new[] { new Size(900, 650), new Size(720, 500) })
                     {
                         preview.Size = previewSize;
                         preview.PerformLayout();

@@ -179,7 +179,7 @@ public partial class MainFormV2 : StationForm {
                 settings.SetBounds(Math.Max(200, pageWidth - settingsWidth), toolsHeight + outerGap, settingsWidth, Math.Max(200, pageHeight - toolsHeight - outerGap));
                 waveScrollPanel.SetBounds(0, Math.Max(toolsHeight + outerGap + 200, pageHeight - statusHeight), Math.Max(200, pageWidth - settingsWidth - outerGap), statusHeight);
                 int statusImportWidth = Math.Min(520, Math.Max(300, waveChartViewport.Width - 80));
-                waveMultiImportStatus.SetBounds(waveChartViewport.Left + Math.Max(20, (waveChartViewport.Width - statusImportWidth) / 2), waveChartViewport.Top + MultiTeeHeaderGapPixels, statusImportWidth, 76);
+                waveMultiImportStatus.SetBounds(waveChartViewport.Left + Math.Max(20, (waveChartViewport.Width - statusImportWidth) / 2), waveChartViewport.Top + 18, statusImportWidth, 76);
                 waveMultiImportState.SetBounds(14, 7, statusImportWidth - 28, 28);
                 waveMultiImportProgress.SetBounds(14, 41, statusImportWidth - 28, 20);
                 waveMultiImportStatus.BringToFront();

@@ -317,7 +317,7 @@ namespace WaterRocketGroundStation
         {
             if (nnInputPanel == null || nnInputPanel.IsDisposed) return;
             int w = Math.Max(220, nnInputPanel.ClientSize.Width - 4);
-            int boxW = Math.Max(MultiTeeSlotGapPixels, w - 168);
+            int boxW = Math.Max(70, w - 168);
             for (int i = 0; i < nnInputBoxes.Length; i++)
             {
                 int y = 6 + i * 48;

@@ -89,7 +89,7 @@ public partial class MainFormV2 : StationForm {
       choose.Width=190;
       scanStatus.DoubleClick+=(_,__)=>{if(scanStatus.Tag is List<string> failed&&failed.Count>0)ShowLargeMessage("已跳过的文件",string.Join("\r\n",failed));};
       summary.Controls.AddRange(new Control[]{title,note,folder,scanStatus,choose,views});
-      p.Controls.Add(summary);MethodInvoker layout=()=>{int width=Math.Max(800,summary.ClientSize.Width),height=Math.Max(600,summary.ClientSize.Height);title.SetBounds(MultiTeeHeaderGapPixels,14,width-36,42);note.SetBounds(MultiTeeHeaderGapPixels,60,width-240,36);choose.SetBounds(width-210,55,190,42);folder.SetBounds(MultiTeeHeaderGapPixels,100,width-36,28);scanStatus.SetBounds(MultiTeeHeaderGapPixels,128,width-36,28);views.SetBounds(MultiTeeHeaderGapPixels,160,width-36,Math.Max(300,height-178));};
+      p.Controls.Add(summary);MethodInvoker layout=()=>{int width=Math.Max(800,summary.ClientSize.Width),height=Math.Max(600,summary.ClientSize.Height);title.SetBounds(18,14,width-36,42);note.SetBounds(18,60,width-240,36);choose.SetBounds(width-210,55,190,42);folder.SetBounds(18,100,width-36,28);scanStatus.SetBounds(18,128,width-36,28);views.SetBounds(18,160,width-36,Math.Max(300,height-178));};
       summary.Resize+=(_,__)=>layout();layout();
       return p;
     }

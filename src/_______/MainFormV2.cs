@@ -49,7 +49,7 @@ namespace WaterRocketGroundStation {
                     ThemeCursors.DrawNativeCursor(graphics, false, 0);
                     ThemeCursors.DrawNativeCursor(graphics, true, 48);
                     var darkStrokePixel = bitmap.GetPixel(6, 10);
-                    var lightFillPixel = bitmap.GetPixel(MultiTeeTitlePixelHeight, 10);
+                    var lightFillPixel = bitmap.GetPixel(54, 10);
                     bool nativeDistinct = darkStrokePixel.GetBrightness() > lightFillPixel.GetBrightness() + 0.25f;
                     report.Add("nativeDarkCursorHasLightFill=" + nativeDistinct);
                     ok &= nativeDistinct;

@@ -42,7 +42,7 @@ namespace WaterRocketGroundStation
             MethodInvoker arrangeNavigation = delegate
             {
                 int spare = Math.Max(0, navigation.ClientSize.Height - 90 - navigationButtons.Count * 48);
-                int navGap = Math.Max(7, Math.Min(MultiTeeHeaderGapPixels, spare / Math.Max(1, navigationButtons.Count - 1)));
+                int navGap = Math.Max(7, Math.Min(18, spare / Math.Max(1, navigationButtons.Count - 1)));
                 int top = 60;
                 foreach (var nav in navigationButtons) { nav.SetBounds(8, top, Math.Max(150, navigation.ClientSize.Width - 16), 48); top += 48 + navGap; }
             };
