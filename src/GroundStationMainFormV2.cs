@@ -386,12 +386,12 @@ namespace WaterRocketGroundStation
             while (waveEnvelopeIndexed < waveTelemetry.Count)
             {
                 int index = waveEnvelopeIndexed++;
-                int blockIndex = index / MaxMultiTeeFiles;
-                if (index % MaxMultiTeeFiles == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
+                int blockIndex = index / WaveEnvelopeBlockSize;
+                if (index % WaveEnvelopeBlockSize == 0) waveEnvelopeLevels[0].Add(new WaveEnvelope());
                 AddEnvelopeSample(waveEnvelopeLevels[0][blockIndex], index);
-                if (waveEnvelopeIndexed % MaxMultiTeeFiles == 0)
+                if (waveEnvelopeIndexed % WaveEnvelopeBlockSize == 0)
                 {
-                    int end = waveEnvelopeIndexed / MaxMultiTeeFiles, level = 0;
+                    int end = waveEnvelopeIndexed / WaveEnvelopeBlockSize, level = 0;
                     while (end % 2 == 0)
                     {
                         if (waveEnvelopeLevels.Count <= level + 1) waveEnvelopeLevels.Add(new List<WaveEnvelope>());
@@ -410,12 +410,12 @@ namespace WaterRocketGroundStation
             var result = new WaveEnvelope();
             while (begin < end)
             {
-                if (begin % MaxMultiTeeFiles != 0 || end - begin < MaxMultiTeeFiles)
+                if (begin % WaveEnvelopeBlockSize != 0 || end - begin < WaveEnvelopeBlockSize)
                 {
                     AddEnvelopeSample(result, begin++);
                     continue;
                 }
-                int block = begin / MaxMultiTeeFiles, level = 0, length = MaxMultiTeeFiles;
+                int block = begin / WaveEnvelopeBlockSize, level = 0, length = WaveEnvelopeBlockSize;
                 while (level + 1 < waveEnvelopeLevels.Count && block % 2 == 0 && (long)length * 2 <= end - begin)
                 {
                     block /= 2;

@@ -45,6 +45,7 @@ namespace WaterRocketGroundStation
         private const string DefaultNamingTemplate = "P-Kp{Kp_att_pitch}_Kd{Kd_att_pitch}__R-Kp{Kp_att_roll}_Kd{Kd_att_roll}__N{n}";
         private const string LegacyDefaultNamingTemplate = "P-Kp{P_Kp}_Ki{P_Ki}_Kd{P_Kd}_DB{P_DB}__R-Kp{R_Kp}_Ki{R_Ki}_Kd{R_Kd}_DB{R_DB}__Y-Kp{Y_Kp}_Ki{Y_Ki}_Kd{Y_Kd}_DB{Y_DB}__N{n}";
         private const int WaveChannelCount = 31;
+        private const int WaveEnvelopeBlockSize = 64;
 
         private readonly Dictionary<string, Color> parameterRowColors = new Dictionary<string, Color>
         {
