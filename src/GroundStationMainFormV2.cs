@@ -480,7 +480,7 @@ namespace WaterRocketGroundStation
         void UpdateWaveRenderingDensity(int pointCount)
         {
             bool showMarkers = pointCount > 0 && pointCount <= 200;
-            bool useFastLineRenderer = pointCount > ParameterSetIntervalMs;
+            bool useFastLineRenderer = pointCount > 500;
             foreach (var series in waveChart.Series)
             {
                 if (series.Name.StartsWith("__")) continue;
@@ -542,7 +542,7 @@ namespace WaterRocketGroundStation
         {
             if (handle == IntPtr.Zero) return "";
             int length = (int)SendMessage(handle, WM_GETTEXTLENGTH, IntPtr.Zero, IntPtr.Zero);
-            var buffer = new StringBuilder(Math.Max(MaxMultiTeeFiles, Math.Min(200000, length + 2)));
+            var buffer = new StringBuilder(Math.Max(64, Math.Min(200000, length + 2)));
             SendMessage(handle, WM_GETTEXT, (IntPtr)buffer.Capacity, buffer);
             return buffer.ToString();
         }

@@ -92,7 +92,7 @@ namespace WaterRocketGroundStation
             modelPathLabel.Dock = DockStyle.Fill;
             FlowLayoutPanel modelLodActions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
             modelFaceLimit.DecimalPlaces = 0;
-            modelFaceLimit.Increment = ParameterSetIntervalMs;
+            modelFaceLimit.Increment = 500;
             modelFaceLimit.Width = 130;
             Button applyLod = B("应用显示面数量", delegate
             {

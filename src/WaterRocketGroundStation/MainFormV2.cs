@@ -173,7 +173,7 @@ namespace WaterRocketGroundStation {
             string suffix = "  ·  " + MultiTeeQuantityTitle(item.Quantity);
             string name = item.Name ?? "TEE 波形";
             int displayWidthBudget = Math.Max(34, Math.Min(88, Math.Max(1, waveChart.Width - 300) / 13));
-            int namePixelBudget = Math.Max(MultiTeeHeaderGapPixels, displayWidthBudget - suffix.Length);
+            int namePixelBudget = Math.Max(18, displayWidthBudget - suffix.Length);
             if (name.Length > namePixelBudget) {
                 int head = Math.Max(8, (namePixelBudget - 1) * 2 / 3);
                 int tail = Math.Max(5, namePixelBudget - head - 1);
@@ -214,7 +214,7 @@ namespace WaterRocketGroundStation {
             if (item.Samples.Count == 0) return;
             double firstTime = item.Samples[0].T;
             var visibleSamples = item.Samples.Where(sample => SampleMatchesWaveSources(sample, double.NaN) && SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve)).ToList();
-            int threshold = Math.Max(ParameterSetIntervalMs, Math.Min(2200, (int)(waveChartViewport.ClientSize.Width * 1.25)));
+            int threshold = Math.Max(500, Math.Min(2200, (int)(waveChartViewport.ClientSize.Width * 1.25)));
             foreach (int index in LttbIndices(visibleSamples, threshold,
                 sample => Math.Max(0, sample.T - firstTime),
                 sample => MultiTeeValue(sample, item.Quantity, curve)))
