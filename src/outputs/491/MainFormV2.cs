@@ -91,7 +91,7 @@ namespace WaterRocketGroundStation {
             var spacing = $"独立 SET，间隔 {ParameterSetIntervalMs} ms";
             commandState.ForeColor = Color.DeepSkyBlue;
             for (var i = 0; i < commands.Count; i++) {
-                var cooldown = (int)Math.Max(0L, 500L - (parameterSetClock.ElapsedMilliseconds - lastParameterSetMs));
+                var cooldown = (int)Math.Max(0L, ParameterSetIntervalMs - (parameterSetClock.ElapsedMilliseconds - lastParameterSetMs));
                 if (cooldown > 0) await Task.Delay(cooldown);
                 if (parameterSendCancelRequested) {
                     commandState.Text = "参数发送已中止（正在切换连接）";
