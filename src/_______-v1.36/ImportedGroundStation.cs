@@ -16,49 +16,49 @@ using System.Web.Script.Serialization;
 
 namespace WaterRocketGroundStation {
     public partial class MainFormV2 : StationForm {
-private sealed partial class bv {
-            public void bam(object sender, System.Windows.Forms.TabControlCancelEventArgs e) {
+private sealed partial class TabTransitionClosure {
+            public void RequestTransition(object sender, System.Windows.Forms.TabControlCancelEventArgs e) {
                 if (e.Cancel) {
                     state.Finish();
                 } else {
                     state.Requested = e.TabPage;
                 }
-                if (!state.Active.HasFrame || !baj.tabs.IsHandleCreated) {
+                if (!state.Active.HasFrame || !tabClosure.tabs.IsHandleCreated) {
                     return;
                 }
                 int ticket = ++state.Generation;
-                baj.tabs.BeginInvoke(new MethodInvoker(delegate {
-                    if (!bak.formClosing && !baj.tabs.IsDisposed && state.Generation == ticket && e.Cancel) {
+                tabClosure.tabs.BeginInvoke(new MethodInvoker(delegate {
+                    if (!owner.formClosing && !tabClosure.tabs.IsDisposed && state.Generation == ticket && e.Cancel) {
                         state.Finish();
                     }
                 }));
             }
-            public void ban(object param0, System.EventArgs param1) {
+            public void RevealSelectedTab(object param0, System.EventArgs param1) {
                 if (!state.Active.HasFrame) {
                     return;
                 }
-                TabPage target = baj.tabs.SelectedTab;
+                TabPage target = tabClosure.tabs.SelectedTab;
                 if (target == null || !ReferenceEquals(target, state.Requested)) {
                     state.Finish();
                     return;
                 }
-                bak.PrepareTabForDisplay(target);
+                owner.PrepareTabForDisplay(target);
                 target.PerformLayout();
                 int preparedGeneration = state.Generation;
-                bak.RevealPreparedPage(
+                owner.RevealPreparedPage(
                     target,
                     state.Active,
-                    () => state.Generation == preparedGeneration && ReferenceEquals(baj.tabs.SelectedTab, target),
+                    () => state.Generation == preparedGeneration && ReferenceEquals(tabClosure.tabs.SelectedTab, target),
                     null
                 );
             }
-            public void bao(object param0, System.EventArgs param1) {
+            public void FinishTransition(object param0, System.EventArgs param1) {
                 state.Finish();
             }
-            public void bap(object param0, System.EventArgs param1) {
+            public void ReleaseTransition(object param0, System.EventArgs param1) {
                 state.Active.Dispose();
                 state.Spare.Dispose();
-                bak.tabTransitions.Remove(baj.tabs);
+                owner.tabTransitions.Remove(tabClosure.tabs);
             }
         }
 
@@ -519,8 +519,8 @@ private sealed class fc { public System.Collections.Generic.List<System.Windows.
                 return !moving.Contains(row);
             }
         }
-private sealed class bu { public System.Windows.Forms.TabControl tabs; }
-private sealed partial class bv { public TabTransitionState state; public MainFormV2.bu baj; public MainFormV2 bak; }
+private sealed class TabControlClosure { public System.Windows.Forms.TabControl tabs; }
+private sealed partial class TabTransitionClosure { public TabTransitionState state; public MainFormV2.TabControlClosure tabClosure; public MainFormV2 owner; }
 private sealed partial class fh { 
 public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 boo;
             public void bot() {
