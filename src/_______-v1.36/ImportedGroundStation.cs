@@ -62,16 +62,16 @@ private sealed partial class TabTransitionClosure {
             }
         }
 
-private sealed class cr { public string @file; public MainFormV2 bew;
-            public bool bex(TeeComparisonWave x) {
+private sealed class TeeFileClosure { public string @file; public MainFormV2 owner;
+            public bool MatchesFile(TeeComparisonWave x) {
                 return string.Equals(x.FilePath, @file, StringComparison.OrdinalIgnoreCase);
             }
-            public System.Collections.Generic.List<Sample> bey() {
-                return bew.LoadTable(@file);
+            public System.Collections.Generic.List<Sample> LoadSamples() {
+                return owner.LoadTable(@file);
             }
         }
-private sealed class cs { public MainFormV2.cr bez; public string displayName;
-            public bool bfa(TeeComparisonWave x) {
+private sealed class TeeNameClosure { public MainFormV2.TeeFileClosure fileClosure; public string displayName;
+            public bool MatchesDisplayName(TeeComparisonWave x) {
                 return string.Equals(x.Name, displayName, StringComparison.OrdinalIgnoreCase);
             }
         }
@@ -118,13 +118,13 @@ private sealed class dg { public System.Windows.Forms.DataVisualization.Charting
             }
         }
 private void LoadMultiTeeFiles(object sender, System.EventArgs e) {
-            var m = new ct { bfd = this, sender = sender, bfb = -1, bfc = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
-            m.bfc.Start(ref m); }
-private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
+            var m = new LoadMultiTeeFilesStateMachine { form = this, sender = sender, state = -1, builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            m.builder.Start(ref m); }
+private struct LoadMultiTeeFilesStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
 
-            public int bfb;
-            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bfc;
-            public MainFormV2 bfd;
+            public int state;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
+            public MainFormV2 form;
             public object sender;
             public int scrollTop;
             public int scrollMax;
@@ -138,80 +138,80 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
             public string baseName;
             public int suffix;
             public TeeComparisonWave wave;
-            public MainFormV2.cs nameMatch;
+            public MainFormV2.TeeNameClosure nameMatch;
             public System.Func<System.Collections.Generic.List<Sample>> loader;
-            public MainFormV2.cr fileMatch;
+            public MainFormV2.TeeFileClosure fileMatch;
             public System.Windows.Forms.MethodInvoker scrollToEnd;
             private System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>> awaiter;
 
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
                 try {
                     bool runFinally = true;
-                    if (this.bfb != 0) {
+                    if (this.state != 0) {
                         this.scrollToEnd = null;
                         this.scrollTop = System.Math.Max(
                             0,
-                            -this.bfd.waveChartViewport.AutoScrollPosition.Y
+                            -this.form.waveChartViewport.AutoScrollPosition.Y
                         );
                         this.scrollMax = System.Math.Max(
                             0,
-                            this.bfd.waveChartViewport.AutoScrollMinSize.Height -
-                                this.bfd.waveChartViewport.ClientSize.Height
+                            this.form.waveChartViewport.AutoScrollMinSize.Height -
+                                this.form.waveChartViewport.ClientSize.Height
                         );
                         this.scrollToEndAfterImport = ReferenceEquals(
                             this.sender,
-                            this.bfd.waveMultiImportButton
+                            this.form.waveMultiImportButton
                         ) || this.scrollTop >= System.Math.Max(0, this.scrollMax - 100);
                         this.dialog = new System.Windows.Forms.OpenFileDialog();
                         this.dialog.Filter = "遥测记录|*.tee;*.csv|TEE|*.tee|CSV|*.csv";
                         this.dialog.InitialDirectory = System.IO.Path.Combine(
-                            this.bfd.dataDir, "波形"
+                            this.form.dataDir, "波形"
                         );
                         this.dialog.Multiselect = true;
                         this.dialog.Title = "选择需要对比的 TEE 文件";
                     }
-                    if (this.bfb == 0 || this.dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                        if (this.bfb != 0) {
+                    if (this.state == 0 || this.dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
+                        if (this.state != 0) {
                             this.importButton = this.sender as System.Windows.Forms.Control;
                             this.failures = new System.Collections.Generic.List<string>();
                             this.limitReached = false;
                         }
                         try {
-                            if (this.bfb != 0) {
+                            if (this.state != 0) {
                                 if (this.importButton != null) {
                                     this.importButton.Enabled = false;
                                     this.importButton.Text = "正在读取对比文件…";
                                 }
-                                this.bfd.waveMultiImportProgress.Minimum = 0;
-                                this.bfd.waveMultiImportProgress.Maximum = System.Math.Max(1, this.dialog.FileNames.Length);
-                                this.bfd.waveMultiImportProgress.Value = 0;
-                                this.bfd.waveMultiImportState.Text = "波形导入中（0/" +
+                                this.form.waveMultiImportProgress.Minimum = 0;
+                                this.form.waveMultiImportProgress.Maximum = System.Math.Max(1, this.dialog.FileNames.Length);
+                                this.form.waveMultiImportProgress.Value = 0;
+                                this.form.waveMultiImportState.Text = "波形导入中（0/" +
                                     this.dialog.FileNames.Length + "）";
-                                this.bfd.waveMultiImportStatus.Visible = true;
-                                this.bfd.waveMultiImportStatus.BringToFront();
-                                this.bfd.waveMultiImportStatus.Refresh();
+                                this.form.waveMultiImportStatus.Visible = true;
+                                this.form.waveMultiImportStatus.BringToFront();
+                                this.form.waveMultiImportStatus.Refresh();
                                 this.fileIndex = 0;
                             }
-                            while (this.bfb == 0 || this.fileIndex < this.dialog.FileNames.Length) {
-                                if (this.bfb != 0) {
+                            while (this.state == 0 || this.fileIndex < this.dialog.FileNames.Length) {
+                                if (this.state != 0) {
                                     this.loader = null;
-                                    this.fileMatch = new MainFormV2.cr();
-                                    this.fileMatch.bew = this.bfd;
+                                    this.fileMatch = new MainFormV2.TeeFileClosure();
+                                    this.fileMatch.owner = this.form;
                                     this.fileMatch.@file = this.dialog.FileNames[this.fileIndex];
-                                    this.bfd.waveMultiImportState.Text = "波形导入中（" + (this.fileIndex + 1) + "/" +
+                                    this.form.waveMultiImportState.Text = "波形导入中（" + (this.fileIndex + 1) + "/" +
                                         this.dialog.FileNames.Length + "）：" +
                                         System.IO.Path.GetFileName(this.fileMatch.@file);
-                                    this.bfd.waveMultiImportStatus.Refresh();
-                                    if (this.bfd.teeComparisonWaves.Any(this.fileMatch.bex)) {
-                                        this.bfd.waveMultiImportProgress.Value =
+                                    this.form.waveMultiImportStatus.Refresh();
+                                    if (this.form.teeComparisonWaves.Any(this.fileMatch.MatchesFile)) {
+                                        this.form.waveMultiImportProgress.Value =
                                             System.Math.Min(
-                                                this.bfd.waveMultiImportProgress.Maximum,
+                                                this.form.waveMultiImportProgress.Maximum,
                                                 this.fileIndex + 1
                                             );
                                         this.fileIndex++;
                                         continue;
                                     }
-                                    if (this.bfd.teeComparisonWaves.Count >= MaxMultiTeeFiles) {
+                                    if (this.form.teeComparisonWaves.Count >= MaxMultiTeeFiles) {
                                         this.limitReached = true;
                                         break;
                                     }
@@ -219,24 +219,24 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                                 try {
                                     try {
                                         System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>> pending;
-                                        if (this.bfb != 0) {
-                                            this.nameMatch = new MainFormV2.cs();
-                                            this.nameMatch.bez = this.fileMatch;
+                                        if (this.state != 0) {
+                                            this.nameMatch = new MainFormV2.TeeNameClosure();
+                                            this.nameMatch.fileClosure = this.fileMatch;
                                             if (this.loader == null) {
-                                                this.loader = new System.Func<System.Collections.Generic.List<Sample>>(this.fileMatch.bey);
+                                                this.loader = new System.Func<System.Collections.Generic.List<Sample>>(this.fileMatch.LoadSamples);
                                             }
                                             pending = System.Threading.Tasks.Task.Run(this.loader).GetAwaiter();
                                             if (!pending.IsCompleted) {
-                                                this.bfb = 0;
+                                                this.state = 0;
                                                 this.awaiter = pending;
-                                                this.bfc.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                                this.builder.AwaitUnsafeOnCompleted(ref pending, ref this);
                                                 runFinally = false;
                                                 return;
                                             }
                                         } else {
                                             pending = this.awaiter;
                                             this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter<System.Collections.Generic.List<Sample>>);
-                                            this.bfb = -1;
+                                            this.state = -1;
                                         }
                                         this.samples = pending.GetResult();
                                         if (this.samples.Count == 0) {
@@ -245,8 +245,8 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                                         this.baseName = System.IO.Path.GetFileNameWithoutExtension(this.fileMatch.@file);
                                         this.nameMatch.displayName = this.baseName;
                                         this.suffix = 2;
-                                        while (this.bfd.teeComparisonWaves
-                                                   .Any(this.nameMatch.bfa)) {
+                                        while (this.form.teeComparisonWaves
+                                                   .Any(this.nameMatch.MatchesDisplayName)) {
                                             this.nameMatch.displayName = this.baseName + " (" + this.suffix++ + ")";
                                         }
                                         this.wave = new TeeComparisonWave();
@@ -255,7 +255,7 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                                         this.wave.Samples = this.samples;
                                         this.wave.Quantity = 0;
                                         this.wave.UserNames = RecordedUserNames.Read(this.fileMatch.@file);
-                                        this.bfd.teeComparisonWaves.Add(
+                                        this.form.teeComparisonWaves.Add(
                                             this.wave
                                         );
                                     }
@@ -269,42 +269,42 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                                 }
                                 finally {
                                     if (runFinally) {
-                                        this.bfd.waveMultiImportProgress.Value =
+                                        this.form.waveMultiImportProgress.Value =
                                             System.Math.Min(
-                                                this.bfd.waveMultiImportProgress.Maximum,
+                                                this.form.waveMultiImportProgress.Maximum,
                                                 this.fileIndex + 1
                                             );
                                     }
                                 }
                                 this.fileIndex++;
                             }
-                            this.bfd.RefreshMultiTeeFileList(System.Math.Max(
+                            this.form.RefreshMultiTeeFileList(System.Math.Max(
                                 0,
-                                this.bfd.teeComparisonWaves.Count - 1
+                                this.form.teeComparisonWaves.Count - 1
                             ));
-                            this.bfd.RebuildMultiTeeChart();
-                            if (this.scrollToEndAfterImport && this.bfd.waveMultiImportButton.Visible) {
-                                MainFormV2 owner = this.bfd;
+                            this.form.RebuildMultiTeeChart();
+                            if (this.scrollToEndAfterImport && this.form.waveMultiImportButton.Visible) {
+                                MainFormV2 owner = this.form;
                                 if (this.scrollToEnd == null) {
-                                    this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.bfd.ScrollWaveChartBelowImport);
+                                    this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.form.ScrollWaveChartBelowImport);
                                 }
                                 owner.BeginInvoke(this.scrollToEnd);
                             }
                             if (this.failures.Count > 0) {
                                 StationMessageBox.Show(
                                     "以下文件读取失败：\r\n" + string.Join("\r\n", this.failures),
-                                    this.bfd.Text
+                                    this.form.Text
                                 );
                             }
                             if (this.limitReached) {
                                 StationMessageBox.Show("为保证大量波形稳定显示，多波形对比最多同时保留 " +
                                     MaxMultiTeeFiles +
-                                    " 个文件。可批量删除不需要的文件后继续添加。", this.bfd.Text);
+                                    " 个文件。可批量删除不需要的文件后继续添加。", this.form.Text);
                             }
                         }
                         finally {
                             if (runFinally) {
-                                this.bfd.waveMultiImportStatus.Visible = false;
+                                this.form.waveMultiImportStatus.Visible = false;
                                 if (this.importButton != null && !this.importButton.IsDisposed) {
                                     this.importButton.Enabled = true;
                                     this.importButton.Text = "添加TEE波形";
@@ -314,16 +314,16 @@ private struct ct : System.Runtime.CompilerServices.IAsyncStateMachine {
                     }
                 }
                 catch (System.Exception exception) {
-                    this.bfb = -2;
-                    this.bfc.SetException(exception);
+                    this.state = -2;
+                    this.builder.SetException(exception);
                     return;
                 }
-                this.bfb = -2;
-                this.bfc.SetResult();
+                this.state = -2;
+                this.builder.SetResult();
             }
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
-                this.bfc.SetStateMachine(param0);
+                this.builder.SetStateMachine(param0);
             }
         }
 private sealed class dk { public bool result; public int stage; public MainFormV2 bgw;
