@@ -75,45 +75,45 @@ private sealed class TeeNameClosure { public MainFormV2.TeeFileClosure fileClosu
                 return string.Equals(x.Name, displayName, StringComparison.OrdinalIgnoreCase);
             }
         }
-private sealed class cx { public double firstTime; public MainFormV2 bgd; public TeeComparisonWave item; public int curve;
-            public bool bge(Sample sample) {
-                double value = bgd.MultiTeeValue(sample, item.Quantity, curve);
-                return bgd.SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve) && !double.IsNaN(value) && !double.IsInfinity(value);
+private sealed class MultiTeeCurveClosure { public double firstTime; public MainFormV2 owner; public TeeComparisonWave item; public int curve;
+            public bool IsPlottable(Sample sample) {
+                double value = owner.MultiTeeValue(sample, item.Quantity, curve);
+                return owner.SampleUpdatesMultiTeeCurve(sample, item.Quantity, curve) && !double.IsNaN(value) && !double.IsInfinity(value);
             }
-            public double bgf(Sample sample) {
+            public double ElapsedTime(Sample sample) {
                 return Math.Max(0d, sample.T - firstTime);
             }
-            public double bgg(Sample sample) {
-                return bgd.MultiTeeValue(sample, item.Quantity, curve);
+            public double CurveValue(Sample sample) {
+                return owner.MultiTeeValue(sample, item.Quantity, curve);
             }
         }
-private sealed class cy { public TeeComparisonWave capturedItem; public WaveTimeBar timeBar; public MainFormV2 bgh;
-            public void bgi(object param0, System.EventArgs param1) {
-                int index = bgh.teeComparisonWaves.IndexOf(capturedItem);
+private sealed class MultiTeeTimeBarClosure { public TeeComparisonWave capturedItem; public WaveTimeBar timeBar; public MainFormV2 owner;
+            public void ApplyTimeBarPosition(object param0, System.EventArgs param1) {
+                int index = owner.teeComparisonWaves.IndexOf(capturedItem);
                 if (index < 0) {
                     return;
                 }
                 capturedItem.ViewStart = timeBar.Value;
-                bgh.ApplyMultiTeeWindow(index);
+                owner.ApplyMultiTeeWindow(index);
             }
         }
-private sealed class cz { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
-            public bool bgj(System.Windows.Forms.DataVisualization.Charting.Series x) {
+private sealed class ChartAreaSeriesClosure { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
+            public bool IsInArea(System.Windows.Forms.DataVisualization.Charting.Series x) {
                 return x.ChartArea == area.Name;
             }
         }
-private sealed class da { public int g;
-            public bool bgk(System.Windows.Forms.DataVisualization.Charting.Title x) {
+private sealed class WaveCompareTitleClosure { public int g;
+            public bool IsCompareTitle(System.Windows.Forms.DataVisualization.Charting.Title x) {
                 return x.Name == "WaveCompareTitle" + g;
             }
         }
-private sealed class db { public int quantity;
-            public bool bgl(System.Windows.Forms.DataVisualization.Charting.Title x) {
+private sealed class WaveCompareQuantityTitleClosure { public int quantity;
+            public bool IsQuantityTitle(System.Windows.Forms.DataVisualization.Charting.Title x) {
                 return x.Name == "WaveCompareTitle" + quantity;
             }
         }
-private sealed class dg { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
-            public bool bgs(System.Windows.Forms.DataVisualization.Charting.Series x) {
+private sealed class VisibleAreaSeriesClosure { public System.Windows.Forms.DataVisualization.Charting.ChartArea area;
+            public bool IsVisibleDataSeriesInArea(System.Windows.Forms.DataVisualization.Charting.Series x) {
                 return x.Enabled && !x.Name.StartsWith("__") && x.ChartArea == area.Name;
             }
         }
