@@ -326,11 +326,11 @@ private struct LoadMultiTeeFilesStateMachine : System.Runtime.CompilerServices.I
                 this.builder.SetStateMachine(param0);
             }
         }
-private sealed class dk { public bool result; public int stage; public MainFormV2 bgw;
-            public void bhh(object param0, System.EventArgs param1) {
+private sealed class AddParameterDialogTestClosure { public bool result; public int stage; public MainFormV2 owner;
+            public void OnTimerTick(object param0, System.EventArgs param1) {
                 Form dialog = System.Windows.Forms.Application
                     .OpenForms.Cast<Form>().FirstOrDefault(form =>
-                        !ReferenceEquals(form, this.bgw) && form.Text == "新增调试参数");
+                        !ReferenceEquals(form, this.owner) && form.Text == "新增调试参数");
                 if (dialog == null) {
                     return;
                 }
@@ -372,36 +372,36 @@ private sealed class dk { public bool result; public int stage; public MainFormV
                 dialog.Close();
             }
         }
-private sealed class dl { public string name; public MainFormV2 bht;
-            public bool bhu(string[] d) {
+private sealed class ParameterColorRowClosure { public string name; public MainFormV2 owner;
+            public bool MatchesStoredRow(string[] d) {
                 return d[0] == name && d.Length >= 6 &&
-                    d[5] == bht.parameterRowColors[name].ToArgb()
+                    d[5] == owner.parameterRowColors[name].ToArgb()
                                .ToString(CultureInfo.InvariantCulture);
             }
         }
-private sealed class dm { public int revisitFontChanges; public MainFormV2 bhv;
-            public void bhw(object param0, System.EventArgs param1) {
+private sealed class RevisitFontCounterClosure { public int revisitFontChanges; public MainFormV2 owner;
+            public void CountRevisitFontChange(object param0, System.EventArgs param1) {
                 ++revisitFontChanges;
             }
         }
-private sealed class dn { public MainFormV2.dm bhx; public int fontChanges;
-            public void bhy(object param0, System.EventArgs param1) {
+private sealed class FontCounterClosure { public MainFormV2.RevisitFontCounterClosure revisitClosure; public int fontChanges;
+            public void CountFontChange(object param0, System.EventArgs param1) {
                 ++fontChanges;
             }
         }
-private sealed class dq { public System.Collections.Generic.List<System.Windows.Forms.Control> all;
-            public bool bia(System.Windows.Forms.Control control) {
+private sealed class ControlSetClosure { public System.Collections.Generic.List<System.Windows.Forms.Control> all;
+            public bool ContainsLiveControl(System.Windows.Forms.Control control) {
                 return all.Contains(control) && !control.IsDisposed;
             }
-            public bool bib(System.Windows.Forms.TextBox control) {
+            public bool ContainsTextBox(System.Windows.Forms.TextBox control) {
                 return all.Contains(control);
             }
-            public bool bic(System.Windows.Forms.CheckBox control) {
+            public bool ContainsCheckBox(System.Windows.Forms.CheckBox control) {
                 return all.Contains(control);
             }
         }
-private sealed class ei { public System.Windows.Forms.TableLayoutPanel group;
-            public bool bld(System.Windows.Forms.Label control) {
+private sealed class GroupLabelClosure { public System.Windows.Forms.TableLayoutPanel group;
+            public bool IsFirstColumnLabel(System.Windows.Forms.Label control) {
                 return this.group.GetPositionFromControl(control).Column == 0 &&
                     this.group.GetColumnSpan(control) == 1;
             }

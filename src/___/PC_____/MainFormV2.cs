@@ -203,9 +203,9 @@ public partial class MainFormV2 : StationForm {
         return title&&parser&&lttb&&bridge&&paramCount==2;
     }
     private bool AddParameterDialogSelfTest() {
-        var tick=new dk{bgw=this};
+        var tick=new AddParameterDialogTestClosure{owner=this};
         System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=60};
-        timer.Tick+=tick.bhh;
+        timer.Tick+=tick.OnTimerTick;
         try {
             try {
                 ApplyTheme(false);
