@@ -406,96 +406,96 @@ private sealed class GroupLabelClosure { public System.Windows.Forms.TableLayout
                     this.group.GetColumnSpan(control) == 1;
             }
         }
-private sealed class ex { public System.Windows.Forms.Timer attachTimer; public int attempts; public MainFormV2 bmp;
-            public void bmq(object param0, System.EventArgs param1) {
+private sealed class HcPcAttachClosure { public System.Windows.Forms.Timer attachTimer; public int attempts; public MainFormV2 owner;
+            public void OnAttachTimerTick(object param0, System.EventArgs param1) {
                 ++attempts;
-                if (bmp.TryAttachHcPc() || attempts >= 8) {
+                if (owner.TryAttachHcPc() || attempts >= 8) {
                     attachTimer.Stop();
                     attachTimer.Dispose();
                 }
             }
         }
-private sealed class ey {
+private sealed class CustomBoardTextSendClosure {
             public byte[] payload;
             public System.IO.Ports.SerialPort target;
             public int generation;
-            public MainFormV2 bmr;
+            public MainFormV2 owner;
 
-            public void bms() {
-                lock (this.bmr.serialCommandLock) {
-                    if (this.generation != this.bmr.serialGeneration || !System.Object.ReferenceEquals(this.target, this.bmr.serial) || !this.target.IsOpen || this.bmr.connectionAttempting || this.bmr.reconnectScheduled || this.bmr.parameterSendBusy)
+            public void WritePayload() {
+                lock (this.owner.serialCommandLock) {
+                    if (this.generation != this.owner.serialGeneration || !System.Object.ReferenceEquals(this.target, this.owner.serial) || !this.target.IsOpen || this.owner.connectionAttempting || this.owner.reconnectScheduled || this.owner.parameterSendBusy)
                         throw new System.InvalidOperationException("连接状态已变化或正在调参，本次文字未发送。");
                     this.target.Write(this.payload, 0, this.payload.Length);
                 }
             }
         }
         private void SendCustomBoardText(object sender, System.EventArgs e) {
-            var m = new ez { bmv = this, sender = sender, bmt = -1, bmu = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
-            m.bmu.Start(ref m); }
-        private struct ez : System.Runtime.CompilerServices.IAsyncStateMachine {
-            public int bmt;
-            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder bmu;
-            public MainFormV2 bmv;
+            var m = new SendCustomBoardTextStateMachine { form = this, sender = sender, state = -1, builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create() };
+            m.builder.Start(ref m); }
+        private struct SendCustomBoardTextStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
+            public int state;
+            public System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder;
+            public MainFormV2 form;
             public object sender;
             public System.Windows.Forms.Button button;
-            public string portName; public string text; public MainFormV2.ey send;
+            public string portName; public string text; public MainFormV2.CustomBoardTextSendClosure send;
             private System.Runtime.CompilerServices.TaskAwaiter awaiter;
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
             try {
                 bool runFinally = true;
-                if (this.bmt == 0 || !this.bmv.customBoardTextSending) {
-                    if (this.bmt != 0)
+                if (this.state == 0 || !this.form.customBoardTextSending) {
+                    if (this.state != 0)
                         this.button = this.sender as System.Windows.Forms.Button;
                     try {
                         try {
                             System.Runtime.CompilerServices.TaskAwaiter pending;
-                            if (this.bmt != 0) {
-                                this.send = new MainFormV2.ey();
-                                this.send.bmr = this.bmv;
-                                this.send.payload = MainFormV2.EncodeCustomBoardText(this.bmv.customBoardText.Text);
-                                if (this.bmv.connectionAttempting || this.bmv.reconnectScheduled || this.bmv.parameterSendBusy)
+                            if (this.state != 0) {
+                                this.send = new MainFormV2.CustomBoardTextSendClosure();
+                                this.send.owner = this.form;
+                                this.send.payload = MainFormV2.EncodeCustomBoardText(this.form.customBoardText.Text);
+                                if (this.form.connectionAttempting || this.form.reconnectScheduled || this.form.parameterSendBusy)
                                     throw new System.InvalidOperationException("正在连接、重连或发送参数，请稍后发送文字。");
-                                this.send.target = this.bmv.serial;
-                                this.send.generation = this.bmv.serialGeneration;
+                                this.send.target = this.form.serial;
+                                this.send.generation = this.form.serialGeneration;
                                 if (!this.send.target.IsOpen)
                                     throw new System.InvalidOperationException("请先连接 COM 串口；文字发送使用地面站直连串口。");
                                 this.portName = this.send.target.PortName;
-                                this.text = this.bmv.customBoardText.Text;
-                                this.bmv.customBoardTextSending = true;
+                                this.text = this.form.customBoardText.Text;
+                                this.form.customBoardTextSending = true;
                                 if (this.button != null)
                                     this.button.Enabled = false;
-                                this.bmv.customBoardTextState.Text = "正在发送到 " + this.portName + "…";
-                                pending = System.Threading.Tasks.Task.Run(new System.Action(this.send.bms)).GetAwaiter();
+                                this.form.customBoardTextState.Text = "正在发送到 " + this.portName + "…";
+                                pending = System.Threading.Tasks.Task.Run(new System.Action(this.send.WritePayload)).GetAwaiter();
                                 if (!pending.IsCompleted) {
-                                    this.bmt = 0;
+                                    this.state = 0;
                                     this.awaiter = pending;
-                                    this.bmu.AwaitUnsafeOnCompleted(ref pending, ref this);
+                                    this.builder.AwaitUnsafeOnCompleted(ref pending, ref this);
                                     runFinally = false;
                                     return;
                                 }
                             } else {
                                 pending = this.awaiter;
                                 this.awaiter = default(System.Runtime.CompilerServices.TaskAwaiter);
-                                this.bmt = -1;
+                                this.state = -1;
                             }
                             pending.GetResult();
-                            if (!this.bmv.formClosing && !this.bmv.IsDisposed) {
-                                this.bmv.customBoardTextState.Text = "已写入 " + this.portName + "（" + this.send.payload.Length + " 字节，含行尾）；板端未确认。";
-                                this.bmv.customBoardTextState.ForeColor = this.bmv.cyan;
-                                this.bmv.AppendCommunicationLog("自定义文字已写入 " + this.portName + "（UTF-8 / CRLF）：" + this.text + "；板端未确认。");
+                            if (!this.form.formClosing && !this.form.IsDisposed) {
+                                this.form.customBoardTextState.Text = "已写入 " + this.portName + "（" + this.send.payload.Length + " 字节，含行尾）；板端未确认。";
+                                this.form.customBoardTextState.ForeColor = this.form.cyan;
+                                this.form.AppendCommunicationLog("自定义文字已写入 " + this.portName + "（UTF-8 / CRLF）：" + this.text + "；板端未确认。");
                             }
                         }
                         catch (System.Exception ex) {
-                            if (!this.bmv.formClosing && !this.bmv.IsDisposed) {
-                                this.bmv.customBoardTextState.Text = "文字发送失败：" + ex.Message;
-                                this.bmv.customBoardTextState.ForeColor = System.Drawing.Color.OrangeRed;
-                                this.bmv.AppendCommunicationLog(this.bmv.customBoardTextState.Text);
+                            if (!this.form.formClosing && !this.form.IsDisposed) {
+                                this.form.customBoardTextState.Text = "文字发送失败：" + ex.Message;
+                                this.form.customBoardTextState.ForeColor = System.Drawing.Color.OrangeRed;
+                                this.form.AppendCommunicationLog(this.form.customBoardTextState.Text);
                             }
                         }
                     }
                     finally {
                         if (runFinally) {
-                            this.bmv.customBoardTextSending = false;
+                            this.form.customBoardTextSending = false;
                             if (this.button != null && !this.button.IsDisposed)
                                 this.button.Enabled = true;
                         }
@@ -503,16 +503,16 @@ private sealed class ey {
                 }
             }
             catch (System.Exception ex) {
-                this.bmt = -2;
-                this.bmu.SetException(ex);
+                this.state = -2;
+                this.builder.SetException(ex);
                 return;
             }
-            this.bmt = -2;
-            this.bmu.SetResult();
+            this.state = -2;
+            this.builder.SetResult();
         }
         [System.Diagnostics.DebuggerHidden]
         void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
-            this.bmu.SetStateMachine(param0);
+            this.builder.SetStateMachine(param0);
         } }
 private sealed class fc { public System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow> moving;
             public bool bnq(System.Windows.Forms.DataGridViewRow row) {
