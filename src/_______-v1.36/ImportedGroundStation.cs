@@ -514,16 +514,16 @@ private sealed class CustomBoardTextSendClosure {
         void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
             this.builder.SetStateMachine(param0);
         } }
-private sealed class fc { public System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow> moving;
-            public bool bnq(System.Windows.Forms.DataGridViewRow row) {
+private sealed class MovingRowsClosure { public System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow> moving;
+            public bool IsNotMoving(System.Windows.Forms.DataGridViewRow row) {
                 return !moving.Contains(row);
             }
         }
 private sealed class TabControlClosure { public System.Windows.Forms.TabControl tabs; }
 private sealed partial class TabTransitionClosure { public TabTransitionState state; public MainFormV2.TabControlClosure tabClosure; public MainFormV2 owner; }
-private sealed partial class fh { 
-public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 boo;
-            public void bot() {
+private sealed partial class ParameterReorderScope { 
+public System.Windows.Forms.Form dialog; public System.Windows.Forms.DataGridView grid; public System.Action refresh; public System.Action<System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow>, int> insert; public System.Action<int> move; public System.Drawing.Point start; public bool canDrag; public int dropPosition; public System.Func<System.Drawing.Point, int> positionAt; public MainFormV2 owner;
+            public void RenumberPositions() {
                 int index = 0;
                 while (index < this.grid.Rows.Count) {
                     this.grid.Rows[index].Cells["Position"].Value = 1 + index;

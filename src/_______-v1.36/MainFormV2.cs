@@ -8,7 +8,7 @@ namespace WaterRocketGroundStation
 {
     public partial class MainFormV2 : StationForm
     {
-        private sealed partial class fh
+        private sealed partial class ParameterReorderScope
         {
             public void InsertRows(List<DataGridViewRow> moving,int position)
             {
@@ -48,7 +48,7 @@ namespace WaterRocketGroundStation
                 if(dropPosition<0||grid.Rows.Count==0||grid.Width<4)return;
                 Rectangle rect=grid.GetRowDisplayRectangle(Math.Min(dropPosition,grid.Rows.Count-1),false);
                 int y=dropPosition>=grid.Rows.Count?rect.Bottom-1:rect.Top;
-                using(Pen pen=new Pen(boo.cyan,3)) e.Graphics.DrawLine(pen,0,y,grid.Width-20,y);
+                using(Pen pen=new Pen(owner.cyan,3)) e.Graphics.DrawLine(pen,0,y,grid.Width-20,y);
             }
 
             public void OnMouseDown(object sender,MouseEventArgs e){start=e.Location;canDrag=e.Button==MouseButtons.Left&&grid.HitTest(e.X,e.Y).RowIndex>=0;}
@@ -88,15 +88,15 @@ namespace WaterRocketGroundStation
 
             public void OnSortClicked(object sender,EventArgs e)
             {
-                List<string> names=boo.boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(ParameterName).ToList();
+                List<string> names=owner.boardParameterGrid.Rows.Cast<DataGridViewRow>().Select(ParameterName).ToList();
                 List<DataGridViewRow> rows=grid.Rows.Cast<DataGridViewRow>().OrderBy(row=>names.IndexOf(Convert.ToString(row.Cells["Parameter"].Value))).ToList();
                 grid.CurrentCell=null;grid.Rows.Clear();foreach(DataGridViewRow row in rows)grid.Rows.Add(row);refresh();
             }
 
             public void OnOkClicked(object sender,EventArgs e)
             {
-                boo.ApplyParameterOrder(grid.Rows.Cast<DataGridViewRow>().Select(ParameterName).ToArray());
-                boo.StyleBoardParameterGrid(boo.lightThemeActive);boo.SaveNamingSettings();boo.commandState.Text="参数顺序已保存";dialog.DialogResult=DialogResult.OK;
+                owner.ApplyParameterOrder(grid.Rows.Cast<DataGridViewRow>().Select(ParameterName).ToArray());
+                owner.StyleBoardParameterGrid(owner.lightThemeActive);owner.SaveNamingSettings();owner.commandState.Text="参数顺序已保存";dialog.DialogResult=DialogResult.OK;
             }
 
             public void OnCancelClicked(object sender,EventArgs e){dialog.DialogResult=DialogResult.Cancel;}
@@ -104,7 +104,7 @@ namespace WaterRocketGroundStation
         }
         private sealed class MoveButtonScope
         {
-            public MainFormV2.fh reorder;public int direction;
+            public MainFormV2.ParameterReorderScope reorder;public int direction;
             public void OnClick(object sender,EventArgs e) { reorder.move(direction); }
         }
         private sealed class DialogScope
