@@ -33,7 +33,7 @@ private sealed partial class TabTransitionClosure {
                     }
                 }));
             }
-            public void RevealSelectedTab(object param0, System.EventArgs param1) {
+            public void RevealSelectedTab(object sender, System.EventArgs e) {
                 if (!state.Active.HasFrame) {
                     return;
                 }
@@ -52,10 +52,10 @@ private sealed partial class TabTransitionClosure {
                     null
                 );
             }
-            public void FinishTransition(object param0, System.EventArgs param1) {
+            public void FinishTransition(object sender, System.EventArgs e) {
                 state.Finish();
             }
-            public void ReleaseTransition(object param0, System.EventArgs param1) {
+            public void ReleaseTransition(object sender, System.EventArgs e) {
                 state.Active.Dispose();
                 state.Spare.Dispose();
                 owner.tabTransitions.Remove(tabClosure.tabs);
@@ -88,7 +88,7 @@ private sealed class MultiTeeCurveClosure { public double firstTime; public Main
             }
         }
 private sealed class MultiTeeTimeBarClosure { public TeeComparisonWave capturedItem; public WaveTimeBar timeBar; public MainFormV2 owner;
-            public void ApplyTimeBarPosition(object param0, System.EventArgs param1) {
+            public void ApplyTimeBarPosition(object sender, System.EventArgs e) {
                 int index = owner.teeComparisonWaves.IndexOf(capturedItem);
                 if (index < 0) {
                     return;
@@ -322,12 +322,12 @@ private struct LoadMultiTeeFilesStateMachine : System.Runtime.CompilerServices.I
                 this.builder.SetResult();
             }
             [System.Diagnostics.DebuggerHidden]
-            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
-                this.builder.SetStateMachine(param0);
+            void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) {
+                this.builder.SetStateMachine(stateMachine);
             }
         }
 private sealed class AddParameterDialogTestClosure { public bool result; public int stage; public MainFormV2 owner;
-            public void OnTimerTick(object param0, System.EventArgs param1) {
+            public void OnTimerTick(object sender, System.EventArgs e) {
                 Form dialog = System.Windows.Forms.Application
                     .OpenForms.Cast<Form>().FirstOrDefault(form =>
                         !ReferenceEquals(form, this.owner) && form.Text == "新增调试参数");
@@ -380,12 +380,12 @@ private sealed class ParameterColorRowClosure { public string name; public MainF
             }
         }
 private sealed class RevisitFontCounterClosure { public int revisitFontChanges; public MainFormV2 owner;
-            public void CountRevisitFontChange(object param0, System.EventArgs param1) {
+            public void CountRevisitFontChange(object sender, System.EventArgs e) {
                 ++revisitFontChanges;
             }
         }
 private sealed class FontCounterClosure { public MainFormV2.RevisitFontCounterClosure revisitClosure; public int fontChanges;
-            public void CountFontChange(object param0, System.EventArgs param1) {
+            public void CountFontChange(object sender, System.EventArgs e) {
                 ++fontChanges;
             }
         }
@@ -407,7 +407,7 @@ private sealed class GroupLabelClosure { public System.Windows.Forms.TableLayout
             }
         }
 private sealed class HcPcAttachClosure { public System.Windows.Forms.Timer attachTimer; public int attempts; public MainFormV2 owner;
-            public void OnAttachTimerTick(object param0, System.EventArgs param1) {
+            public void OnAttachTimerTick(object sender, System.EventArgs e) {
                 ++attempts;
                 if (owner.TryAttachHcPc() || attempts >= 8) {
                     attachTimer.Stop();
@@ -511,8 +511,8 @@ private sealed class CustomBoardTextSendClosure {
             this.builder.SetResult();
         }
         [System.Diagnostics.DebuggerHidden]
-        void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine param0) {
-            this.builder.SetStateMachine(param0);
+        void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) {
+            this.builder.SetStateMachine(stateMachine);
         } }
 private sealed class MovingRowsClosure { public System.Collections.Generic.List<System.Windows.Forms.DataGridViewRow> moving;
             public bool IsNotMoving(System.Windows.Forms.DataGridViewRow row) {
