@@ -8,9 +8,9 @@ namespace WaterRocketGroundStation
 {
     public partial class MainFormV2 : StationForm
     {
-        private sealed partial class hn
+        private sealed partial class CurveEditorCheckTimer
         {
-            public void byp(object sender, EventArgs e)
+            public void OnCloseTimerTick(object sender, EventArgs e)
             {
                 System.Windows.Forms.Form editor = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<System.Windows.Forms.Form>(Application.OpenForms), (System.Windows.Forms.Form f) => f.Text == "曲线颜色与样式");
                 if (editor == null)
@@ -19,20 +19,20 @@ namespace WaterRocketGroundStation
                 }
                 close.Stop();
                 System.Windows.Forms.Button[] buttons = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<System.Windows.Forms.Button>(AllControls(editor)));
-                byk.editorLayout = System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<System.Windows.Forms.ComboBox>(AllControls(editor))) == 1 && System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<System.Windows.Forms.DataGridView>(AllControls(editor))) == 1 && System.Linq.Enumerable.All(buttons, (System.Windows.Forms.Button b) => b.Width >= 100 && !(b.Height < 30));
+                result.editorLayout = System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<System.Windows.Forms.ComboBox>(AllControls(editor))) == 1 && System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<System.Windows.Forms.DataGridView>(AllControls(editor))) == 1 && System.Linq.Enumerable.All(buttons, (System.Windows.Forms.Button b) => b.Width >= 100 && !(b.Height < 30));
                 using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(editor.Width, editor.Height))
                 {
                     editor.DrawToBitmap(bitmap, new System.Drawing.Rectangle(Point.Empty, bitmap.Size));
-                    bitmap.Save(System.IO.Path.Combine(byl.directory, "curve-appearance-editor.png"));
+                    bitmap.Save(System.IO.Path.Combine(shotDirectory.directory, "curve-appearance-editor.png"));
                 }
                 System.Linq.Enumerable.Last(System.Linq.Enumerable.OfType<System.Windows.Forms.ComboBox>(AllControls(editor))).SelectedIndex = 4;
                 System.Linq.Enumerable.Single(buttons, (System.Windows.Forms.Button b) => b.Text == "取消").PerformClick();
-                byk.editorCancelled = true;
+                result.editorCancelled = true;
             }
         }
-        private sealed class hl { public string directory; }
-        private sealed class hm { public bool editorLayout; public bool editorCancelled; }
-        private sealed partial class hn { public System.Windows.Forms.Timer close; public hm byk; public hl byl; }
+        private sealed class CurveEditorShotDirectory { public string directory; }
+        private sealed class CurveEditorCheckResult { public bool editorLayout; public bool editorCancelled; }
+        private sealed partial class CurveEditorCheckTimer { public System.Windows.Forms.Timer close; public CurveEditorCheckResult result; public CurveEditorShotDirectory shotDirectory; }
 
         private sealed class CsvImportRequest
         {
