@@ -140,18 +140,18 @@ namespace WaterRocketGroundStation
             }
         }
 
-        private static System.Predicate<string> xf, xg;
+        private static System.Predicate<string> isTimeColumnName, mentionsTimeColumn;
         private void NnImportSharedCsv(object sender, EventArgs e)
-        { var m = new ie { cah = this, caf = -1, cag = AsyncVoidMethodBuilder.Create() }; m.cag.Start(ref m); }
+        { var m = new NnImportSharedCsvStateMachine { form = this, machineState = -1, builder = AsyncVoidMethodBuilder.Create() }; m.builder.Start(ref m); }
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct ie : IAsyncStateMachine
+        private struct NnImportSharedCsvStateMachine : IAsyncStateMachine
 
         {
-            public int caf;
+            public int machineState;
 
-            public AsyncVoidMethodBuilder cag;
+            public AsyncVoidMethodBuilder builder;
 
-            public MainFormV2 cah;
+            public MainFormV2 form;
 
             public string headerLine;
 
@@ -170,17 +170,17 @@ namespace WaterRocketGroundStation
                 try
                 {
                     bool restoreButton = true;
-                    int state = caf;
+                    int state = machineState;
                     if (state != 0)
                     {
                         if (!ChooseColumns())
                         {
-                            caf = -2;
-                            cag.SetResult();
+                            machineState = -2;
+                            builder.SetResult();
                             return;
                         }
-                        cah.nnImportCsv.Enabled = false;
-                        cah.SetButtonState(cah.nnImportCsv, "busy");
+                        form.nnImportCsv.Enabled = false;
+                        form.SetButtonState(form.nnImportCsv, "busy");
                     }
                     try
                     {
@@ -196,9 +196,9 @@ namespace WaterRocketGroundStation
                                 taskAwaiter = System.Threading.Tasks.Task.Run<NnCsvImportResult>(importWork).GetAwaiter();
                                 if (!taskAwaiter.IsCompleted)
                                 {
-                                    caf = 0;
+                                    machineState = 0;
                                     awaiter = taskAwaiter;
-                                    cag.AwaitUnsafeOnCompleted<TaskAwaiter<NnCsvImportResult>, ie>(ref taskAwaiter, ref this);
+                                    builder.AwaitUnsafeOnCompleted<TaskAwaiter<NnCsvImportResult>, NnImportSharedCsvStateMachine>(ref taskAwaiter, ref this);
                                     restoreButton = false;
                                     return;
                                 }
@@ -207,13 +207,13 @@ namespace WaterRocketGroundStation
                             {
                                 taskAwaiter = awaiter;
                                 awaiter = default(TaskAwaiter<NnCsvImportResult>);
-                                caf = -1;
+                                machineState = -1;
                             }
                             importResult = taskAwaiter.GetResult();
-                            cah.NnRefreshTrainSets();
-                            cah.NnPopulateTrainColumns();
-                            cah.NnRefreshTrainSummary();
-                            cah.ShowSuccessNotice(string.Concat(new object[]
+                            form.NnRefreshTrainSets();
+                            form.NnPopulateTrainColumns();
+                            form.NnRefreshTrainSummary();
+                            form.ShowSuccessNotice(string.Concat(new object[]
                             {
                                 "CSV 已导入共享库：",
                                 importResult.Name,
@@ -224,39 +224,39 @@ namespace WaterRocketGroundStation
                         }
                         catch (Exception e)
                         {
-                            WaterRocketGroundStation.StationMessageBox.Show("导入 CSV 失败：" + e.Message, cah.Text);
+                            WaterRocketGroundStation.StationMessageBox.Show("导入 CSV 失败：" + e.Message, form.Text);
                         }
                     }
                     finally
                     {
                         if (restoreButton)
                         {
-                            cah.nnImportCsv.Enabled = true;
-                            cah.SetButtonState(cah.nnImportCsv, "normal");
+                            form.nnImportCsv.Enabled = true;
+                            form.SetButtonState(form.nnImportCsv, "normal");
                         }
                     }
                 }
                 catch (Exception exception)
                 {
-                    caf = -2;
-                    cag.SetException(exception);
+                    machineState = -2;
+                    builder.SetException(exception);
                     return;
                 }
-                caf = -2;
-                cag.SetResult();
+                machineState = -2;
+                builder.SetResult();
             }
 
             private bool ChooseColumns()
             {
                 importWork = null;
                 request = new CsvImportRequest();
-                request.owner = cah;
+                request.owner = form;
                 CsvImportRequest newRequest = request;
                 OpenFileDialog openFileDialog = fileDialog = new OpenFileDialog();
                 openFileDialog.Filter = "CSV 数据|*.csv";
                 openFileDialog.Title = "导入 CSV 到神经网络共享数据集库";
                 newRequest.open = openFileDialog;
-                if (request.open.ShowDialog(cah) != System.Windows.Forms.DialogResult.OK)
+                if (request.open.ShowDialog(form) != System.Windows.Forms.DialogResult.OK)
                 {
                     return false;
                 }
@@ -266,27 +266,27 @@ namespace WaterRocketGroundStation
                 }
                 if (string.IsNullOrWhiteSpace(headerLine))
                 {
-                    WaterRocketGroundStation.StationMessageBox.Show("CSV 文件没有表头。", cah.Text);
+                    WaterRocketGroundStation.StationMessageBox.Show("CSV 文件没有表头。", form.Text);
                     return false;
                 }
                 request.headers = MainFormV2.NnParseCsvLine(headerLine);
                 if (request.headers.Count < 2)
                 {
-                    WaterRocketGroundStation.StationMessageBox.Show("CSV 至少需要时间列和一个数据列。", cah.Text);
+                    WaterRocketGroundStation.StationMessageBox.Show("CSV 至少需要时间列和一个数据列。", form.Text);
                     return false;
                 }
-                if (MainFormV2.xf == null)
+                if (MainFormV2.isTimeColumnName == null)
                 {
-                    MainFormV2.xf = (string x) => string.Equals(x.Trim(), "time", StringComparison.OrdinalIgnoreCase);
+                    MainFormV2.isTimeColumnName = (string x) => string.Equals(x.Trim(), "time", StringComparison.OrdinalIgnoreCase);
                 }
-                request.timeIndex = request.headers.FindIndex(MainFormV2.xf);
+                request.timeIndex = request.headers.FindIndex(MainFormV2.isTimeColumnName);
                 if (request.timeIndex < 0)
                 {
-                    if (MainFormV2.xg == null)
+                    if (MainFormV2.mentionsTimeColumn == null)
                     {
-                        MainFormV2.xg = (string x) => x.IndexOf("time", StringComparison.OrdinalIgnoreCase) >= 0 || x.Contains("时间");
+                        MainFormV2.mentionsTimeColumn = (string x) => x.IndexOf("time", StringComparison.OrdinalIgnoreCase) >= 0 || x.Contains("时间");
                     }
-                    request.timeIndex = request.headers.FindIndex(MainFormV2.xg);
+                    request.timeIndex = request.headers.FindIndex(MainFormV2.mentionsTimeColumn);
                 }
                 if (request.timeIndex < 0)
                 {
@@ -371,8 +371,8 @@ namespace WaterRocketGroundStation
                     outputLabel.ForeColor = Color.LightBlue;
                     outputLabel.Font = new Font("Microsoft YaHei UI", 11.5f, FontStyle.Bold);
                     outputLabel.TextAlign = ContentAlignment.MiddleLeft;
-                    controls.ok = cah.B("导入到共享库", null);
-                    controls.cancel = cah.B("取消", null);
+                    controls.ok = form.B("导入到共享库", null);
+                    controls.cancel = form.B("取消", null);
                     controls.ok.Width = 180;
                     controls.cancel.Width = 120;
                     controls.ok.Click += new EventHandler(controls.OnOkClick);
@@ -393,8 +393,8 @@ namespace WaterRocketGroundStation
                     controls.layout = new MethodInvoker(controls.LayoutControls);
                     dialogState.dialog.Resize += new EventHandler(controls.OnDialogResize);
                     controls.layout();
-                    cah.ApplyThemeToControl(dialogState.dialog, cah.lightThemeActive);
-                    if (dialogState.dialog.ShowDialog(cah) != System.Windows.Forms.DialogResult.OK)
+                    form.ApplyThemeToControl(dialogState.dialog, form.lightThemeActive);
+                    if (dialogState.dialog.ShowDialog(form) != System.Windows.Forms.DialogResult.OK)
                     {
                         return false;
                     }
@@ -412,7 +412,7 @@ namespace WaterRocketGroundStation
             [DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                cag.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
 
