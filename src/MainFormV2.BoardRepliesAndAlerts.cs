@@ -200,7 +200,7 @@ namespace WaterRocketGroundStation
             communicationLog.ScrollToCaret();
         }
         #endregion
-        #region Step 6 event-driven driver observation and alert application
+        #region Event-driven driver observation and alert application
         void OnTelemetrySourceSample(object sender, TelemetrySourceEventArgs e)
         {
             latestTelemetrySource = e.Source == TelemetrySourceKind.LiveSerial ? "实时串口：" + e.SourceName : "历史回放：" + Path.GetFileName(e.SourceName);
