@@ -284,11 +284,10 @@ private struct LoadMultiTeeFilesStateMachine : System.Runtime.CompilerServices.I
                             ));
                             this.form.RebuildMultiTeeChart();
                             if (this.scrollToEndAfterImport && this.form.waveMultiImportButton.Visible) {
-                                MainFormV2 owner = this.form;
                                 if (this.scrollToEnd == null) {
                                     this.scrollToEnd = new System.Windows.Forms.MethodInvoker(this.form.ScrollWaveChartBelowImport);
                                 }
-                                owner.BeginInvoke(this.scrollToEnd);
+                                this.form.BeginInvoke(this.scrollToEnd);
                             }
                             if (this.failures.Count > 0) {
                                 StationMessageBox.Show(
