@@ -333,9 +333,7 @@ private sealed class AddParameterDialogTestClosure { public bool result; public 
                 if (dialog == null) {
                     return;
                 }
-                int previousStage;
-                this.stage = (previousStage = this.stage) + 1;
-                if (previousStage == 0) {
+                if (this.stage++ == 0) {
                     Button addButton = MainFormV2.AllControls(dialog).OfType<Button>()
                         .FirstOrDefault(button => button.Text.Contains("添加"));
                     if (addButton != null) {
