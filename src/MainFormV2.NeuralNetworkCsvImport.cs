@@ -117,8 +117,7 @@ namespace WaterRocketGroundStation
 
             public void LayoutControls()
             {
-                System.Drawing.Size clientSize = dialogState.dialog.ClientSize;
-                int width = clientSize.Width;
+                int width = dialogState.dialog.ClientSize.Width;
                 int height = dialogState.dialog.ClientSize.Height;
                 int gap = 16;
                 int w = (width - 40 - 8 - gap) / 2;
@@ -251,11 +250,10 @@ namespace WaterRocketGroundStation
                 importWork = null;
                 request = new CsvImportRequest();
                 request.owner = form;
-                CsvImportRequest newRequest = request;
                 OpenFileDialog openFileDialog = fileDialog = new OpenFileDialog();
                 openFileDialog.Filter = "CSV 数据|*.csv";
                 openFileDialog.Title = "导入 CSV 到神经网络共享数据集库";
-                newRequest.open = openFileDialog;
+                request.open = openFileDialog;
                 if (request.open.ShowDialog(form) != System.Windows.Forms.DialogResult.OK)
                 {
                     return false;
