@@ -889,7 +889,7 @@ namespace WaterRocketGroundStation
             {
                 return;
             }
-            DataGridViewRow row = boardParameterGrid.CurrentRow as DataGridViewRow;
+            DataGridViewRow row = boardParameterGrid.CurrentRow;
             ValidateBoardParameterRow(row == null ? -1 : row.Index);
             if (send)
             {
