@@ -22,7 +22,7 @@ public partial class MainFormV2 : StationForm {
     void AlignSettingsCaptions(TableLayoutPanel group){
         foreach(Label l in group.Controls.OfType<Label>().Where(c=>c.Anchor==AnchorStyles.None)){
             int row=group.GetPositionFromControl(l).Row;Control value=group.GetControlFromPosition(1,row);if(value==null)continue;
-            Control aligned=value is FlowLayoutPanel ? (Control)value.Controls.Cast<Control>().FirstOrDefault(c=> c is Button || c is ComboBox) : value;
+            Control aligned=value is FlowLayoutPanel ? value.Controls.Cast<Control>().FirstOrDefault(c=> c is Button || c is ComboBox) : value;
             if(aligned==null)aligned=value;
             int center=value.Top+(aligned==value ? value.Height/2 : aligned.Top+aligned.Height/2);int top=Math.Max(0,center-l.Top-l.Font.Height/2);
             l.TextAlign=ContentAlignment.TopLeft;if(l.Padding.Top!=top)l.Padding=new Padding(0,top,0,0);
