@@ -95,6 +95,7 @@ namespace WaterRocketGroundStation.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(Conf));
             File.WriteAllLines(Conf, new[] { "StartupAnimation=False", "CommSoftware=" + Convert.ToBase64String(Encoding.UTF8.GetBytes("/bin/true")), "CommAutoStartOptIn=True" });
             using (MainFormV2 form = OpenSerialPage(Ui.StartStation()))
+            using (Closing(form))   // closed, not only disposed: the tool's exit notice may come after the test
                 Assert.Contains(Ui.All(form).OfType<TextBoxBase>(), t => t.Text.Contains("自动启动外部通讯软件。"));
         }
 
