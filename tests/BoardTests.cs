@@ -249,6 +249,44 @@ namespace WaterRocketGroundStation.Tests
             }
         }
 
+        [Fact]
+        public void LiveCsvRecordWritesTheBoardsSamplesAndReportsAFileItCannotWrite()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), "wrgs-live-" + Guid.NewGuid().ToString("N") + ".csv");
+            using (MainFormV2 form = Ui.StartStation())
+            using (Closing(form))
+            {
+                Connect(form);
+                Ui.Find<Button>(form, "数据波形").PerformClick();
+                string report = null;
+                SaveAs("/proc/live.csv", () => Answer(d => { report = Ui.All(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; }));
+                Click(form, "开始实时 CSV 记录");
+                Assert.True(Ui.Until(() => report != null, 3000) && dialogFailure == null, dialogFailure);
+                Assert.StartsWith("无法写入 CSV 文件：", report);
+                Assert.Contains(Ui.All(form).OfType<Button>(), b => b.Text == "开始实时 CSV 记录");
+
+                SaveAs(csv, null);
+                Click(form, "开始实时 CSV 记录");
+                Ui.Pump(1000);
+                Click(form, "停止实时 CSV 记录");
+                string[] lines = File.ReadAllLines(csv);
+                Assert.StartsWith("time,roll,pitch,yaw", lines[0]);
+                Assert.True(lines.Length > 5, lines.Length + " lines");
+                Disconnect(form);
+            }
+            File.Delete(csv);
+        }
+
+        void SaveAs(string file, Action then)
+        {
+            Answer(d =>
+            {
+                Ui.All(d).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                Ui.All(d).OfType<Button>().First(b => b.Text == "Save").PerformClick();
+                if (then != null) then();
+            });
+        }
+
         static bool Tick(CheckedListBox list, string name)
         {
             int i = list.Items.Cast<NnTrainColumnItem>().ToList().FindIndex(c => c.Name == name);
