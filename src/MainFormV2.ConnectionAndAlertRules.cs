@@ -180,6 +180,8 @@ public partial class MainFormV2 : StationForm {
             serial = candidate;
             serialGeneration++;
         }
+        // Mono 从不触发 DataReceived：在 Mono 下轮询已打开的串口，交给同一个 SerialData 处理。
+        if (Type.GetType("Mono.Runtime") != null) _ = Task.Run(async () => { while (candidate.IsOpen) { SerialData(candidate, null); await Task.Delay(10); } });
         // 打开只证明操作系统端口可用；CRC 帧解析要晚一些，因此先显示“串口已打开”。
         SetConnectionUi("● 串口已打开\n" + portName + " · 等待 ANO", Color.FromArgb(0, 150, 190), "状态：COM 已成功打开，正在等待 ANO 帧", "断开 " + portName, Color.FromArgb(0, 126, 160));
         int before = parser.ValidFrames;

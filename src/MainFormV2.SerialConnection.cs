@@ -97,7 +97,6 @@ private async void ConnectSerialAsync(object sender = null) {
             _ = opening.ContinueWith(t => {
                 if (openError == null && candidate.IsOpen && attempt == connectionAttemptId && !formClosing && !IsDisposed) {
                     ActivateSerialCandidate(candidate, name, attempt);
-                    if (Type.GetType("Mono.Runtime") != null) Task.Run(async () => { while (candidate.IsOpen) { SerialData(candidate, null); await Task.Delay(10); } });
                 } else Task.Run(() => DisposeSerialCandidate(candidate));
             }, TaskScheduler.FromCurrentSynchronizationContext());
             return;
@@ -109,8 +108,6 @@ private async void ConnectSerialAsync(object sender = null) {
         }
         if (!candidate.IsOpen) throw new IOException("串口未进入打开状态");
         ActivateSerialCandidate(candidate, name, attempt);
-        // Mono 从不触发 DataReceived：在 Mono 下轮询已打开的串口，交给同一个 SerialData 处理。
-        if (Type.GetType("Mono.Runtime") != null) _ = Task.Run(async () => { while (candidate.IsOpen) { SerialData(candidate, null); await Task.Delay(10); } });
 
     } catch (Exception ex) {
         string reason = FriendlySerialError(ex, name);
