@@ -155,7 +155,7 @@ namespace WaterRocketGroundStation
             RegisterTabTransitions(p);
             if (string.Equals(name, "虚拟仿真", StringComparison.Ordinal) && backgroundModelLoadingStarted && statusModel.VertexCount > 0 && simModel.VertexCount == 0)
                 simModel.LoadObj(activeModelPath);
-            if (smoothUiReady) { EnableSmoothRendering(p); RegisterSmoothButtons(p); ApplyThemeToControl(p, lightThemeActive); }
+            if (smoothUiReady) { EnableSmoothRendering(p); RegisterSmoothButtons(p); ApplyThemeToControl(p, lightThemeActive); StyleBoardParameterGrid(lightThemeActive); }
             watch.Stop();
             pageCreationTimesMs[name] = watch.ElapsedMilliseconds;
             string report = Environment.GetEnvironmentVariable("GROUNDSTATION_PAGE_PERF_REPORT");
