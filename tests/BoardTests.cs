@@ -107,11 +107,7 @@ namespace WaterRocketGroundStation.Tests
             using (Closing(form))
             {
                 Connect(form);
-                Answer(dialog =>
-                {
-                    Ui.All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = notAProgram;
-                    Ui.All(dialog).OfType<Button>().First(b => b.Text.Contains("Open")).PerformClick();
-                });
+                Answer(dialog => Ui.ChooseFile(dialog, notAProgram));
                 Click(form, "导入通讯软件");
                 Assert.Null(dialogFailure);
                 Click(form, "立即打开");
@@ -259,13 +255,13 @@ namespace WaterRocketGroundStation.Tests
                 Connect(form);
                 Ui.Find<Button>(form, "数据波形").PerformClick();
                 string report = null;
-                SaveAs("/proc/live.csv", () => Answer(d => { report = Ui.All(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; }));
+                Answer(d => { Ui.ChooseFile(d, "/proc/live.csv"); Answer(m => { report = Ui.All(m).OfType<TextBox>().First().Text; m.DialogResult = DialogResult.OK; }); });
                 Click(form, "开始实时 CSV 记录");
                 Assert.True(Ui.Until(() => report != null, 3000) && dialogFailure == null, dialogFailure);
                 Assert.StartsWith("无法写入 CSV 文件：", report);
                 Assert.Contains(Ui.All(form).OfType<Button>(), b => b.Text == "开始实时 CSV 记录");
 
-                SaveAs(csv, null);
+                Answer(d => Ui.ChooseFile(d, csv));
                 Click(form, "开始实时 CSV 记录");
                 Ui.Pump(1000);
                 Click(form, "停止实时 CSV 记录");
@@ -275,16 +271,6 @@ namespace WaterRocketGroundStation.Tests
                 Disconnect(form);
             }
             File.Delete(csv);
-        }
-
-        void SaveAs(string file, Action then)
-        {
-            Answer(d =>
-            {
-                Ui.All(d).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                Ui.All(d).OfType<Button>().First(b => b.Text == "Save").PerformClick();
-                if (then != null) then();
-            });
         }
 
         static bool Tick(CheckedListBox list, string name)

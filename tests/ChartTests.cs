@@ -189,8 +189,7 @@ namespace WaterRocketGroundStation.Tests
                 if (dialog == null) return;
                 try
                 {
-                    Ui.All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                    Ui.All(dialog).OfType<Button>().First(b => b.Text.Contains("Open") || b.Text.Contains("Save")).PerformClick();
+                    Ui.ChooseFile(dialog, path);
                 }
                 catch { dialog.Close(); }
             };

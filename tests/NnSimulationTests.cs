@@ -166,11 +166,7 @@ namespace WaterRocketGroundStation.Tests
                 Cell(page, "播放速率(倍)", 1).Value = 20;
                 Cell(page, "初始角度", 1, 1).Value = 7;                      // Roll
                 Cell(page, "Roll 滚转", 3).Value = 12.5m;                    // Kd
-                answers.Enqueue(d =>
-                {
-                    Ui.All(d).OfType<ComboBox>().First(c => c.Parent == d && c.DropDownStyle == ComboBoxStyle.DropDown).Text = script;
-                    Ui.All(d).OfType<Button>().First(b => b.Text == "Open").PerformClick();
-                });
+                answers.Enqueue(d => Ui.ChooseFile(d, script));
                 Click(page, "选择 .py / .m 计算文件");
                 Assert.Equal("外部 Python (.py)", Ui.All(page).OfType<ComboBox>().First(c => c.Items.Contains("内置计算程序")).Text);
                 Click(page, "开始仿真");

@@ -414,11 +414,7 @@ namespace WaterRocketGroundStation.Tests
         // Types the name(s) into the file dialog and presses Open/Save.
         static Answered AnswerFile(Form owner, string names)
         {
-            return Answer(owner, dialog =>
-            {
-                Ui.All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = names;
-                Ui.All(dialog).OfType<Button>().First(b => b.Text.Contains("Open") || b.Text.Contains("Save")).PerformClick();
-            });
+            return Answer(owner, dialog => Ui.ChooseFile(dialog, names));
         }
 
         // Opens My Computer → / → each folder of the path in the folder dialog's tree, selects the last and presses OK.

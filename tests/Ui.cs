@@ -35,6 +35,13 @@ namespace WaterRocketGroundStation.Tests
             return All(root).OfType<T>().First(c => c.Text.Contains(text));
         }
 
+        // Types the name(s) into a file dialog and presses Open or Save.
+        public static void ChooseFile(Form dialog, string names)
+        {
+            All(dialog).OfType<ComboBox>().First(c => c.Parent == dialog && c.DropDownStyle == ComboBoxStyle.DropDown).Text = names;
+            All(dialog).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+        }
+
         public static MainFormV2 StartStation()
         {
             var form = new MainFormV2("飞控状态", true, null);
