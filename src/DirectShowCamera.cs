@@ -89,9 +89,11 @@ namespace WaterRocketGroundStation
             return names;
         }
 
-        // Windows reports COM failures as COMException; a runtime without COM (Mono on Linux) fails underneath the activator.
+        // Windows reports COM failures as COMException; a runtime without COM (Mono on Linux) fails underneath the activator,
+        // where Mono 6.8 aborts the whole process instead of throwing, so it is not asked there.
         internal static object Create(Guid classId)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) throw new NotSupportedException("此系统无法使用 DirectShow 摄像头组件（COM 不可用）");
             try { return Activator.CreateInstance(Type.GetTypeFromCLSID(classId, true)); }
             catch (Exception ex) when (!(ex is COMException) && !(ex is UnauthorizedAccessException))
             {
