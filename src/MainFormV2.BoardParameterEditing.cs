@@ -96,6 +96,7 @@ namespace WaterRocketGroundStation
                     return;
                 }
                 position = Math.Max(0, Math.Min(position, grid.Rows.Count));
+                position -= selected.Count(delegate(DataGridViewRow row) { return row.Index < position; });
                 foreach (DataGridViewRow row in selected)
                 {
                     grid.Rows.Remove(row);
@@ -124,6 +125,7 @@ namespace WaterRocketGroundStation
             {
                 List<DataGridViewRow> selected = grid.SelectedRows.Cast<DataGridViewRow>()
                     .Where(delegate(DataGridViewRow row) { return !row.IsNewRow; })
+                    .OrderBy(delegate(DataGridViewRow row) { return row.Index; })
                     .ToList();
                 if (selected.Count == 0)
                 {
@@ -247,6 +249,7 @@ namespace WaterRocketGroundStation
                 }
                 List<DataGridViewRow> selected = grid.SelectedRows.Cast<DataGridViewRow>()
                     .Where(delegate(DataGridViewRow row) { return !row.IsNewRow; })
+                    .OrderBy(delegate(DataGridViewRow row) { return row.Index; })
                     .ToList();
                 if (selected.Count == 0)
                 {

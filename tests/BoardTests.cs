@@ -209,6 +209,22 @@ namespace WaterRocketGroundStation.Tests
                 Assert.True(Shown(form, "参数顺序已保存"));
                 Order(form, 0, "OrderBottom");
                 Assert.Equal(before, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Parameter"].Value));
+                // two rows picked top-down go down by one together; then the top two, dragged onto row 5, land just above it
+                Answer(dialog =>
+                {
+                    DataGridView rows = Ui.All(dialog).OfType<DataGridView>().Single(g => g.Name == "ParameterOrderGrid");
+                    rows.ClearSelection(); rows.Rows[1].Selected = true; rows.Rows[2].Selected = true;
+                    Ui.All(dialog).OfType<Button>().Single(b => b.Name == "OrderDown").PerformClick();
+                    rows.ClearSelection(); rows.Rows[1].Selected = true; rows.Rows[0].Selected = true;
+                    Point drop = rows.PointToScreen(new Point(10, rows.GetRowDisplayRectangle(5, false).Top + 2));
+                    var moving = new DataObject(rows.SelectedRows.Cast<DataGridViewRow>().ToList());   // as a left drag hands them on
+                    typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(rows, new object[] { new DragEventArgs(moving, 0, drop.X, drop.Y, DragDropEffects.Move, DragDropEffects.Move) });
+                    Ui.All(dialog).OfType<Button>().Single(b => b.Name == "ApplyParameterOrder").PerformClick();
+                });
+                Click(form, "参数排序");
+                Assert.Null(dialogFailure);
+                Assert.Equal(new[] { 1, 2, 4, 0, 3, 5, 6 }.Select(i => before[i]), grid.Rows.Cast<DataGridViewRow>().Take(7).Select(r => (string)r.Cells["Parameter"].Value));
             }
         }
 
