@@ -118,11 +118,11 @@ public partial class MainFormV2 : StationForm {
   int xi=0,yi=1; bool geographic=false;
   if(header){ xi=Array.FindIndex(cols,x=>x=="x"||x.Contains("east")||x.Contains("easting")||x.Contains("longitude")||x=="lon"||x.Contains("经度")); yi=Array.FindIndex(cols,x=>x=="y"||x.Contains("north")||x.Contains("northing")||x.Contains("latitude")||x=="lat"||x.Contains("纬度")); geographic=cols.Any(x=>x.Contains("longitude")||x=="lon"||x.Contains("latitude")||x=="lat"||x.Contains("经度")||x.Contains("纬度"));
    if(xi<0||yi<0) throw new InvalidDataException("未识别到 X/Y、East/North 或 Longitude/Latitude 表头。"); }
-  var raw2=new List<PointF>();
-  for(int li=header?1:0;li<data.Length;li++){ string[] v=split(data[li]); double a,b; if(xi<v.Length&&yi<v.Length&&double.TryParse(v[xi],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out a)&&double.TryParse(v[yi],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out b))raw2.Add(new PointF((float)a,(float)b)); }
+  var raw2=new List<double[]>();
+  for(int li=header?1:0;li<data.Length;li++){ string[] v=split(data[li]); double a,b; if(xi<v.Length&&yi<v.Length&&double.TryParse(v[xi],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out a)&&double.TryParse(v[yi],System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out b))raw2.Add(new[]{a,b}); }
   if(raw2.Count<2) throw new InvalidDataException("没有找到至少两个可识别的路径坐标点。");
-  double x0=raw2[0].X,y0=raw2[0].Y;
-  if(geographic){ double cosLat=Math.Cos(y0*Math.PI/180); return raw2.Select(q=>new PointF((float)((q.X-x0)*Math.PI/180*6378137*cosLat),(float)((q.Y-y0)*Math.PI/180*6378137))).ToList(); }
-  return raw2.Select(q=>new PointF((float)(q.X-x0),(float)(q.Y-y0))).ToList();
+  double x0=raw2[0][0],y0=raw2[0][1];
+  if(geographic){ double cosLat=Math.Cos(y0*Math.PI/180); return raw2.Select(q=>new PointF((float)((q[0]-x0)*Math.PI/180*6378137*cosLat),(float)((q[1]-y0)*Math.PI/180*6378137))).ToList(); }
+  return raw2.Select(q=>new PointF((float)(q[0]-x0),(float)(q[1]-y0))).ToList();
  }
 }}

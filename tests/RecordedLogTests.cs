@@ -331,6 +331,26 @@ namespace WaterRocketGroundStation.Tests
             File.Delete(notes);
         }
 
+        [Fact]
+        public void GuidancePathInLongitudeAndLatitudeIsDrawnInMetresFromItsFirstPoint()
+        {
+            string csv = Write("longitude,latitude\n116.391234,39.907512\n116.391234,39.907522\n116.391246,39.907512\n");
+            using (MainFormV2 form = Ui.StartStation())
+            {
+                Panel page = OpenPage(form, "飞行路径");
+                TabControl tabs = Ui.All(page).OfType<TabControl>().First();
+                tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(t => t.Text == "制导路径");
+                Answered answered = AnswerFile(form, csv);
+                Click(page, "上传制导路径");
+                FlightPathControl path = Ui.All(tabs.SelectedTab).OfType<FlightPathControl>().First();
+                Assert.True(Ui.Until(() => path.Track.Count == 3, 3000), answered.Failure?.ToString());
+                double east = 0.000012 * Math.PI / 180 * 6378137 * Math.Cos(39.907512 * Math.PI / 180), north = 0.00001 * Math.PI / 180 * 6378137;
+                Assert.Equal(0, path.Track[1].X, 3); Assert.Equal(north, path.Track[1].Y, 3);   // 1.113 m north, to the millimetre
+                Assert.Equal(east, path.Track[2].X, 3); Assert.Equal(0, path.Track[2].Y, 3);
+            }
+            File.Delete(csv);
+        }
+
         // ── helpers ─────────────────────────────────────────
 
         static Panel OpenPage(MainFormV2 form, string name)
