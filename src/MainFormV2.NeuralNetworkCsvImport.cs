@@ -258,9 +258,17 @@ namespace WaterRocketGroundStation
                 {
                     return false;
                 }
-                using (System.IO.StreamReader streamReader = new System.IO.StreamReader(request.open.FileName, System.Text.Encoding.UTF8, true))
+                try
                 {
-                    headerLine = streamReader.ReadLine();
+                    using (System.IO.StreamReader streamReader = new System.IO.StreamReader(request.open.FileName, System.Text.Encoding.UTF8, true))
+                    {
+                        headerLine = streamReader.ReadLine();
+                    }
+                }
+                catch (Exception exception)
+                {
+                    WaterRocketGroundStation.StationMessageBox.Show("导入 CSV 失败：" + exception.Message, form.Text);
+                    return false;
                 }
                 if (string.IsNullOrWhiteSpace(headerLine))
                 {

@@ -121,6 +121,27 @@ namespace WaterRocketGroundStation.Tests
         }
 
         [Fact]
+        public void ACsvImportedIntoTheSharedLibraryIsOfferedForTrainingAndAnUnreadableOneIsReported()
+        {
+            string csv = Path.Combine(temp, "bench.csv");
+            File.WriteAllText(csv, "time,throttle,thrust\n0,0.1,1.2\n0.05,0.5,2\n0.1,0.9,2.8\n");
+            using (MainFormV2 form = Ui.StartStation())
+            {
+                Panel page = OpenPage(form, "神经网络训练");
+                answers.Enqueue(d => Ui.ChooseFile(d, "/proc/self/mem"));   // there, but every read fails
+                Click(page, "导入 CSV 到共享库");
+                Assert.True(Ui.Until(() => messages.Count > 0, 3000), "nothing reported");
+                Assert.StartsWith(form.Text + "：导入 CSV 失败：", messages.Single());
+                messages.Clear();
+                answers.Enqueue(d => Ui.ChooseFile(d, csv));
+                answers.Enqueue(d => { Ui.All(d).OfType<CheckedListBox>().Last().SetItemChecked(2, true); Click(d, "导入到共享库"); });
+                Click(page, "导入 CSV 到共享库");
+                Assert.True(Ui.Until(() => Ui.All(page).OfType<ListBox>().Any(l => l.Items.Cast<object>().Any(i => i.ToString().Contains("bench"))) || messages.Count > 0, 5000), "not offered");
+                Assert.Empty(messages);
+            }
+        }
+
+        [Fact]
         public void BuiltInSelfStabilisingRunTakesThePerturbationAndPlaysOnChartAndModel()
         {
             using (MainFormV2 form = Ui.StartStation())
