@@ -350,13 +350,13 @@ namespace WaterRocketGroundStation {
             if (name.Length == 0) name = "模型_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
             name = name.Replace(":", "").Replace("/", "").Replace("\\", "").Replace(",", "")
                        .Replace("\"", "").Replace("\r", "").Replace("\n", "");
-            string dir = Path.Combine(NnModelDir, name);
-            int n = 2;
-            while (Directory.Exists(dir)) {
-                dir = Path.Combine(NnModelDir, name + "_" + n);
-                n += 1;
-            }
             try {
+                string dir = Path.Combine(NnModelDir, name);
+                int n = 2;
+                while (Directory.Exists(dir)) {
+                    dir = Path.Combine(NnModelDir, name + "_" + n);
+                    n += 1;
+                }
                 Directory.CreateDirectory(Path.Combine(dir, "数据集"));
                 var session = new NnSessionInfo { Dir = dir, Name = Path.GetFileName(dir), State = "未训练" };
                 var meta = new Dictionary<string, object> {
