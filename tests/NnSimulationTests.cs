@@ -31,7 +31,7 @@ namespace WaterRocketGroundStation.Tests
             Directory.CreateDirectory(Path.Combine(root, "飞行数据", "神经网络数据集库"));
             Directory.CreateDirectory(DataDir);
             string python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-                .Select(d => Path.Combine(d, "python3")).First(File.Exists);
+                .Select(d => Path.Combine(d, "python3")).Where(File.Exists).First(HasNumpy);   // the scripts need numpy
             File.WriteAllText(Kept[0], "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(python)) + "\n");
             File.WriteAllText(Kept[1], Convert.ToBase64String(Encoding.UTF8.GetBytes(root)));
             guard.Tick += delegate
@@ -43,6 +43,16 @@ namespace WaterRocketGroundStation.Tests
                 dialog.DialogResult = DialogResult.Cancel;
             };
             guard.Start();
+        }
+
+        static bool HasNumpy(string python)
+        {
+            using (var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(python, "-c \"import numpy\"") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                check.StandardError.ReadToEnd();
+                check.WaitForExit();
+                return check.ExitCode == 0;
+            }
         }
 
         public void Dispose()
