@@ -16,6 +16,8 @@ namespace WaterRocketGroundStation.Tests
     public class NnSimulationTests : IDisposable
     {
         static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WaterRocketGroundStation");
+        static readonly string Python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+            .Select(d => Path.Combine(d, "python3")).Where(File.Exists).First(HasNumpy);   // the scripts need numpy; looked up once
         static readonly string[] Kept = { Path.Combine(DataDir, "naming.conf"), Path.Combine(DataDir, "storage.conf") };
         readonly byte[][] saved;
         readonly string temp = Path.Combine(Path.GetTempPath(), "wrgs-nn-sim-" + Guid.NewGuid().ToString("N"));
@@ -30,9 +32,7 @@ namespace WaterRocketGroundStation.Tests
             root = Path.Combine(temp, "RALSATEC-WATERPOCKET");
             Directory.CreateDirectory(Path.Combine(root, "飞行数据", "神经网络数据集库"));
             Directory.CreateDirectory(DataDir);
-            string python = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-                .Select(d => Path.Combine(d, "python3")).Where(File.Exists).First(HasNumpy);   // the scripts need numpy
-            File.WriteAllText(Kept[0], "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(python)) + "\n");
+            File.WriteAllText(Kept[0], "PythonPath=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Python)) + "\n");
             File.WriteAllText(Kept[1], Convert.ToBase64String(Encoding.UTF8.GetBytes(root)));
             guard.Tick += delegate
             {
