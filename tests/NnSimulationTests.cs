@@ -109,7 +109,11 @@ namespace WaterRocketGroundStation.Tests
             using (MainFormV2 form = Ui.StartStation())
             {
                 Panel page = OpenPage(form, "神经网络训练");
-                StartModelAndTrain(page, 50000);
+                StartModelAndTrain(page, 50000, delegate
+                {
+                    Click(page, "展开高级参数");
+                    Beside(page, "早停耐心(轮)").Value = 5000;           // no early stop before the interrupt
+                });
                 string dir = Directory.GetDirectories(Path.Combine(root, "飞行数据", "神经网络模型")).Single();
                 Assert.True(Ui.Until(() => File.Exists(Path.Combine(dir, "model.json")) || messages.Count > 0, 30000));
                 Click(page, "中断训练");
